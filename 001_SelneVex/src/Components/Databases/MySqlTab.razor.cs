@@ -1,0 +1,207 @@
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+using SelneVex.Services;
+
+namespace SelneVex.Components.Databases
+{
+    public partial class MySqlTab : ComponentBase
+    {
+        [Inject] private NavigationManager Nav { get; set; }
+        [Inject] private ISnackbar Snackbar { get; set; }
+        [Inject] private IDialogService DialogSvc { get; set; }
+        [Inject] private IDbInstanceService Instances { get; set; }
+        [Inject] private IMySqlService MySql { get; set; }
+
+        private List<DbInstance> _instances = new();
+        private DbInstance? _selectedInstance;
+        private List<MySqlDatabase> _databases = new();
+        private List<MySqlUser> _users = new();
+        private bool _loading = true;
+        private bool _connOk;
+        private string _serverVersion = "";
+        private string _loadError = "";
+
+        /// <summary>
+        /// With no instance selected this falls back to "mysql_default" while the connection string
+        /// passed alongside stays null, so the service receives both.
+        /// </summary>
+        private string InstId => _selectedInstance?.Id ?? "mysql_default";
+
+        protected override async Task OnInitializedAsync()
+        {
+            _instances = await Instances.GetMySqlInstancesAsync();
+            // Prefers the first running instance so the page opens on one that can answer; if none
+            // is running it still picks the first, and with an empty list stays null.
+            _selectedInstance = _instances.FirstOrDefault(i => i.IsRunning) ?? _instances.FirstOrDefault();
+            await LoadAsync();
+        }
+
+        private async Task OnInstanceChangedAsync(DbInstance inst)
+        {
+            _selectedInstance = inst;
+            await LoadAsync();
+        }
+
+        /// <summary>
+        /// Reloads databases, users and version in one try, so any failure clears all three lists
+        /// and marks the instance disconnected; the table and alert never mix fresh and stale data.
+        /// </summary>
+        private async Task LoadAsync()
+        {
+            // Setting _loading first switches the markup to the progress bar, and clearing
+            // _loadError stops a previous failure's message showing after a retry.
+            _loading = true; _loadError = "";
+            string? cs = _selectedInstance is not null
+                        ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
+            try
+            {
+                _databases = await MySql.GetDatabasesAsync(InstId, cs);
+                _users = await MySql.GetUsersAsync(InstId, cs);
+                _serverVersion = await MySql.GetServerVersionAsync(cs);
+                _connOk = true;
+            }
+            catch (Exception ex)
+            {
+                _connOk = false;
+                _loadError = ex.Message;
+                _databases = new();
+                _users = new();
+                _serverVersion = "";
+            }
+            finally { _loading = false; }
+        }
+
+        /// <summary>
+        /// Only updates _connOk and shows a snackbar; the database and user lists are not reloaded,
+        /// so a success here can enable New Database while the tables are still empty from a failed
+        /// load.
+        /// </summary>
+        private async Task TestConnAsync()
+        {
+            string? cs = _selectedInstance is not null
+                        ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
+            bool ok = await MySql.TestConnectionAsync(cs);
+            _connOk = ok;
+            Snackbar.Add(ok ? "MySQL connection OK." : "MySQL connection FAILED.",
+                         ok ? Severity.Success : Severity.Error);
+        }
+
+        private async Task OpenTransferAsync(string dbName)
+        {
+            var parms = new DialogParameters<DbTransferDialog>
+            {
+                { x => x.Engine,      "MySQL" },
+                { x => x.InstanceId,  InstId  },
+                { x => x.DbName,      dbName  }
+            };
+            var opts = new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true };
+            var d = await DialogSvc.ShowAsync<DbTransferDialog>($"Import / Export — {dbName}", parms, opts);
+            var r = await d.Result;
+            // Refreshes only when the dialog closed with a result, since an import may have
+            // changed sizes or tables; a cancel leaves the lists as they are.
+            if (r is not null && !r.Canceled) await LoadAsync();
+        }
+
+        private void OpenEditor(string dbName)
+        {
+            // Uses the same fallback id as InstId, and both values are escaped so names with '&',
+            // '=' or spaces survive in the query string.
+            string inst = _selectedInstance?.Id ?? "mysql_default";
+            Nav.NavigateTo(
+                $"/databases/editor?instance={Uri.EscapeDataString(inst)}&db={Uri.EscapeDataString(dbName)}");
+        }
+
+        private async Task OpenCreateDbAsync()
+        {
+            var d = await DialogSvc.ShowAsync<CreateDbDialog>("Create MySQL Database",
+            new DialogParameters<CreateDbDialog> { { x => x.IsMySQL, true } });
+            var result = await d.Result;
+            // Only a confirmed dialog continues; its Data is turned into the name, and a null Data
+            // becomes an empty name.
+            if (!result.Canceled)
+            {
+                string name = result.Data?.ToString() ?? "";
+                string? cs = _selectedInstance is not null
+                        ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
+                try
+                {
+                    // New databases are always created with the utf8mb4 charset; the dialog does
+                    // not choose one.
+                    await MySql.CreateDatabaseAsync(InstId, name, "utf8mb4", cs);
+                    Snackbar.Add($"Database '{name}' created.", Severity.Success);
+                    await LoadAsync();
+                }
+                catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
+            }
+        }
+
+        private async Task OpenCreateUserAsync()
+        {
+            var parms = new DialogParameters<ManageUsersDialog>
+            {
+                { x => x.Engine,      ManageUsersDialog.DbEngine.MySQL },
+                { x => x.CreateMode,  true  },
+                { x => x.InstanceId,  InstId }
+            };
+            var d = await DialogSvc.ShowAsync<ManageUsersDialog>("Create MySQL User", parms);
+            var r = await d.Result;
+            if (r is not null && !r.Canceled) await LoadAsync();
+        }
+
+        private async Task OpenUsersDialogAsync(string dbName)
+        {
+            var parms = new DialogParameters<ManageUsersDialog>
+            {
+                { x => x.Engine,         ManageUsersDialog.DbEngine.MySQL },
+                { x => x.CreateMode,     false    },
+                { x => x.DatabaseName,   dbName   },
+                { x => x.InstanceId,     InstId   },
+                { x => x.AvailableUsers, _users.Select(u => $"{u.Username}@{u.Host}").ToList() }
+            };
+            // The result is not awaited, so grant changes made here do not trigger a reload.
+            await DialogSvc.ShowAsync<ManageUsersDialog>($"Manage Users — {dbName}", parms);
+        }
+
+        private async Task ConfirmDropAsync(string name)
+        {
+            var d = await DialogSvc.ShowAsync<MudMessageBox>("Confirm Drop", new DialogParameters<MudMessageBox>
+            { { x => x.Message, $"Drop database '{name}'? All data will be permanently deleted." },
+              { x => x.YesText, "Drop" }, { x => x.CancelText, "Cancel" } });
+            var r = await d.Result;
+            if (!r.Canceled)
+            {
+                string? cs = _selectedInstance is not null
+                        ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
+                try
+                {
+                    // A failed drop shows the error and skips the reload, leaving the row in the
+                    // table.
+                    await MySql.DropDatabaseAsync(InstId, name, cs);
+                    Snackbar.Add($"Database '{name}' dropped.", Severity.Success);
+                    await LoadAsync();
+                }
+                catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
+            }
+        }
+
+        private async Task ConfirmDropUserAsync(string username, string host)
+        {
+            var d = await DialogSvc.ShowAsync<MudMessageBox>("Confirm Drop User", new DialogParameters<MudMessageBox>
+            { { x => x.Message, $"Drop user '{username}@{host}'?" },
+              { x => x.YesText, "Drop" }, { x => x.CancelText, "Cancel" } });
+            var r = await d.Result;
+            if (!r.Canceled)
+            {
+                string? cs = _selectedInstance is not null
+                        ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
+                try
+                {
+                    await MySql.DropUserAsync(InstId, username, host, cs);
+                    Snackbar.Add("User dropped.", Severity.Success);
+                    await LoadAsync();
+                }
+                catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
+            }
+        }
+    }
+}

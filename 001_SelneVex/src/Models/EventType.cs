@@ -1,0 +1,8 @@
+namespace SelneVex.Models;
+
+public enum EventType
+{
+    Info,
+    Warning,
+    Error,
+}

@@ -1,0 +1,8 @@
+namespace SelneVex.Models;
+
+public enum InstallMode
+{
+    WindowsFeature,
+    AutoDownload,
+    ManualDownload
+}

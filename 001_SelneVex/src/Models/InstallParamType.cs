@@ -1,0 +1,10 @@
+namespace SelneVex.Models;
+
+public enum InstallParamType
+{
+    Text,
+    Password,
+    Port,
+    Path,
+    User
+}

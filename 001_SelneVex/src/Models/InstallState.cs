@@ -1,0 +1,10 @@
+namespace SelneVex.Models;
+
+public enum InstallState
+{
+    Unknown,
+    Installed,
+    NotInstalled,
+    Installing,
+    Failed
+}

@@ -1,0 +1,12 @@
+namespace SelneVex.Models;
+
+public enum SoftwareCategory
+{
+    WebServer,
+    Runtime,
+    Database,
+    Mail,
+    Ftp,
+    Dns,
+    Tools
+}

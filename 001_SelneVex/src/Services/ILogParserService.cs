@@ -1,0 +1,17 @@
+using SelneVex.Data;
+using Microsoft.EntityFrameworkCore;
+using System.Runtime.CompilerServices;
+using SelneVex.Models;
+
+namespace SelneVex.Services;
+
+/// <summary>
+/// Log lines are streamed rather than all loaded into memory at once.
+/// </summary>
+public interface ILogParserService
+{
+    /// <summary>
+    /// Reads the access log for a given site and date as a stream of raw log lines.
+    /// </summary>
+    IAsyncEnumerable<string> ReadAccessLogAsync(int siteId, DateTime date);
+}
