@@ -23,7 +23,7 @@ SQLitePCL.Batteries_V2.Init();
 // ---------------------------------------------------------------------------
 
 var options = ParseArgs(args, out var cmd);
-var dbPath = @"C:\selnevex.example\data\panel.db";
+var dbPath = options.GetValueOrDefault("db") ?? @"C:\selnevex.example\data\panel.db";
 
 var csb = new SqliteConnectionStringBuilder
 {
@@ -257,6 +257,7 @@ static void PrintUsage() => Console.WriteLine(@"
 SelneVex admin recovery tool
 
   list  [--role Admin]                       Show accounts (username, email, roles). Password cannot be shown.
+  --db <path>                                The panel's SQLite file (default C:\selnevex.example\data\panel.db).
   set   --user <Id|UserName|Email> [options] Reset credentials for one account:
           --username <newUserName>
           --email    <newEmail>

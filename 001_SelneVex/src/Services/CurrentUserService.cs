@@ -1,4 +1,3 @@
-using SelneVex.Services.Interfaces;
 using System.Security.Claims;
 
 namespace SelneVex.Services;

@@ -36,7 +36,7 @@ public class DbTransferService : IDbTransferService
     /// <summary>
     /// Any engine not listed, MySQL and PostgreSQL included, maps to a plain .sql dump.
     /// </summary>
-    public (string ext, string mime) ArtifactInfo(string engine) => engine switch
+    public (string FileExt, string ContentType) ArtifactInfo(string engine) => engine switch
     {
         "MongoDB" => (".json", "application/json"),
         "MsSql" => (".bak", "application/octet-stream"),

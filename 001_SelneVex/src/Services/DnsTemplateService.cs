@@ -110,7 +110,7 @@ public class DnsTemplateService : IDnsTemplateService
         await _db.SaveChangesAsync();
     }
 
-    public async Task<(int added, int skipped)> ApplyToZoneAsync(int templateId, int zoneId)
+    public async Task<(int Applied, int Skipped)> ApplyToZoneAsync(int templateId, int zoneId)
     {
         var template = await GetTemplateAsync(templateId)
             ?? throw new InvalidOperationException("Template not found.");
@@ -172,7 +172,7 @@ public class DnsTemplateService : IDnsTemplateService
         return (added, skipped);
     }
 
-    public async Task<(int added, int skipped)> ApplyDefaultToZoneAsync(int zoneId)
+    public async Task<(int Applied, int Skipped)> ApplyDefaultToZoneAsync(int zoneId)
     {
         // With no default template, nothing is applied and (0, 0) is returned rather than
         // throwing.
@@ -204,7 +204,7 @@ public class DnsTemplateService : IDnsTemplateService
     public async Task<bool> HasDefaultTemplateAsync()
         => await _db.DnsTemplates.AnyAsync(t => t.IsDefault);
 
-    public async Task<(int added, int deleted)> ApplyToZoneReplaceAsync(int templateId, int zoneId)
+    public async Task<(int Added, int Deleted)> ApplyToZoneReplaceAsync(int templateId, int zoneId)
     {
         var template = await GetTemplateAsync(templateId)
             ?? throw new InvalidOperationException("Template not found.");

@@ -866,7 +866,7 @@ namespace SelneVex.Services
         /// <summary>
         /// Repairs permissions for every domain on the server. Returns a tuple of (succeeded, failed).
         /// </summary>
-        public async Task<(int succeeded, int failed)> RepairAllPermissionsAsync()
+        public async Task<(int Repaired, int Skipped)> RepairAllPermissionsAsync()
         {
             GrantSharedWebRootPermissions();
 

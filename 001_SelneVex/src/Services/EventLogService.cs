@@ -25,7 +25,7 @@ public class EventLogService : IEventLogService
     /// An unrecognised or differently spelled source name is stored as System rather than rejected;
     /// matching ignores case.
     /// </summary>
-    public Task LogAsync(string source, EventType eventType, string message, string userId,
+    public Task LogAsync(string source, EventType eventType, string message, string? userId = null,
                          string? correlationId = null)
     {
         // Parse the source name; unknown values fall back to System
@@ -35,7 +35,7 @@ public class EventLogService : IEventLogService
         return LogAsync(EventSource.System, eventType, message, userId, correlationId);
     }
 
-    public async Task LogAsync(EventSource source, EventType eventType, string message, string userId,
+    public async Task LogAsync(EventSource source, EventType eventType, string message, string? userId = null,
                                string? correlationId = null)
     {
         // Only the value after the first '=' is replaced, so "password=abc&user=x" becomes
@@ -73,7 +73,7 @@ public class EventLogService : IEventLogService
             .ToListAsync();
     }
 
-    public async Task<(List<EventLog> items, int total)> GetPagedAsync(
+    public async Task<(List<EventLog> Items, int TotalCount)> GetPagedAsync(
         EventType? filterType, EventSource? filterSource,
         DateTime? from, DateTime? to, int page, int pageSize)
     {

@@ -11,5 +11,5 @@ public interface IDbTransferService
     /// fileName is optional and goes along with the input stream.
     /// </summary>
     Task<DbImportResult> ImportAsync(string engine, string instanceId, string dbName, Stream input, string? fileName = null, CancellationToken ct = default);
-    (string FileName, string ContentType) ArtifactInfo(string engine);
+    (string FileExt, string ContentType) ArtifactInfo(string engine);
 }

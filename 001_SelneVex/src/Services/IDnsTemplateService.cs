@@ -38,7 +38,7 @@ public interface IDnsTemplateService
     Task<bool> HasDefaultTemplateAsync();
 
     /// <summary>Apply with delete-first: wipes the zone's existing records then applies the template.</summary>
-    Task<(int Applied, int Skipped)> ApplyToZoneReplaceAsync(int templateId, int zoneId);
+    Task<(int Added, int Deleted)> ApplyToZoneReplaceAsync(int templateId, int zoneId);
 
     /// <summary>Replace %DOMAIN%, $DOMAIN, and @ with the actual domain name. Other % placeholders are left as-is.</summary>
     string ResolvePlaceholders(string input, string? domain);

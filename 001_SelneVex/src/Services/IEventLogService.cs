@@ -12,8 +12,8 @@ public interface IEventLogService
     /// <summary>
     /// correlationId ties together entries that come from one request.
     /// </summary>
-    Task LogAsync(string source, EventType eventType, string message, string userId, string? correlationId = null);
-    Task LogAsync(EventSource source, EventType eventType, string message, string userId, string? correlationId = null);
+    Task LogAsync(string source, EventType eventType, string message, string? userId = null, string? correlationId = null);
+    Task LogAsync(EventSource source, EventType eventType, string message, string? userId = null, string? correlationId = null);
     Task<List<EventLog>> GetRecentAsync(int count = 50);
     /// <summary>
     /// Null filters are not applied; page and pageSize pick a slice, and TotalCount counts every

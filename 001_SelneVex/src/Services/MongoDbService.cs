@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SelneVex.Models;
-using SelneVex.Hosting;
 namespace SelneVex.Services
 {
     public class MongoDbService : IMongoDbService

@@ -4,7 +4,7 @@ using SelneVex.Models;
 
 namespace SelneVex.Services;
 
-public class MySqlService : IMySqlService
+public partial class MySqlService : IMySqlService
 {
     private readonly IConfiguration                      _config;
     private readonly IEventLogService                    _eventLog;

@@ -266,7 +266,7 @@ namespace SelneVex.Services
             var newHighWater = _ftpReadFrom;
             try
             {
-                using var log = new EventLog("Security");
+                using var log = new System.Diagnostics.EventLog("Security");
                 foreach (EventLogEntry entry in log.Entries)
                 {
                     // 4625 is the failed-logon event id. Every other Security entry is ignored.
@@ -602,7 +602,7 @@ namespace SelneVex.Services
             if (!s.FtpEnabled) { r.Steps.Add("FTP: monitoring disabled — skipped."); return; }
             try
             {
-                using var log = new EventLog("Security");
+                using var log = new System.Diagnostics.EventLog("Security");
                 // Reading Count forces real access to the log, so a permissions failure shows up
                 // here.
                 _ = log.Entries.Count;

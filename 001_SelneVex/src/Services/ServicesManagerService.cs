@@ -3,14 +3,6 @@ using SelneVex.Models;
 
 namespace SelneVex.Services
 {
-    public interface IServicesManagerService
-    {
-        Task<List<ManagedService>> GetServicesAsync(IEnumerable<string> serviceNames);
-        Task StartServiceAsync(string name);
-        Task StopServiceAsync(string name);
-        Task RestartServiceAsync(string name);
-    }
-
     public class ServicesManagerService(IConfiguration config) : IServicesManagerService
     {
         private readonly IConfiguration _config = config;

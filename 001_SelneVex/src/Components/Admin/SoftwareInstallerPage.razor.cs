@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using MudBlazor;
 using SelneVex.Models;
 using SelneVex.Services;
-using SelneVex.Services.Interfaces;
 using System.Linq;
 using System.Threading;
 

@@ -7,7 +7,6 @@ using MudBlazor;
 using SelneVex.Components.Shared;
 using SelneVex.Data;
 using SelneVex.Models;
-using SelneVex.Services.Agents;
 
 namespace SelneVex.Components.FileManager;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using SelneVex.Data;
 using SelneVex.Services;
-using SelneVex.Constants;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Identity;

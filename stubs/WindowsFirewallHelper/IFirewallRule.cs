@@ -1,0 +1,39 @@
+// Stand-in for WindowsFirewallHelper (Windows Firewall wrapper), which this machine lacks: only the members SelneVex calls; rules kept in memory for the process.
+namespace WindowsFirewallHelper;
+
+/// <summary>One firewall rule.</summary>
+public interface IFirewallRule
+{
+    string Name { get; set; }
+    FirewallProfiles Profiles { get; set; }
+    FirewallAction Action { get; set; }
+    FirewallDirection Direction { get; set; }
+    bool IsEnable { get; set; }
+    ushort[] LocalPorts { get; set; }
+    IAddress[] RemoteAddresses { get; set; }
+}
+
+/// <summary>An address or address range a rule applies to.</summary>
+public interface IAddress
+{
+}
+
+public enum FirewallAction
+{
+    Block,
+    Allow,
+}
+
+public enum FirewallDirection
+{
+    Inbound,
+    Outbound,
+}
+
+[Flags]
+public enum FirewallProfiles
+{
+    Domain = 1,
+    Private = 2,
+    Public = 4,
+}
