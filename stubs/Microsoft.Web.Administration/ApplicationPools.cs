@@ -27,6 +27,8 @@ public sealed class ApplicationPool
 
     public ManagedPipelineMode ManagedPipelineMode { get; set; } = ManagedPipelineMode.Integrated;
 
+    public bool Enable32BitAppOnWin64 { get; set; }
+
     public bool AutoStart { get; set; } = true;
 
     public StartMode StartMode { get; set; } = StartMode.OnDemand;

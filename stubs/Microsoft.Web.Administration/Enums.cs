@@ -10,6 +10,7 @@ public enum ObjectState
 public enum ManagedPipelineMode
 {
     Integrated,
+    Classic,
 }
 
 public enum ProcessModelIdentityType

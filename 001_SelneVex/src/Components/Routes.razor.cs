@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Routing;
+using RouteData = Microsoft.AspNetCore.Components.RouteData;
 using SelneVex.Components.Shared;
 
 namespace SelneVex.Components

@@ -5,7 +5,8 @@ using SelneVex.Models;
 namespace SelneVex.Middleware;
 
 /// <summary>
-/// Passes each request to the DDoS service, which can throttle (429 with Retry-After) or block
+/// Passes each request to the DDoS service, which can throttle (the configured status, 429 by
+/// default, with Retry-After) or block
 /// (403) it. Blazor, hub and framework paths skip this.
 /// </summary>
 public class RequestRateMiddleware
@@ -48,7 +49,7 @@ public class RequestRateMiddleware
             switch (decision.Action)
             {
                 case DdosAction.Throttle:
-                    context.Response.StatusCode = 429;
+                    context.Response.StatusCode = _ddos.GetSettings().ThrottleStatusCode;
                     context.Response.Headers["Retry-After"] = decision.RetryAfterSeconds.ToString();
                     await context.Response.WriteAsync("Too many requests — you are being rate limited. Please slow down.");
                     return;

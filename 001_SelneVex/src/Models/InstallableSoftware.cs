@@ -38,6 +38,8 @@ public class InstallableSoftware
     public string? DownloadPageUrl { get; set; }
     public string DefaultInstallPath { get; set; } = string.Empty;
     public List<InstallParameter> InstallParameters { get; set; } = new();
+    /// <summary>Inbound TCP ports opened in the firewall after an install.</summary>
+    public List<int> FirewallPorts { get; set; } = new();
     /// <summary>Install command shown before running, passwords masked.</summary>
     public string? CommandPreview { get; set; }
 

@@ -8,5 +8,7 @@ public enum SoftwareCategory
     Mail,
     Ftp,
     Dns,
-    Tools
+    Tools,
+    /// <summary>Filter value of the installer page: every category.</summary>
+    All
 }

@@ -5,4 +5,10 @@ namespace SelneVex.Models;
 /// </summary>
 public class WordPressInstallOptions
 {
+    // Database settings written to wp-config.php
+    public string DbHost { get; set; } = "localhost";
+    public string DbName { get; set; } = string.Empty;
+    public string DbUser { get; set; } = string.Empty;
+    public string DbPassword { get; set; } = string.Empty;
+    public string TablePrefix { get; set; } = "wp_";
 }

@@ -218,7 +218,7 @@ namespace SelneVex.Services
                 try
                 {
                     var hasDefaultTemplate = await _dnsTemplates.HasDefaultTemplateAsync();
-                    var zone = await _dns.CreateZoneAsync(domain.Id, domain.Name, _currentUser.UserId ?? domain.OwnerId, addDefaultRecords: !hasDefaultTemplate);
+                    var zone = await _dns.CreateZoneAsync(domain.Id, domain.Name, _currentUser.UserId ?? domain.OwnerId, seedDefaultRecords: !hasDefaultTemplate);
                     if (hasDefaultTemplate)
                         await _dnsTemplates.ApplyDefaultToZoneAsync(zone.Id);
                 }

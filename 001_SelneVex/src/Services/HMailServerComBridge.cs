@@ -1134,7 +1134,7 @@ try {
             if (!proc.WaitForExit(60_000))
             {
                 try { proc.Kill(entireProcessTree: true); } catch { }
-                throw new TimeoutException("hMailServer COM operation timed out after 60s.");
+                throw new System.TimeoutException("hMailServer COM operation timed out after 60s.");
             }
             var stdout = (await stdoutTask);
             var stderr = (await stderrTask);

@@ -11,28 +11,28 @@ namespace SelneVex.Services;
 public interface IMongoDbService
 {
     // ── Databases ─────────────────────────────────────────────────────────────
-    Task<List<MongoDatabase>> GetDatabasesAsync(string? connectionString = null);
-    Task CreateDatabaseAsync(string dbName, string? connectionString = null);
+    Task<List<MongoDatabase>> GetDatabasesAsync(string? connectionString = null, string? instanceId = null);
+    Task CreateDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null);
     /// <summary>
     /// Dropping a database removes everything in it.
     /// </summary>
-    Task DropDatabaseAsync(string dbName, string? connectionString = null);
+    Task DropDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null);
 
     // ── Users ─────────────────────────────────────────────────────────────────
-    Task<List<MongoDbUser>> GetUsersAsync(string? connectionString = null);
+    Task<List<MongoDbUser>> GetUsersAsync(string? connectionString = null, string? instanceId = null);
     /// <summary>
     /// The user is created in dbName.
     /// </summary>
-    Task CreateUserAsync(string username, string password, string dbName, string? connectionString = null);
+    Task CreateUserAsync(string username, string password, string dbName, string? connectionString = null, string? instanceId = null);
     /// <summary>
     /// Users are matched by name within dbName.
     /// </summary>
-    Task DropUserAsync(string username, string dbName, string? connectionString = null);
+    Task DropUserAsync(string username, string dbName, string? connectionString = null, string? instanceId = null);
 
     // ── Management & Metadata ─────────────────────────────────────────────────
     Task<bool> TestConnectionAsync(string? connectionString = null);
     Task<string> GetServerVersionAsync(string? connectionString = null);
-    Task<List<string>> GetCollectionsAsync(string dbName, string? connectionString = null);
-    Task CreateCollectionAsync(string dbName, string collectionName, string? connectionString = null);
-    Task DropCollectionAsync(string dbName, string collectionName, string? connectionString = null);
+    Task<List<string>> GetCollectionsAsync(string dbName, string? connectionString = null, string? instanceId = null);
+    Task CreateCollectionAsync(string dbName, string collectionName, string? connectionString = null, string? instanceId = null);
+    Task DropCollectionAsync(string dbName, string collectionName, string? connectionString = null, string? instanceId = null);
 }

@@ -6,14 +6,14 @@ namespace SelneVex.Services;
 /// </summary>
 public interface IPostgreSqlService
 {
-    Task<List<PostgreSqlDatabase>> GetDatabasesAsync(string? connectionString = null);
-    Task CreateDatabaseAsync(string dbName, string? connectionString = null);
-    Task DropDatabaseAsync(string dbName, string? connectionString = null);
-    Task<List<PostgreSqlUser>> GetUsersAsync(string? connectionString = null);
-    Task CreateUserAsync(string username, string password, string? connectionString = null);
-    Task DropUserAsync(string username, string? connectionString = null);
-    Task GrantAsync(string dbName, string username, string? connectionString = null);
-    Task RevokeAsync(string dbName, string username, string? connectionString = null);
+    Task<List<PostgreSqlDatabase>> GetDatabasesAsync(string? connectionString = null, string? instanceId = null);
+    Task CreateDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null);
+    Task DropDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null);
+    Task<List<PostgreSqlUser>> GetUsersAsync(string? connectionString = null, string? instanceId = null);
+    Task CreateUserAsync(string username, string password, string? connectionString = null, string? instanceId = null);
+    Task DropUserAsync(string username, string? connectionString = null, string? instanceId = null);
+    Task GrantAsync(string dbName, string username, string? connectionString = null, string? instanceId = null);
+    Task RevokeAsync(string dbName, string username, string? connectionString = null, string? instanceId = null);
     /// <summary>
     /// Returns a set, so each user name appears at most once per database.
     /// </summary>

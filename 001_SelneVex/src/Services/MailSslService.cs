@@ -59,11 +59,11 @@ public class MailSslService : IMailSslService
 
             list.Add(new MailSslCertInfo(
                 SubjectCN:       cn,
-                IssuerCN:        issuer,
+                Issuer:          issuer,
                 Thumbprint:      cert.Thumbprint,
                 NotBefore:       cert.NotBefore,
                 NotAfter:        cert.NotAfter,
-                DaysUntilExpiry: daysLeft,
+                DaysRemaining:   daysLeft,
                 HasPrivateKey:   cert.HasPrivateKey));
         }
 

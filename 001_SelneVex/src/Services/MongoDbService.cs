@@ -22,7 +22,7 @@ namespace SelneVex.Services
             _dbSettings = dbSettings;
         }
 
-        // Ownership scope of the default MongoDB instance.
+        // Ownership scope used when the caller passes no instance id.
         private const string Inst = "mongodb_default";
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace SelneVex.Services
             catch { return "MongoDB (not connected)"; }
         }
 
-        public async Task<List<MongoDatabase>> GetDatabasesAsync(string? connectionString = null)
+        public async Task<List<MongoDatabase>> GetDatabasesAsync(string? connectionString = null, string? instanceId = null)
         {
             var result = new List<MongoDatabase>();
             var client = GetClient(connectionString);
@@ -90,10 +90,10 @@ namespace SelneVex.Services
             // Databases are listed from the server first and cut down to the current account's
             // ownership only at the end, so the per-database stats calls run for every non-system
             // database, including ones the caller never sees.
-            return await _owner.FilterOwnedAsync<MongoDatabase>("MongoDB", Inst, result, d => d.Name);
+            return await _owner.FilterOwnedAsync<MongoDatabase>("MongoDB", instanceId ?? Inst, result, d => d.Name);
         }
 
-        public async Task CreateDatabaseAsync(string dbName, string? connectionString = null)
+        public async Task CreateDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidDatabaseName(dbName))
                 throw new ArgumentException("Invalid database name.");
@@ -106,26 +106,26 @@ namespace SelneVex.Services
             await db.CreateCollectionAsync("_init");
             // Registration runs only after the server call succeeds, so a failed create leaves no
             // ownership record behind.
-            await _owner.RegisterAsync("MongoDB", Inst, dbName);
+            await _owner.RegisterAsync("MongoDB", instanceId ?? Inst, dbName);
             await _eventLog.LogAsync("Databases", EventType.Info, $"MongoDB database '{dbName}' created.", _currentUser.UserId);
         }
 
-        public async Task DropDatabaseAsync(string dbName, string? connectionString = null)
+        public async Task DropDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidDatabaseName(dbName))
                 throw new ArgumentException("Invalid database name.");
             // Ownership is checked against the name exactly as given, with no prefix applied, so
             // callers must pass the full prefixed name returned by GetDatabasesAsync.
-            await _owner.AssertOwnershipAsync("MongoDB", Inst, dbName);
+            await _owner.AssertOwnershipAsync("MongoDB", instanceId ?? Inst, dbName);
             var client = GetClient(connectionString);
             await client.DropDatabaseAsync(dbName);
             // Unregistering follows the drop, so if the drop throws, the ownership record stays
             // and the database is still listed.
-            await _owner.UnregisterAsync("MongoDB", Inst, dbName);
+            await _owner.UnregisterAsync("MongoDB", instanceId ?? Inst, dbName);
             await _eventLog.LogAsync("Databases", EventType.Warning, $"MongoDB database '{dbName}' dropped.", _currentUser.UserId);
         }
 
-        public async Task<List<MongoDbUser>> GetUsersAsync(string? connectionString = null)
+        public async Task<List<MongoDbUser>> GetUsersAsync(string? connectionString = null, string? instanceId = null)
         {
             var result = new List<MongoDbUser>();
             var client = GetClient(connectionString);
@@ -145,14 +145,14 @@ namespace SelneVex.Services
                 }
             }
             catch { }
-            return await _owner.FilterOwnedUsersAsync<MongoDbUser>("MongoDB", Inst, result, u => u.Username);
+            return await _owner.FilterOwnedUsersAsync<MongoDbUser>("MongoDB", instanceId ?? Inst, result, u => u.Username);
         }
 
-        public async Task CreateUserAsync(string username, string password, string dbName, string? connectionString = null)
+        public async Task CreateUserAsync(string username, string password, string dbName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidUsername(username)) throw new ArgumentException("Invalid username.");
             if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
-            await _owner.AssertOwnershipAsync("MongoDB", Inst, dbName);
+            await _owner.AssertOwnershipAsync("MongoDB", instanceId ?? Inst, dbName);
             // The prefix is applied only after validation and the ownership check on the database.
             username = await _owner.ApplyPrefixAsync(username);
             var client = GetClient(connectionString);
@@ -166,11 +166,11 @@ namespace SelneVex.Services
             await db.RunCommandAsync<BsonDocument>(cmd);
             // The user is registered with an empty database scope, so ownership tracks the
             // username alone and not the database it was created in.
-            await _owner.RegisterUserAsync("MongoDB", Inst, username, "");
+            await _owner.RegisterUserAsync("MongoDB", instanceId ?? Inst, username, "");
             await _eventLog.LogAsync("Databases", EventType.Info, $"MongoDB user '{username}' created on '{dbName}'.", _currentUser.UserId);
         }
 
-        public async Task DropUserAsync(string username, string dbName, string? connectionString = null)
+        public async Task DropUserAsync(string username, string dbName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidUsername(username)) throw new ArgumentException("Invalid username.");
             // Lockout guard — dropping the user the panel itself connects as would break
@@ -185,11 +185,11 @@ namespace SelneVex.Services
                     "This is the account the panel uses to connect to MongoDB. Deleting it would lock the panel out. Create a different admin user, update the panel credentials via Server → DB Connections, then remove this one.");
             // The lockout guard runs before the ownership check, so even an owned user that
             // matches the connecting account is refused.
-            await _owner.AssertUserOwnershipAsync("MongoDB", Inst, username, "");
+            await _owner.AssertUserOwnershipAsync("MongoDB", instanceId ?? Inst, username, "");
             var client = GetClient(effectiveCs);
             var db = client.GetDatabase(dbName);
             await db.RunCommandAsync<BsonDocument>(new BsonDocument("dropUser", username));
-            await _owner.UnregisterUserAsync("MongoDB", Inst, username, "");
+            await _owner.UnregisterUserAsync("MongoDB", instanceId ?? Inst, username, "");
             await _eventLog.LogAsync("Databases", EventType.Warning, $"MongoDB user '{username}' dropped from '{dbName}'.", _currentUser.UserId);
         }
 
@@ -207,23 +207,23 @@ namespace SelneVex.Services
 
         // ── Collection Manager ────────────────────────────────────────────
 
-        public async Task<List<string>> GetCollectionsAsync(string dbName, string? connectionString = null)
+        public async Task<List<string>> GetCollectionsAsync(string dbName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
-            await _owner.AssertOwnershipAsync("MongoDB", Inst, dbName);
+            await _owner.AssertOwnershipAsync("MongoDB", instanceId ?? Inst, dbName);
             var client = GetClient(connectionString);
             var db     = client.GetDatabase(dbName);
             var cursor = await db.ListCollectionNamesAsync();
             return await cursor.ToListAsync();
         }
 
-        public async Task CreateCollectionAsync(string dbName, string collectionName, string? connectionString = null)
+        public async Task CreateCollectionAsync(string dbName, string collectionName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
             // Collection names are checked with the database-name rule, so they must meet the same
             // constraints.
             if (!_validation.IsValidDatabaseName(collectionName)) throw new ArgumentException("Invalid collection name.");
-            await _owner.AssertOwnershipAsync("MongoDB", Inst, dbName);
+            await _owner.AssertOwnershipAsync("MongoDB", instanceId ?? Inst, dbName);
             var client = GetClient(connectionString);
             var db     = client.GetDatabase(dbName);
             // Collection creation and drops are not registered, since ownership is tracked per
@@ -232,11 +232,11 @@ namespace SelneVex.Services
             await _eventLog.LogAsync("Databases", EventType.Info, $"MongoDB collection '{collectionName}' created in '{dbName}'.", _currentUser.UserId);
         }
 
-        public async Task DropCollectionAsync(string dbName, string collectionName, string? connectionString = null)
+        public async Task DropCollectionAsync(string dbName, string collectionName, string? connectionString = null, string? instanceId = null)
         {
             if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
             if (!_validation.IsValidDatabaseName(collectionName)) throw new ArgumentException("Invalid collection name.");
-            await _owner.AssertOwnershipAsync("MongoDB", Inst, dbName);
+            await _owner.AssertOwnershipAsync("MongoDB", instanceId ?? Inst, dbName);
             var client = GetClient(connectionString);
             var db     = client.GetDatabase(dbName);
             await db.DropCollectionAsync(collectionName);

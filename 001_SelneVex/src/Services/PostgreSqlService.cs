@@ -20,8 +20,7 @@ public class PostgreSqlService : IPostgreSqlService
     private readonly IHostedDatabaseService _owner;
     private readonly IDbSettingsService _dbSettings;
     /// <summary>
-    /// Instance key passed with every ownership call, so registrations and lookups in this service
-    /// all land under one name.
+    /// Instance key for ownership calls when the caller passes no instance id.
     /// </summary>
     private const string Inst = "postgresql_default";
 
@@ -52,7 +51,7 @@ public class PostgreSqlService : IPostgreSqlService
         catch { return "PostgreSQL (not connected)"; }
     }
 
-    public async Task<List<PostgreSqlDatabase>> GetDatabasesAsync(string? connectionString = null)
+    public async Task<List<PostgreSqlDatabase>> GetDatabasesAsync(string? connectionString = null, string? instanceId = null)
     {
         var list = new List<PostgreSqlDatabase>();
         await using var conn = Open(connectionString);
@@ -71,10 +70,10 @@ public class PostgreSqlService : IPostgreSqlService
             list.Add(new PostgreSqlDatabase(r.GetString(0), r.IsDBNull(1) ? 0 : Math.Round(r.GetDouble(1), 2), r.GetString(2), r.GetString(3)));
         // The server's catalog is listed in full and then narrowed to the databases the current
         // customer owns.
-        return await _owner.FilterOwnedAsync("PostgreSQL", Inst, list, d => d.Name);
+        return await _owner.FilterOwnedAsync("PostgreSQL", instanceId ?? Inst, list, d => d.Name);
     }
 
-    public async Task CreateDatabaseAsync(string dbName, string? connectionString = null)
+    public async Task CreateDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
         // The prefix is applied after validation, so the check sees the bare name and the prefixed
@@ -86,16 +85,16 @@ public class PostgreSqlService : IPostgreSqlService
         await cmd.ExecuteNonQueryAsync();
         // Registration happens only after CREATE DATABASE succeeds, so a failed create leaves no
         // ownership record.
-        await _owner.RegisterAsync("PostgreSQL", Inst, dbName);
+        await _owner.RegisterAsync("PostgreSQL", instanceId ?? Inst, dbName);
         await _eventLog.LogAsync("Databases", EventType.Info, $"PostgreSQL database '{dbName}' created.", _currentUser.UserId);
     }
 
-    public async Task DropDatabaseAsync(string dbName, string? connectionString = null)
+    public async Task DropDatabaseAsync(string dbName, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidDatabaseName(dbName)) throw new ArgumentException("Invalid database name.");
         // Ownership is checked on the name as given, with no prefix applied, so callers pass the
         // full stored name.
-        await _owner.AssertOwnershipAsync("PostgreSQL", Inst, dbName);
+        await _owner.AssertOwnershipAsync("PostgreSQL", instanceId ?? Inst, dbName);
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
         // DROP DATABASE fails while other sessions are connected, so those backends are ended
@@ -107,11 +106,11 @@ public class PostgreSqlService : IPostgreSqlService
         // so it is quoted as an identifier.
         await using var dropCmd = new NpgsqlCommand($"DROP DATABASE \"{dbName}\"", conn);
         await dropCmd.ExecuteNonQueryAsync();
-        await _owner.UnregisterAsync("PostgreSQL", Inst, dbName);
+        await _owner.UnregisterAsync("PostgreSQL", instanceId ?? Inst, dbName);
         await _eventLog.LogAsync("Databases", EventType.Warning, $"PostgreSQL database '{dbName}' dropped.", _currentUser.UserId);
     }
 
-    public async Task<List<PostgreSqlUser>> GetUsersAsync(string? connectionString = null)
+    public async Task<List<PostgreSqlUser>> GetUsersAsync(string? connectionString = null, string? instanceId = null)
     {
         var list = new List<PostgreSqlUser>();
         await using var conn = Open(connectionString);
@@ -125,10 +124,10 @@ public class PostgreSqlService : IPostgreSqlService
         while (await r.ReadAsync())
             list.Add(new PostgreSqlUser(r.GetString(0), r.GetBoolean(1), r.GetBoolean(2)));
         // Only login roles are read, then narrowed to the roles the current customer owns.
-        return await _owner.FilterOwnedUsersAsync("PostgreSQL", Inst, list, u => u.Username);
+        return await _owner.FilterOwnedUsersAsync("PostgreSQL", instanceId ?? Inst, list, u => u.Username);
     }
 
-    public async Task CreateUserAsync(string username, string password, string? connectionString = null)
+    public async Task CreateUserAsync(string username, string password, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidUsername(username)) throw new ArgumentException("Invalid username.");
         username = await _owner.ApplyPrefixAsync(username);
@@ -138,14 +137,14 @@ public class PostgreSqlService : IPostgreSqlService
         var safePw = password.Replace("'", "''");
         await using var cmd = new NpgsqlCommand($"CREATE ROLE \"{username}\" WITH LOGIN PASSWORD '{safePw}'", conn);
         await cmd.ExecuteNonQueryAsync();
-        await _owner.RegisterUserAsync("PostgreSQL", Inst, username);
+        await _owner.RegisterUserAsync("PostgreSQL", instanceId ?? Inst, username);
         await _eventLog.LogAsync("Databases", EventType.Info, $"PostgreSQL user '{username}' created.", _currentUser.UserId);
     }
 
-    public async Task DropUserAsync(string username, string? connectionString = null)
+    public async Task DropUserAsync(string username, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidUsername(username)) throw new ArgumentException("Invalid username.");
-        await _owner.AssertUserOwnershipAsync("PostgreSQL", Inst, username);
+        await _owner.AssertUserOwnershipAsync("PostgreSQL", instanceId ?? Inst, username);
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
         // A role that still owns objects cannot be dropped, so its objects go to postgres and
@@ -156,18 +155,18 @@ public class PostgreSqlService : IPostgreSqlService
         // record is still removed.
         await using var cmd = new NpgsqlCommand($"DROP ROLE IF EXISTS \"{username}\"", conn);
         await cmd.ExecuteNonQueryAsync();
-        await _owner.UnregisterUserAsync("PostgreSQL", Inst, username);
+        await _owner.UnregisterUserAsync("PostgreSQL", instanceId ?? Inst, username);
         await _eventLog.LogAsync("Databases", EventType.Warning, $"PostgreSQL user '{username}' dropped.", _currentUser.UserId);
     }
 
-    public async Task GrantAsync(string dbName, string username, string? connectionString = null)
+    public async Task GrantAsync(string dbName, string username, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidDatabaseName(dbName) || !_validation.IsValidUsername(username))
             throw new ArgumentException("Invalid database or username.");
-        await _owner.AssertOwnershipAsync("PostgreSQL", Inst, dbName);
+        await _owner.AssertOwnershipAsync("PostgreSQL", instanceId ?? Inst, dbName);
         // Both the database and the role must belong to the current customer before any privilege
         // changes.
-        await _owner.AssertUserOwnershipAsync("PostgreSQL", Inst, username);
+        await _owner.AssertUserOwnershipAsync("PostgreSQL", instanceId ?? Inst, username);
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
         await using var cmd = new NpgsqlCommand($"GRANT ALL PRIVILEGES ON DATABASE \"{dbName}\" TO \"{username}\"", conn);
@@ -175,12 +174,12 @@ public class PostgreSqlService : IPostgreSqlService
         await _eventLog.LogAsync("Databases", EventType.Info, $"PostgreSQL user '{username}' granted on database '{dbName}'.", _currentUser.UserId);
     }
 
-    public async Task RevokeAsync(string dbName, string username, string? connectionString = null)
+    public async Task RevokeAsync(string dbName, string username, string? connectionString = null, string? instanceId = null)
     {
         if (!_validation.IsValidDatabaseName(dbName) || !_validation.IsValidUsername(username))
             throw new ArgumentException("Invalid database or username.");
-        await _owner.AssertOwnershipAsync("PostgreSQL", Inst, dbName);
-        await _owner.AssertUserOwnershipAsync("PostgreSQL", Inst, username);
+        await _owner.AssertOwnershipAsync("PostgreSQL", instanceId ?? Inst, dbName);
+        await _owner.AssertUserOwnershipAsync("PostgreSQL", instanceId ?? Inst, username);
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
         // Besides the user's own rights, CONNECT is also taken from PUBLIC, so the database no

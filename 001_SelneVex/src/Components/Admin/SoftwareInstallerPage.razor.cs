@@ -24,10 +24,20 @@ public partial class SoftwareInstallerPage : ComponentBase
     /// </summary>
     private SelneVex.Models.InstallableSoftware? _installingItem = null;
     private string _installLog = string.Empty;
+
+    // ----- filter state -----
+    private bool _showInstalled = true;
+    private SoftwareCategory _category = SoftwareCategory.All;
+
+    private void ToggleShowInstalled() => _showInstalled = !_showInstalled;
+
     /// <summary>
-    /// The cancellation source for a running install. Nothing on this page cancels or disposes it.
+    /// The catalog narrowed to the selected category (All keeps every entry); installed entries
+    /// are left out while "Show Installed" is off.
     /// </summary>
-    private CancellationTokenSource? _installCts = null;
+    private IEnumerable<InstallableSoftware> FilteredSoftware => _catalog.Where(s =>
+        (_category == SoftwareCategory.All || s.Category == _category)
+        && (_showInstalled || s.State != InstallState.Installed));
 
     // ── Render helpers ────────────────────────────────────────────────────
     internal static RenderFragment GetStatusChip(SoftwareVersionEntry v) => v.State switch {
@@ -158,12 +168,12 @@ public partial class SoftwareInstallerPage : ComponentBase
                         buttons.AddComponentParameter(47, "ChildContent", (RenderFragment)(text => text.AddContent(48, _showInstalled ? "Hide Installed" : "Show Installed")));
                         buttons.CloseComponent();
                         buttons.OpenComponent<MudButton>(49);
-                        // Disabled while _scanning is true, so a second scan cannot be started
+                        // Disabled while _detectingAll is true, so a second scan cannot be started
                         // from this button during one already running.
-                        buttons.AddComponentParameter(50, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshStatus));
-                        buttons.AddComponentParameter(51, "Disabled", _scanning);
+                        buttons.AddComponentParameter(50, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, DetectAllAsync));
+                        buttons.AddComponentParameter(51, "Disabled", _detectingAll);
                         buttons.AddComponentParameter(52, "StartIcon", Icons.Material.Filled.Refresh);
-                        buttons.AddComponentParameter(53, "ChildContent", (RenderFragment)(text => text.AddContent(54, _scanning ? "Scanning…" : "Rescan Status")));
+                        buttons.AddComponentParameter(53, "ChildContent", (RenderFragment)(text => text.AddContent(54, _detectingAll ? "Scanning…" : "Rescan Status")));
                         buttons.CloseComponent();
                     }));
                     actions.CloseComponent();
@@ -205,15 +215,13 @@ public partial class SoftwareInstallerPage : ComponentBase
                     filterStack.AddComponentParameter(79, "ChildContent", (RenderFragment)(chips =>
                     {
                         AddCategoryChip(chips, SoftwareCategory.All,              Icons.Material.Filled.Apps,     "All");
-                        AddCategoryChip(chips, SoftwareCategory.LanguageRuntime,  Icons.Material.Filled.Code,     "Language Runtimes");
-                        AddCategoryChip(chips, SoftwareCategory.WebServerProxy,   Icons.Material.Filled.Router,   "Web & Proxy");
-                        AddCategoryChip(chips, SoftwareCategory.ProcessManager,   Icons.Material.Filled.Settings, "Process Mgr");
-                        AddCategoryChip(chips, SoftwareCategory.DockerContainers, Icons.Material.Filled.Storage,  "Docker");
-                        AddCategoryChip(chips, SoftwareCategory.CacheStore,       Icons.Material.Filled.Memory,   "Cache/Store");
-                        AddCategoryChip(chips, SoftwareCategory.Security,         Icons.Material.Filled.Security, "Security");
-                        AddCategoryChip(chips, SoftwareCategory.VersionControl,   Icons.Material.Filled.Code,     "Version Ctrl");
+                        AddCategoryChip(chips, SoftwareCategory.WebServer,        Icons.Material.Filled.Router,   "Web Server");
+                        AddCategoryChip(chips, SoftwareCategory.Runtime,          Icons.Material.Filled.Code,     "Language Runtimes");
                         AddCategoryChip(chips, SoftwareCategory.Database,         Icons.Material.Filled.Storage,  "Databases");
                         AddCategoryChip(chips, SoftwareCategory.Mail,             Icons.Material.Filled.Email,    "Mail");
+                        AddCategoryChip(chips, SoftwareCategory.Ftp,              Icons.Material.Filled.Folder,   "FTP");
+                        AddCategoryChip(chips, SoftwareCategory.Dns,              Icons.Material.Filled.Dns,      "DNS");
+                        AddCategoryChip(chips, SoftwareCategory.Tools,            Icons.Material.Filled.Build,    "Tools");
                     }));
                     filterStack.CloseComponent();
                 }));
@@ -225,15 +233,15 @@ public partial class SoftwareInstallerPage : ComponentBase
 
         // summary counters
         (int installed, int total, int installing) _summary = (
-            _installable.Count(s => s.State == InstallState.Installed),
-            _installable.Count(),
-            _installable.Count(s => s.State == InstallState.Installing)
+            _catalog.Count(s => s.State == InstallState.Installed),
+            _catalog.Count(),
+            _catalog.Count(s => s.State == InstallState.Installing)
         );
 
         // Summary chips
         builder.OpenComponent<MudStack>(90);
-        // The counts are recomputed from _installable on every render, so they follow state
-        // changes without separate bookkeeping. They cover _installable as a whole, not the
+        // The counts are recomputed from _catalog on every render, so they follow state
+        // changes without separate bookkeeping. They cover _catalog as a whole, not the
         // filtered card list below.
         builder.AddComponentParameter(91, "Row", true);
         builder.AddComponentParameter(92, "Spacing", 3);
@@ -277,9 +285,9 @@ public partial class SoftwareInstallerPage : ComponentBase
         }));
         builder.CloseComponent();
 
-        // The progress bar and caption exist in the tree only while _scanning is true. When the
+        // The progress bar and caption exist in the tree only while _detectingAll is true. When the
         // flag clears they are removed on the next render rather than hidden.
-        if (_scanning)
+        if (_detectingAll)
         {
             builder.OpenComponent<MudProgressLinear>(120);
             builder.AddComponentParameter(121, "Indeterminate", true);
@@ -306,316 +314,8 @@ public partial class SoftwareInstallerPage : ComponentBase
             {
                 // Every card reuses sequence 143 with no key, so Blazor matches cards by position.
                 // Reordering or filtering the list can therefore reuse component instances across
-                // different items.
-                cards.OpenComponent<MudPaper>(143);
-                cards.AddComponentParameter(144, "Elevation", 0);
-                cards.AddComponentParameter(145, "Style", "border:1px solid var(--mud-palette-lines-default);border-radius:12px;");
-                cards.AddComponentParameter(146, "ChildContent", (RenderFragment)(card =>
-                {
-                    // ── Card header ──────────────────────────────────────
-                    card.OpenComponent<MudStack>(147);
-                    card.AddComponentParameter(148, "Row", true);
-                    card.AddComponentParameter(149, "Justify", Justify.SpaceBetween);
-                    card.AddComponentParameter(150, "AlignItems", AlignItems.Center);
-                    card.AddComponentParameter(151, "Style", "padding:16px 20px;border-bottom:1px solid var(--mud-palette-lines-default);background:var(--mud-palette-background-secondary);");
-                    card.AddComponentParameter(152, "ChildContent", (RenderFragment)(cardHeader =>
-                    {
-                        cardHeader.OpenComponent<MudStack>(153);
-                        cardHeader.AddComponentParameter(154, "Row", true);
-                        cardHeader.AddComponentParameter(155, "Spacing", 3);
-                        cardHeader.AddComponentParameter(156, "AlignItems", AlignItems.Center);
-                        cardHeader.AddComponentParameter(157, "ChildContent", (RenderFragment)(identity =>
-                        {
-                            identity.OpenComponent<MudIcon>(158);
-                            // LogoPath is passed straight to MudIcon as the Icon value, so it must
-                            // be in the form MudIcon accepts, such as SVG path markup.
-                            identity.AddComponentParameter(159, "Icon", sw.LogoPath);
-                            identity.AddComponentParameter(160, "Style", "font-size:2rem;color:var(--mud-palette-primary);");
-                            identity.CloseComponent();
-                            identity.OpenComponent<MudStack>(161);
-                            identity.AddComponentParameter(162, "Spacing", 0);
-                            identity.AddComponentParameter(163, "ChildContent", (RenderFragment)(details =>
-                            {
-                                details.OpenComponent<MudStack>(164);
-                                details.AddComponentParameter(165, "Row", true);
-                                details.AddComponentParameter(166, "Spacing", 2);
-                                details.AddComponentParameter(167, "AlignItems", AlignItems.Center);
-                                details.AddComponentParameter(168, "ChildContent", (RenderFragment)(nameRow =>
-                                {
-                                    nameRow.OpenComponent<MudText>(169);
-                                    nameRow.AddComponentParameter(170, "Typo", Typo.subtitle1);
-                                    nameRow.AddComponentParameter(171, "Style", "font-weight:700;");
-                                    nameRow.AddComponentParameter(172, "ChildContent", (RenderFragment)(text => text.AddContent(173, sw.Name)));
-                                    nameRow.CloseComponent();
-                                    // The Required chip is rendered only when IsRequired is true.
-                                    // Nothing on this page blocks Uninstall for such items.
-                                    if (sw.IsRequired)
-                                    {
-                                        nameRow.OpenComponent<MudChip<string>>(174);
-                                        nameRow.AddComponentParameter(175, "Size", Size.Small);
-                                        nameRow.AddComponentParameter(176, "Color", Color.Error);
-                                        nameRow.AddComponentParameter(177, "Variant", Variant.Filled);
-                                        nameRow.AddComponentParameter(178, "Icon", Icons.Material.Filled.Lock);
-                                        nameRow.AddComponentParameter(179, "Style", "height:20px;font-size:.65rem;");
-                                        nameRow.AddComponentParameter(180, "ChildContent", (RenderFragment)(text => text.AddContent(181, "Required")));
-                                        nameRow.CloseComponent();
-                                    }
-                                    // The same flag also controls whether the custom version entry
-                                    // block further down is rendered.
-                                    if (sw.CanSelectMultipleVersions)
-                                    {
-                                        nameRow.OpenComponent<MudChip<string>>(182);
-                                        nameRow.AddComponentParameter(183, "Size", Size.Small);
-                                        nameRow.AddComponentParameter(184, "Color", Color.Warning);
-                                        nameRow.AddComponentParameter(185, "Variant", Variant.Outlined);
-                                        nameRow.AddComponentParameter(186, "Icon", Icons.Material.Filled.RestoreFromTrash);
-                                        nameRow.AddComponentParameter(187, "Style", "height:20px;font-size:.65rem;");
-                                        nameRow.AddComponentParameter(188, "ChildContent", (RenderFragment)(text => text.AddContent(189, "Multi-version")));
-                                        nameRow.CloseComponent();
-                                    }
-                                }));
-                                details.CloseComponent();
-                                details.OpenComponent<MudText>(190);
-                                details.AddComponentParameter(191, "Typo", Typo.caption);
-                                details.AddComponentParameter(192, "Color", Color.Secondary);
-                                details.AddComponentParameter(193, "ChildContent", (RenderFragment)(text => text.AddContent(194, sw.Description)));
-                                details.CloseComponent();
-                            }));
-                            identity.CloseComponent();
-                        }));
-                        cardHeader.CloseComponent();
-                        cardHeader.OpenComponent<MudText>(195);
-                        cardHeader.AddComponentParameter(196, "Typo", Typo.caption);
-                        cardHeader.AddComponentParameter(197, "Color", Color.Surface);
-                        cardHeader.AddComponentParameter(198, "Style", "font-size:.68rem;background:var(--mud-palette-tertiary-darken);color:var(--mud-palette-tertiary);border-radius:6px;padding:3px 8px;");
-                        // Category is an enum and is rendered through AddContent, which shows its
-                        // name as text (for example WebServerProxy), not the friendly chip label.
-                        cardHeader.AddComponentParameter(199, "ChildContent", (RenderFragment)(text => text.AddContent(200, sw.Category)));
-                        cardHeader.CloseComponent();
-                    }));
-                    card.CloseComponent();
-
-                    // Each version row reuses sequences 210 to 279 per iteration. As with the
-                    // cards, matching between renders is by position inside the card.
-                    foreach (SoftwareVersionEntry v in sw.Versions)
-                    {
-                        // ── Version row ──────────────────────────────────
-                        card.OpenElement(210, "div");
-                        card.AddAttribute(211, "style", "padding:14px 20px;border-bottom:1px solid var(--mud-palette-lines-default);transition:background .15s;");
-                        // These are plain HTML attribute strings run by the browser, not Blazor
-                        // events. The hover colour changes without a server round trip, and
-                        // onmouseout resets the background to empty.
-                        card.AddAttribute(212, "onmouseover", "this.style.background='var(--mud-palette-action-hover)'");
-                        card.AddAttribute(213, "onmouseout", "this.style.background=''");
-
-                        // Header row: name + status + actions
-                        card.OpenComponent<MudStack>(214);
-                        card.AddComponentParameter(215, "Row", true);
-                        card.AddComponentParameter(216, "Justify", Justify.SpaceBetween);
-                        card.AddComponentParameter(217, "AlignItems", AlignItems.Center);
-                        card.AddComponentParameter(218, "Spacing", 2);
-                        card.AddComponentParameter(219, "ChildContent", (RenderFragment)(versionRow =>
-                        {
-                            versionRow.OpenComponent<MudStack>(220);
-                            versionRow.AddComponentParameter(221, "Row", true);
-                            versionRow.AddComponentParameter(222, "Spacing", 2);
-                            versionRow.AddComponentParameter(223, "AlignItems", AlignItems.Center);
-                            versionRow.AddComponentParameter(224, "ChildContent", (RenderFragment)(versionInfo =>
-                            {
-                                versionInfo.OpenComponent<MudText>(225);
-                                versionInfo.AddComponentParameter(226, "Typo", Typo.body2);
-                                versionInfo.AddComponentParameter(227, "Style", "font-weight:700;");
-                                versionInfo.AddComponentParameter(228, "ChildContent", (RenderFragment)(text => text.AddContent(229, v.Version)));
-                                versionInfo.CloseComponent();
-                                versionInfo.OpenComponent<MudText>(230);
-                                versionInfo.AddComponentParameter(231, "Typo", Typo.caption);
-                                versionInfo.AddComponentParameter(232, "Color", Color.Secondary);
-                                versionInfo.AddComponentParameter(233, "ChildContent", (RenderFragment)(text =>
-                                {
-                                    text.AddContent(234, "(");
-                                    // ReleaseDate is rendered as given between the parentheses. An
-                                    // empty value still produces "()".
-                                    text.AddContent(235, v.ReleaseDate);
-                                    text.AddContent(236, ")");
-                                }));
-                                versionInfo.CloseComponent();
-                                if (v.IsLatest)
-                                {
-                                    versionInfo.OpenComponent<MudText>(237);
-                                    versionInfo.AddComponentParameter(238, "Typo", Typo.caption);
-                                    versionInfo.AddComponentParameter(239, "Style", "font-size:.68rem;background:rgba(37,99,235,.12);color:var(--mud-palette-primary);padding:2px 8px;border-radius:6px;");
-                                    versionInfo.AddComponentParameter(240, "ChildContent", (RenderFragment)(text => text.AddContent(241, "★ Latest")));
-                                    versionInfo.CloseComponent();
-                                }
-                                if (v.IsLts)
-                                {
-                                    versionInfo.OpenComponent<MudText>(242);
-                                    versionInfo.AddComponentParameter(243, "Typo", Typo.caption);
-                                    versionInfo.AddComponentParameter(244, "Style", "font-size:.68rem;background:rgba(34,197,94,.12);color:#16a34a;padding:2px 8px;border-radius:6px;");
-                                    versionInfo.AddComponentParameter(245, "ChildContent", (RenderFragment)(text => text.AddContent(246, "LTS")));
-                                    versionInfo.CloseComponent();
-                                }
-                                if (v.IsEol)
-                                {
-                                    versionInfo.OpenComponent<MudText>(247);
-                                    versionInfo.AddComponentParameter(248, "Typo", Typo.caption);
-                                    versionInfo.AddComponentParameter(249, "Style", "font-size:.68rem;background:rgba(239,68,68,.1);color:var(--mud-palette-error);padding:2px 8px;border-radius:6px;");
-                                    versionInfo.AddComponentParameter(250, "ChildContent", (RenderFragment)(text => text.AddContent(251, "EOL")));
-                                    versionInfo.CloseComponent();
-                                }
-                            }));
-                            versionRow.CloseComponent();
-
-                            versionRow.OpenComponent<MudStack>(252);
-                            versionRow.AddComponentParameter(253, "Row", true);
-                            versionRow.AddComponentParameter(254, "Spacing", 2);
-                            versionRow.AddComponentParameter(255, "AlignItems", AlignItems.Center);
-                            versionRow.AddComponentParameter(256, "ChildContent", (RenderFragment)(versionActions =>
-                            {
-                                // GetStatusChip returns a fragment, and AddContent renders it in
-                                // place, so the chip becomes part of this row's tree.
-                                versionActions.AddContent(257, GetStatusChip(v));
-                                versionActions.OpenComponent<MudButtonGroup>(258);
-                                versionActions.AddComponentParameter(259, "Size", Size.Small);
-                                versionActions.AddComponentParameter(260, "Variant", Variant.Outlined);
-                                versionActions.AddComponentParameter(261, "ChildContent", (RenderFragment)(versionButtons =>
-                                {
-                                    // The buttons depend on State. NotInstalled offers Install and
-                                    // Download Page. Any other state shows Uninstall only when
-                                    // InstalledVersion is non-null, so Installing or Failed rows
-                                    // without an installed version get no action buttons.
-                                    if (v.State == InstallState.NotInstalled)
-                                    {
-                                        versionButtons.OpenComponent<MudButton>(262);
-                                        // sw and v are captured per iteration, so each Install
-                                        // button targets its own software and version pair.
-                                        versionButtons.AddComponentParameter(263, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Install(sw, v)));
-                                        versionButtons.AddComponentParameter(264, "Color", Color.Primary);
-                                        versionButtons.AddComponentParameter(265, "StartIcon", Icons.Material.Filled.CloudDownload);
-                                        versionButtons.AddComponentParameter(266, "ChildContent", (RenderFragment)(text => text.AddContent(267, "Install")));
-                                        versionButtons.CloseComponent();
-                                        versionButtons.OpenComponent<MudButton>(268);
-                                        versionButtons.AddComponentParameter(269, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Download(v)));
-                                        versionButtons.AddComponentParameter(270, "Color", Color.Default);
-                                        versionButtons.AddComponentParameter(271, "StartIcon", Icons.Material.Filled.OpenInNew);
-                                        versionButtons.AddComponentParameter(272, "ChildContent", (RenderFragment)(text => text.AddContent(273, "Download Page")));
-                                        versionButtons.CloseComponent();
-                                    }
-                                    else if (v.InstalledVersion != null)
-                                    {
-                                        versionButtons.OpenComponent<MudButton>(274);
-                                        versionButtons.AddComponentParameter(275, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Uninstall(sw, v)));
-                                        versionButtons.AddComponentParameter(276, "Color", Color.Error);
-                                        versionButtons.AddComponentParameter(277, "StartIcon", Icons.Material.Filled.Delete);
-                                        versionButtons.AddComponentParameter(278, "ChildContent", (RenderFragment)(text => text.AddContent(279, "Uninstall")));
-                                        versionButtons.CloseComponent();
-                                    }
-                                }));
-                                versionActions.CloseComponent();
-                            }));
-                            versionRow.CloseComponent();
-                        }));
-                        card.CloseComponent();
-                        // CloseElement pairs with the OpenElement for the row div, after the
-                        // MudStack inside it is closed. The open and close calls must stay
-                        // balanced in this order.
-                        card.CloseElement();
-                    }
-
-                    // ── Custom version entry ─────────────────────────────
-                    if (sw.CanSelectMultipleVersions)
-                    {
-                        card.OpenElement(290, "div");
-                        card.AddAttribute(291, "style", "padding:10px 20px;border-bottom:1px solid var(--mud-palette-lines-default);background:var(--mud-palette-background-secondary);");
-                        card.OpenComponent<MudText>(292);
-                        card.AddComponentParameter(293, "Typo", Typo.caption);
-                        card.AddComponentParameter(294, "Color", Color.Secondary);
-                        card.AddComponentParameter(295, "Style", "display:block;margin-bottom:6px;");
-                        card.AddComponentParameter(296, "ChildContent", (RenderFragment)(text => text.AddContent(297, "Custom / newer")));
-                        card.CloseComponent();
-                        card.OpenComponent<MudStack>(298);
-                        card.AddComponentParameter(299, "Row", true);
-                        card.AddComponentParameter(300, "Spacing", 2);
-                        card.AddComponentParameter(301, "AlignItems", AlignItems.Center);
-                        card.AddComponentParameter(302, "ChildContent", (RenderFragment)(customRow =>
-                        {
-                            customRow.OpenComponent<MudTextField<string>>(303);
-                            // The text field reads and writes _customVersion under the key built
-                            // from sw.Id as a string. Each software card keeps its own pending
-                            // input.
-                            customRow.AddComponentParameter(304, "Value", _customVersion[$@"{sw.Id}"]);
-                            // The callback stores the value on every change. With Immediate set,
-                            // that happens per keystroke rather than on blur.
-                            customRow.AddComponentParameter(305, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _customVersion[$@"{sw.Id}"] = value));
-                            customRow.AddComponentParameter(306, "Placeholder", "e.g. 30.0.0, 22.14.0, 2025-09.0-final, 1.28.0-p1");
-                            customRow.AddComponentParameter(307, "Immediate", true);
-                            customRow.AddComponentParameter(308, "Variant", Variant.Outlined);
-                            customRow.AddComponentParameter(309, "Style", "flex:1;");
-                            customRow.CloseComponent();
-                            customRow.OpenComponent<MudButton>(310);
-                            // InstallCustomVersion receives only sw. The version to install must
-                            // be read from _customVersion under the same key.
-                            customRow.AddComponentParameter(311, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => InstallCustomVersion(sw)));
-                            customRow.AddComponentParameter(312, "Color", Color.Info);
-                            customRow.AddComponentParameter(313, "StartIcon", Icons.Material.Filled.CloudDownload);
-                            customRow.AddComponentParameter(314, "Size", Size.Small);
-                            customRow.AddComponentParameter(315, "ChildContent", (RenderFragment)(text => text.AddContent(316, "Install")));
-                            customRow.CloseComponent();
-                        }));
-                        card.CloseComponent();
-                        card.OpenComponent<MudText>(317);
-                        card.AddComponentParameter(318, "Typo", Typo.caption);
-                        card.AddComponentParameter(319, "Color", Color.Secondary);
-                        card.AddComponentParameter(320, "Style", "font-size:.7rem;margin-top:4px;");
-                        card.AddComponentParameter(321, "ChildContent", (RenderFragment)(text =>
-                            text.AddMarkupContent(322, "Enter any version number (e.g. <strong>30.0.0</strong>) — the download URL is built automatically from the official release server.")));
-                        card.CloseComponent();
-                        card.CloseElement();
-                    }
-
-                    // ── Install options ──────────────────────────────────
-                    card.OpenComponent<MudStack>(330);
-                    card.AddComponentParameter(331, "Spacing", 2);
-                    card.AddComponentParameter(332, "Style", "padding:12px 20px;");
-                    card.AddComponentParameter(333, "ChildContent", (RenderFragment)(options =>
-                    {
-                        options.OpenComponent<MudStack>(334);
-                        options.AddComponentParameter(335, "Row", true);
-                        options.AddComponentParameter(336, "Spacing", 2);
-                        options.AddComponentParameter(337, "AlignItems", AlignItems.Center);
-                        options.AddComponentParameter(338, "ChildContent", (RenderFragment)(optionsHeader =>
-                        {
-                            optionsHeader.OpenComponent<MudIcon>(339);
-                            optionsHeader.AddComponentParameter(340, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3 17v2h6v-2H3zM3 5v2h10V5H3zm10 16v-2h8v-2h-8v-2h-2v6h2zM7 9v2H3v2h4v2h2V9H7zm14 4v-2H11v2h10zm-6-4h2V7h4V5h-4V3h-2v6z\"/>");
-                            optionsHeader.AddComponentParameter(341, "Size", Size.Small);
-                            optionsHeader.AddComponentParameter(342, "Color", Color.Primary);
-                            optionsHeader.CloseComponent();
-                            optionsHeader.OpenComponent<MudText>(343);
-                            optionsHeader.AddComponentParameter(344, "Typo", Typo.subtitle2);
-                            optionsHeader.AddComponentParameter(345, "Color", Color.Primary);
-                            optionsHeader.AddComponentParameter(346, "ChildContent", (RenderFragment)(text => text.AddContent(347, "Install options")));
-                            optionsHeader.CloseComponent();
-                            optionsHeader.OpenComponent<MudChip<string>>(348);
-                            optionsHeader.AddComponentParameter(349, "Size", Size.Small);
-                            optionsHeader.AddComponentParameter(350, "Color", Color.Info);
-                            optionsHeader.AddComponentParameter(351, "Variant", Variant.Outlined);
-                            optionsHeader.AddComponentParameter(352, "Style", "height:17px;font-size:.58rem;padding:0 5px;");
-                            optionsHeader.AddComponentParameter(353, "ChildContent", (RenderFragment)(text => text.AddContent(354, "silent install")));
-                            optionsHeader.CloseComponent();
-                        }));
-                        options.CloseComponent();
-                        options.OpenComponent<MudText>(355);
-                        options.AddComponentParameter(356, "Typo", Typo.caption);
-                        options.AddComponentParameter(357, "Color", Color.Secondary);
-                        options.AddComponentParameter(358, "Style", "font-family:monospace;font-size:.7rem;");
-                        // Only this caption is rendered under the options header. No command text
-                        // is added in this block.
-                        options.AddComponentParameter(359, "ChildContent", (RenderFragment)(text => text.AddContent(360, "Command preview — review before installing (passwords masked):")));
-                        options.CloseComponent();
-                    }));
-                    card.CloseComponent();
-                }));
-                cards.CloseComponent();
+                // different items. AutoCard picks the versioned or the single-version card.
+                cards.AddContent(143, AutoCard(sw));
             }
         }));
         builder.CloseComponent();

@@ -105,13 +105,13 @@ public partial class ManageUsersDialog
             switch (Engine)
             {
                 case DbEngine.MySQL:
-                    await MySql.CreateUserAsync(InstanceId, _username, _password, _host);
+                    await MySql.CreateUserAsync(InstanceId, _username, _password, _host, ConnectionString);
                     break;
                 case DbEngine.MsSQL:
-                    await MsSql.CreateLoginAsync(InstanceId, _username, _password);
+                    await MsSql.CreateLoginAsync(InstanceId, _username, _password, ConnectionString);
                     break;
                 case DbEngine.PostgreSQL:
-                    await PgSql.CreateUserAsync(_username, _password, ConnectionString);
+                    await PgSql.CreateUserAsync(_username, _password, ConnectionString, InstanceId);
                     break;
             }
             Snackbar.Add("User created.", Severity.Success);
@@ -134,13 +134,13 @@ public partial class ManageUsersDialog
                     // defaults to "localhost" when absent, so "app@%" grants to host "%" and plain
                     // "app" grants to "app@localhost".
                     var parts = user.Split('@');
-                    await MySql.GrantAsync(InstanceId, DatabaseName, parts[0], parts.Length > 1 ? parts[1] : "localhost");
+                    await MySql.GrantAsync(InstanceId, DatabaseName, parts[0], parts.Length > 1 ? parts[1] : "localhost", ConnectionString);
                     break;
                 case DbEngine.MsSQL:
-                    await MsSql.AddDbUserAsync(InstanceId, DatabaseName, user);
+                    await MsSql.AddDbUserAsync(InstanceId, DatabaseName, user, ConnectionString);
                     break;
                 case DbEngine.PostgreSQL:
-                    await PgSql.GrantAsync(DatabaseName, user, ConnectionString);
+                    await PgSql.GrantAsync(DatabaseName, user, ConnectionString, InstanceId);
                     break;
             }
             // Reloads from the server rather than adding the user locally, so the Granted chip
@@ -163,13 +163,13 @@ public partial class ManageUsersDialog
                     // Split the same way as in GrantAsync, so revoking targets the same account
                     // that was granted.
                     var parts = user.Split('@');
-                    await MySql.RevokeAsync(InstanceId, DatabaseName, parts[0], parts.Length > 1 ? parts[1] : "localhost");
+                    await MySql.RevokeAsync(InstanceId, DatabaseName, parts[0], parts.Length > 1 ? parts[1] : "localhost", ConnectionString);
                     break;
                 case DbEngine.MsSQL:
-                    await MsSql.RemoveDbUserAsync(InstanceId, DatabaseName, user);
+                    await MsSql.RemoveDbUserAsync(InstanceId, DatabaseName, user, ConnectionString);
                     break;
                 case DbEngine.PostgreSQL:
-                    await PgSql.RevokeAsync(DatabaseName, user, ConnectionString);
+                    await PgSql.RevokeAsync(DatabaseName, user, ConnectionString, InstanceId);
                     break;
             }
             await LoadGrantedUsersAsync();

@@ -95,8 +95,8 @@ public class MongoDbTab : ComponentBase
         {
             // The three calls run in sequence and any failure jumps to the catch, so a partial
             // load never leaves stale lists beside a true connection flag.
-            _databases = await Mongo.GetDatabasesAsync(SelectedCs);
-            _users     = await Mongo.GetUsersAsync(SelectedCs);
+            _databases = await Mongo.GetDatabasesAsync(SelectedCs, _selectedInstance?.Id);
+            _users     = await Mongo.GetUsersAsync(SelectedCs, _selectedInstance?.Id);
             _serverVersion = await Mongo.GetServerVersionAsync(SelectedCs);
             _connOk = true;
             // Keeps the create-user form's database choice valid after a reload: if the chosen
@@ -143,7 +143,7 @@ public class MongoDbTab : ComponentBase
             var name = result.Data?.ToString() ?? "";
             try
             {
-                await Mongo.CreateDatabaseAsync(name, SelectedCs);
+                await Mongo.CreateDatabaseAsync(name, SelectedCs, _selectedInstance?.Id);
                 Snackbar.Add($"Database '{name}' created.", Severity.Success);
                 await LoadAsync();
             }
@@ -160,7 +160,7 @@ public class MongoDbTab : ComponentBase
         _collectionsLoading = true;
         // On failure the list is emptied so a previous database's collections are never shown
         // under the new name.
-        try { _collections = await Mongo.GetCollectionsAsync(dbName, SelectedCs); }
+        try { _collections = await Mongo.GetCollectionsAsync(dbName, SelectedCs, _selectedInstance?.Id); }
         catch (Exception ex) { _collections = []; Snackbar.Add($"Could not load collections: {ex.Message}", Severity.Error); }
         finally { _collectionsLoading = false; }
     }
@@ -206,7 +206,7 @@ public class MongoDbTab : ComponentBase
         }
         try
         {
-            await Mongo.CreateUserAsync(_newUsername, _newPassword, _newUserDb, SelectedCs);
+            await Mongo.CreateUserAsync(_newUsername, _newPassword, _newUserDb, SelectedCs, _selectedInstance?.Id);
             Snackbar.Add($"User '{_newUsername}' created.", Severity.Success);
             // Both fields are cleared only after the server call succeeds, so a failed create
             // keeps what was typed for a retry.
@@ -223,12 +223,12 @@ public class MongoDbTab : ComponentBase
         if (string.IsNullOrWhiteSpace(_newCollectionName) || _collectionsDb is null) return;
         try
         {
-            await Mongo.CreateCollectionAsync(_collectionsDb, _newCollectionName, SelectedCs);
+            await Mongo.CreateCollectionAsync(_collectionsDb, _newCollectionName, SelectedCs, _selectedInstance?.Id);
             Snackbar.Add($"Collection '{_newCollectionName}' created.", Severity.Success);
             _newCollectionName = "";
             // The list is re-fetched after creation rather than appended to, so it shows the
             // server's own view of the collections.
-            _collections = await Mongo.GetCollectionsAsync(_collectionsDb, SelectedCs);
+            _collections = await Mongo.GetCollectionsAsync(_collectionsDb, SelectedCs, _selectedInstance?.Id);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
     }
@@ -245,8 +245,8 @@ public class MongoDbTab : ComponentBase
         {
             try
             {
-                await Mongo.DropCollectionAsync(_collectionsDb, colName, SelectedCs);
-                _collections = await Mongo.GetCollectionsAsync(_collectionsDb, SelectedCs);
+                await Mongo.DropCollectionAsync(_collectionsDb, colName, SelectedCs, _selectedInstance?.Id);
+                _collections = await Mongo.GetCollectionsAsync(_collectionsDb, SelectedCs, _selectedInstance?.Id);
             }
             catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
         }
@@ -262,7 +262,7 @@ public class MongoDbTab : ComponentBase
         {
             try
             {
-                await Mongo.DropDatabaseAsync(name, SelectedCs);
+                await Mongo.DropDatabaseAsync(name, SelectedCs, _selectedInstance?.Id);
                 Snackbar.Add($"Database '{name}' dropped.", Severity.Success);
                 await LoadAsync();
             }
@@ -280,7 +280,7 @@ public class MongoDbTab : ComponentBase
         {
             try
             {
-                await Mongo.DropUserAsync(username, dbName, SelectedCs);
+                await Mongo.DropUserAsync(username, dbName, SelectedCs, _selectedInstance?.Id);
                 Snackbar.Add("User dropped.", Severity.Success);
                 await LoadAsync();
             }

@@ -477,6 +477,7 @@ public class MsSqlTab : ComponentBase
             { x => x.Engine, ManageUsersDialog.DbEngine.MsSQL },
             { x => x.CreateMode, true },
             { x => x.InstanceId, InstId },
+            { x => x.ConnectionString, Instances.BuildConnectionString(InstId) },
         };
         var dialog = await DialogSvc.ShowAsync<ManageUsersDialog>("Create SQL Login", p);
         var result = await dialog.Result;
@@ -491,6 +492,7 @@ public class MsSqlTab : ComponentBase
             { x => x.CreateMode, false },
             { x => x.DatabaseName, dbName },
             { x => x.InstanceId, InstId },
+            { x => x.ConnectionString, Instances.BuildConnectionString(InstId) },
             { x => x.AvailableUsers, _logins.Select(l => l.Name).ToList() },
         };
         // The result is not awaited, so database membership changes made in this dialog do not

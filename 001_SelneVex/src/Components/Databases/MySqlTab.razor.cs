@@ -141,7 +141,8 @@ namespace SelneVex.Components.Databases
             {
                 { x => x.Engine,      ManageUsersDialog.DbEngine.MySQL },
                 { x => x.CreateMode,  true  },
-                { x => x.InstanceId,  InstId }
+                { x => x.InstanceId,  InstId },
+                { x => x.ConnectionString, Instances.BuildConnectionString(InstId) }
             };
             var d = await DialogSvc.ShowAsync<ManageUsersDialog>("Create MySQL User", parms);
             var r = await d.Result;
@@ -156,6 +157,7 @@ namespace SelneVex.Components.Databases
                 { x => x.CreateMode,     false    },
                 { x => x.DatabaseName,   dbName   },
                 { x => x.InstanceId,     InstId   },
+                { x => x.ConnectionString, Instances.BuildConnectionString(InstId) },
                 { x => x.AvailableUsers, _users.Select(u => $"{u.Username}@{u.Host}").ToList() }
             };
             // The result is not awaited, so grant changes made here do not trigger a reload.

@@ -438,8 +438,8 @@ namespace SelneVex.Components.Databases
             _loading = true;
             try
             {
-                _databases = await PgSql.GetDatabasesAsync(SelectedCs);
-                _users = await PgSql.GetUsersAsync(SelectedCs);
+                _databases = await PgSql.GetDatabasesAsync(SelectedCs, _selectedInstance?.Id);
+                _users = await PgSql.GetUsersAsync(SelectedCs, _selectedInstance?.Id);
                 _serverVersion = await PgSql.GetServerVersionAsync(SelectedCs);
                 _connOk = true;
             }
@@ -478,7 +478,7 @@ namespace SelneVex.Components.Databases
                 {
                     // The list is reloaded only after creation succeeds. Service errors are shown
                     // as their message in a snackbar instead of being rethrown.
-                    await PgSql.CreateDatabaseAsync(name, SelectedCs);
+                    await PgSql.CreateDatabaseAsync(name, SelectedCs, _selectedInstance?.Id);
                     Snackbar.Add($"Database '{name}' created.", Severity.Success);
                     await LoadAsync();
                 }
@@ -493,7 +493,9 @@ namespace SelneVex.Components.Databases
                 new DialogParameters {
                     { "Engine", ManageUsersDialog.DbEngine.PostgreSQL },
                     { "CreateMode", true },
-                    { "ConnectionString", SelectedCs! }
+                    { "ConnectionString", SelectedCs! },
+                { "InstanceId", _selectedInstance?.Id ?? "postgresql_default" },
+                    { "InstanceId", _selectedInstance?.Id ?? "postgresql_default" }
                 });
             var result = await dialog.Result;
             // Any non-cancelled close reloads the lists, so a new role appears in the users table.
@@ -507,7 +509,8 @@ namespace SelneVex.Components.Databases
                 { "CreateMode", false },
                 { "DatabaseName", dbName },
                 { "AvailableUsers", _users.Select(u => u.Username).ToList() },
-                { "ConnectionString", SelectedCs! }
+                { "ConnectionString", SelectedCs! },
+                { "InstanceId", _selectedInstance?.Id ?? "postgresql_default" }
             };
             // The result is not awaited, so closing this dialog does not trigger a reload.
             await DialogSvc.ShowAsync<ManageUsersDialog>($"Manage Access — {dbName}", parameters,
@@ -526,7 +529,7 @@ namespace SelneVex.Components.Databases
             {
                 // The snackbar and reload happen only after a successful drop. On failure, the
                 // current lists stay as they are.
-                try { await PgSql.DropDatabaseAsync(name, SelectedCs); Snackbar.Add($"Database '{name}' dropped.", Severity.Success); await LoadAsync(); }
+                try { await PgSql.DropDatabaseAsync(name, SelectedCs, _selectedInstance?.Id); Snackbar.Add($"Database '{name}' dropped.", Severity.Success); await LoadAsync(); }
                 catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
             }
         }
@@ -543,7 +546,7 @@ namespace SelneVex.Components.Databases
             {
                 // Same flow as dropping a database: the list is refreshed only on success, and the
                 // error text is shown otherwise.
-                try { await PgSql.DropUserAsync(username, SelectedCs); Snackbar.Add("Role dropped.", Severity.Success); await LoadAsync(); }
+                try { await PgSql.DropUserAsync(username, SelectedCs, _selectedInstance?.Id); Snackbar.Add("Role dropped.", Severity.Success); await LoadAsync(); }
                 catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
             }
         }

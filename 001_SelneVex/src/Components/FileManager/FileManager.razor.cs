@@ -438,6 +438,4 @@ public partial class FileManagerPage : ComponentBase, IDisposable
             identity, fsRights, inheritFlags,
             System.Security.AccessControl.PropagationFlags.None, accessType);
     }
-
-    private partial record PickedFile(string Name, long Size);
 }

@@ -400,7 +400,8 @@ public partial class FileManagerPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            _searchResults = await FileManager.SearchAsync(_basePath, _searchQuery, _searchRecursive);
+            // Searched from the current folder, so the results' relative names join to it like listed entries.
+            _searchResults = await FileManager.SearchAsync(string.IsNullOrEmpty(_currentPath) ? _basePath : PathGuard.SafeResolvePath(_basePath, _currentPath), _searchQuery, _searchRecursive);
         }
         catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
         finally { _loading = false; }

@@ -10,8 +10,6 @@ using SelneVex.Models;
 
 namespace SelneVex.Components.FileManager;
 
-[Authorize]
-[Route("/files")]
 public partial class FileManagerPage : ComponentBase, IDisposable
 {
     /// <summary>

@@ -12,6 +12,7 @@ namespace SelneVex.Components.Shared
     public class MathCaptcha : ComponentBase
     {
         [Inject] private IConfiguration Config { get; set; } = null!;
+        [Inject] private SelneVex.Services.EncryptionService Encryption { get; set; } = null!;
 
         private string _question = "";
         private int _expected;
@@ -58,6 +59,12 @@ namespace SelneVex.Components.Shared
             // question is only shown after a re-render.
             StateHasChanged();
         }
+
+        /// <summary>What the user typed, sent with <see cref="Token"/> for AuthController to check.</summary>
+        public string Answer => _answer;
+
+        /// <summary>The expected answer sealed as "answer|expiryTicks" (two minutes), as AuthController reads it.</summary>
+        public string Token => Encryption.Encrypt($"{_expected}|{DateTime.UtcNow.AddMinutes(2).Ticks}");
 
         public bool Validate()
         {
