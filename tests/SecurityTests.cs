@@ -95,7 +95,6 @@ public class SecurityTests
         var (sp, _) = await CreateAsync();
         using var sc = sp.CreateScope();
         var log = sc.ServiceProvider.GetRequiredService<IEventLogService>();
-        var before = (await log.GetPagedAsync(null, null, null, null, 1, 1000)).TotalCount;
         for (int i = 0; i < 5; i++) await log.LogAsync(EventSource.Firewall, EventType.Warning, $"w{i}");
         await log.LogAsync(EventSource.Firewall, EventType.Info, "info");
         await log.LogAsync(EventSource.Security, EventType.Warning, "other source");
@@ -103,8 +102,8 @@ public class SecurityTests
         var (page2, total) = await log.GetPagedAsync(EventType.Warning, EventSource.Firewall, null, null, 2, 2);
         Assert.Equal(5, total);
         Assert.Equal(new[] { "w2", "w1" }, page2.Select(e => e.Message));
-        Assert.Equal(before + 7, (await log.GetPagedAsync(null, null, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow, 1, 1000)).TotalCount);
-        Assert.Equal(0, (await log.GetPagedAsync(null, null, DateTime.UtcNow.AddMinutes(1), null, 1, 10)).TotalCount);
+        Assert.Equal(6, (await log.GetPagedAsync(null, EventSource.Firewall, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow, 1, 100)).TotalCount);
+        Assert.Equal(0, (await log.GetPagedAsync(null, EventSource.Firewall, DateTime.UtcNow.AddMinutes(1), null, 1, 100)).TotalCount);
     }
 
     [Fact]

@@ -47,6 +47,9 @@ builder.WebHost.UseStaticWebAssets();
 // 4. Database — SQLite file-based database in data/ directory
 var connectionString = builder.Configuration.GetConnectionString("DefaultConnection")!;
 var hangfireDb = builder.Configuration["Hangfire:StoragePath"] ?? @"C:\selnevex.com\data\hangfire.db";
+// SQLite creates the files but not their folders, so both folders are made on first start.
+foreach (var dbFile in new[] { new SqliteConnectionStringBuilder(connectionString).DataSource, hangfireDb })
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbFile))!);
 
 // Disable connection pooling unless the connection string sets it explicitly.
 var sqliteCs = connectionString.Contains("Pooling=", StringComparison.OrdinalIgnoreCase)

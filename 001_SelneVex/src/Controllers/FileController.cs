@@ -71,7 +71,7 @@ public class FileController : ControllerBase
     [RequestSizeLimit(2147483648)]
     public async Task<IActionResult> Upload(
         [FromForm] int    domainId,
-        [FromForm] string relativePath,
+        [FromForm] string? relativePath,
         IFormFile         file)
     {
         if (file == null)

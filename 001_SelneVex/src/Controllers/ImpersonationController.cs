@@ -54,7 +54,7 @@ public class ImpersonationController : ControllerBase
             new(ClaimTypes.Name,            target.FullName ?? target.UserName ?? target.Email ?? target.Id),
             new(ClaimTypes.Email,           target.Email    ?? string.Empty),
             new("OriginalUserId",           callerId),
-            new("IsImpersonating",          "true"),
+            new("IsImpersonation",           "true"),
         };
 
         if (target.ResellerId is not null)

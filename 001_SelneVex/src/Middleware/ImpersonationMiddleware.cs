@@ -60,13 +60,13 @@ public class ImpersonationMiddleware
 
                 var impersonatedRoles = await userManager.GetRolesAsync(impersonatedUser);
                 // IsImpersonation and OriginalUserId are carried so later code can tell who is
-                // really acting. Null user name or email become empty strings.
+                // really acting. Null user name, email or full name become empty strings.
                 var claims = new List<Claim>
                 {
                     new(ClaimTypes.NameIdentifier, impersonatedUser.Id),
                     new(ClaimTypes.Name, impersonatedUser.UserName ?? ""),
                     new(ClaimTypes.Email, impersonatedUser.Email ?? ""),
-                    new("FullName", impersonatedUser.FullName),
+                    new("FullName", impersonatedUser.FullName ?? ""),
                     new("IsImpersonation", "true"),
                     new("OriginalUserId", originalUserId ?? "")
                 };

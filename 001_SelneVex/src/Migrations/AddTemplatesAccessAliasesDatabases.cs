@@ -188,7 +188,8 @@ namespace SelneVex.Migrations
             migrationBuilder.CreateIndex(
                 name: "IX_MailSslCerts_DomainId",
                 table: "MailSslCerts",
-                column: "DomainId");        }
+                column: "DomainId");
+        }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)

@@ -867,7 +867,6 @@ namespace SelneVex.Migrations
                 name: "IX_SslCertificates_DomainId",
                 table: "SslCertificates",
                 column: "DomainId");
-        
         }
 
         /// <inheritdoc />

@@ -12,22 +12,30 @@ public class DbEditorService : IDbEditorService
     private readonly IEventLogService _eventLog;
     private readonly IHostedDatabaseService _owner;
     private readonly IScopedDbLoginService _scoped;
+    private readonly IDbSettingsService _settings;
 
     public DbEditorService(IDbInstanceService instances, ICurrentUserService currentUser,
         InputValidationService validation, IEventLogService eventLog, IHostedDatabaseService owner,
-        IScopedDbLoginService scoped)
+        IScopedDbLoginService scoped, IDbSettingsService settings)
     {
         _instances = instances; _currentUser = currentUser; _validation = validation;
-        _eventLog = eventLog; _owner = owner; _scoped = scoped;
+        _eventLog = eventLog; _owner = owner; _scoped = scoped; _settings = settings;
     }
 
     private bool IsMySQL(string instanceId) =>
-        instanceId.StartsWith("mysql", StringComparison.OrdinalIgnoreCase);
+        instanceId.StartsWith("mysql", StringComparison.OrdinalIgnoreCase) ||
+        GroupEngine(instanceId) == "MySQL";
+
+    /// <summary>Engine of a database server group id ("group_..."), or null for any other id.</summary>
+    private string? GroupEngine(string instanceId) =>
+        instanceId.StartsWith("group_", StringComparison.OrdinalIgnoreCase)
+            ? _settings.GetServerGroup(instanceId)?.Engine : null;
 
     private bool IsPostgres(string instanceId)
     {
         if (instanceId.StartsWith("pg_", StringComparison.OrdinalIgnoreCase) ||
-            instanceId.Equals("postgresql_default", StringComparison.OrdinalIgnoreCase))
+            instanceId.Equals("postgresql_default", StringComparison.OrdinalIgnoreCase) ||
+            GroupEngine(instanceId) == "PostgreSQL")
             return true;
         var inst = _instances.GetInstance(instanceId);
         return inst?.DbType == "postgresql";
@@ -108,6 +116,13 @@ public class DbEditorService : IDbEditorService
     }
 
     private NpgsqlConnection PgConn(string cs) => new NpgsqlConnection(cs);
+
+    /// <summary>
+    /// A cell value sent untyped, so PostgreSQL casts the text to the column's type (as it does for
+    /// a quoted literal); a text-typed parameter would be refused by integer, date or bool columns.
+    /// </summary>
+    private static NpgsqlParameter PgValue(string name, string? value) =>
+        new(name, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = (object?)value ?? DBNull.Value };
 
     /// <summary>DDL keywords blocked for Client-role callers in every query path.</summary>
     private static readonly HashSet<string> DdlKeywords = new(StringComparer.OrdinalIgnoreCase)
@@ -583,7 +598,7 @@ public class DbEditorService : IDbEditorService
             await using var conn = PgConn(pgCs);
             await conn.OpenAsync();
             await using var cmd = new NpgsqlCommand(sql, conn);
-            var i = 0; foreach (var kv in values) { cmd.Parameters.AddWithValue($"@p{i}", (object?)kv.Value ?? DBNull.Value); i++; }
+            var i = 0; foreach (var kv in values) { cmd.Parameters.Add(PgValue($"@p{i}", kv.Value)); i++; }
             await cmd.ExecuteNonQueryAsync();
         }
         else
@@ -632,8 +647,8 @@ public class DbEditorService : IDbEditorService
             await conn.OpenAsync();
             await using var cmd = new NpgsqlCommand(sql, conn);
             var p = 0;
-            foreach (var kv in newValues) cmd.Parameters.AddWithValue($"@p{p++}", (object?)kv.Value ?? DBNull.Value);
-            foreach (var kv in pkValues) cmd.Parameters.AddWithValue($"@p{p++}", (object?)kv.Value ?? DBNull.Value);
+            foreach (var kv in newValues) cmd.Parameters.Add(PgValue($"@p{p++}", kv.Value));
+            foreach (var kv in pkValues) cmd.Parameters.Add(PgValue($"@p{p++}", kv.Value));
             await cmd.ExecuteNonQueryAsync();
         }
         else
@@ -677,7 +692,7 @@ public class DbEditorService : IDbEditorService
             await using var conn = PgConn(pgCs);
             await conn.OpenAsync();
             await using var cmd = new NpgsqlCommand(sql, conn);
-            int i = 0; foreach (var kv in pkValues) cmd.Parameters.AddWithValue($"@p{i++}", (object?)kv.Value ?? DBNull.Value);
+            int i = 0; foreach (var kv in pkValues) cmd.Parameters.Add(PgValue($"@p{i++}", kv.Value));
             await cmd.ExecuteNonQueryAsync();
         }
         else
@@ -899,7 +914,7 @@ public class DbEditorService : IDbEditorService
 
             if (IsMySQL(instanceId))
             {
-                await using var conn = new MySqlConnection(scopedCs ?? $"{cs}database={dbName};");
+                await using var conn = new MySqlConnection(scopedCs ?? $"{cs.TrimEnd(';')};database={dbName};");
                 await conn.OpenAsync();
                 await using var cmd = new MySqlCommand(sql, conn) { CommandTimeout = 30 };
                 try
@@ -1161,7 +1176,7 @@ public class DbEditorService : IDbEditorService
 
         if (IsMySQL(instanceId))
         {
-            await using var conn = new MySqlConnection(scopedCs ?? $"{cs}database={dbName};");
+            await using var conn = new MySqlConnection(scopedCs ?? $"{cs.TrimEnd(';')};database={dbName};");
             await conn.OpenAsync();
             foreach (var stmt in statements)
             {

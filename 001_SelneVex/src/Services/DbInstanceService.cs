@@ -392,8 +392,8 @@ public class DbInstanceService : IDbInstanceService
         if (instanceId.StartsWith("group_"))
             return _settings.GetServerGroup(instanceId)?.Engine ?? "MySQL";
         if (instanceId.StartsWith("mssql", StringComparison.OrdinalIgnoreCase))     return "MsSql";
-        if (instanceId == "postgresql_default" || instanceId.StartsWith("postgresql")) return "PostgreSQL";
-        if (instanceId == "mongodb_default"    || instanceId.StartsWith("mongodb"))   return "MongoDB";
+        if (instanceId == "postgresql_default" || instanceId.StartsWith("postgresql") || instanceId.StartsWith("pg_")) return "PostgreSQL";
+        if (instanceId == "mongodb_default"    || instanceId.StartsWith("mongodb") || instanceId.StartsWith("mongo_"))   return "MongoDB";
         return "MySQL";
     }
 

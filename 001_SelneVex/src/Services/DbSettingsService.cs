@@ -12,8 +12,8 @@ namespace SelneVex.Services;
 public class DbSettingsService : IDbSettingsService
 {
     // ── File paths ────────────────────────────────────────────────────────────
-    private static readonly string FilePath =
-        @"C:\selnevex.com\data\dbsettings.json";
+    private string FilePath =>
+        _config["Database:SettingsPath"] ?? @"C:\selnevex.com\data\dbsettings.json";
 
     /// <summary>
     /// One static gate shared by every instance of the service, because the settings file and the
@@ -61,7 +61,7 @@ public class DbSettingsService : IDbSettingsService
         return _cached;
     }
 
-    private static void Persist(DbSettingsFile file)
+    private void Persist(DbSettingsFile file)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         var json = System.Text.Json.JsonSerializer.Serialize(file,

@@ -426,6 +426,7 @@ namespace SelneVex.Services
                     progress?.Report($"Deleting subdomain {sub.Name}...");
                     try { await DeleteDomainAsync(sub.Id, progress); }
                     catch (Exception ex) { await _eventLog.LogAsync(EventSource.Domains, EventType.Warning, $"Subdomain cleanup failed for {sub.Name}: {ex.Message}", _currentUser.UserId); }
+                    _db.Entry(sub).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
                 }
 
                 // Remove FTP accounts

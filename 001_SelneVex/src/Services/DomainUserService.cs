@@ -265,13 +265,14 @@ public class DomainUserService : IDomainUserService
             _currentUser.UserId);
     }
 
-    public async Task<List<Domain>> GetClientDomainsAsync()
+    public async Task<List<Domain>> GetClientDomainsAsync(string? ownerId = null)
     {
         await using var _db = _dbf.CreateDbContext();
 
-        // Only top-level domains the current user owns are listed, ordered by name; subdomains are
-        // left out.
-        var q = _db.Domains.Where(d => d.OwnerId == _currentUser.UserId && !d.IsSubdomain);
+        // Only top-level domains of the given owner (default: the current user) are listed, ordered
+        // by name; subdomains are left out.
+        ownerId ??= _currentUser.UserId;
+        var q = _db.Domains.Where(d => d.OwnerId == ownerId && !d.IsSubdomain);
 
         return await q.OrderBy(d => d.Name).ToListAsync();
     }

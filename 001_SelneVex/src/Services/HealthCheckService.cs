@@ -43,7 +43,7 @@ public class HealthCheckService : IHealthCheckService
 
         await Probe(report, "Encryption Key", "Core", () =>
         {
-            const string keyPath = @"C:\selnevex.com\data\encryption.key";
+            var keyPath = _config["Security:EncryptionKeyPath"] ?? @"C:\selnevex.com\data\encryption.key";
             if (!File.Exists(keyPath))
                 return Task.FromResult<(HealthStatus, string)>((HealthStatus.Fail,
                     "encryption.key missing"));

@@ -34,6 +34,6 @@ public interface IDomainUserService
     /// <summary>Replaces the user's complete set of domain assignments.</summary>
     Task SetAccessAsync(string userId, IEnumerable<int> domainIds);
 
-    /// <summary>Domains visible to the currently signed-in domain-only identity.</summary>
-    Task<List<SelneVex.Models.Domain>> GetClientDomainsAsync();
+    /// <summary>Top-level domains of ownerId, or of the signed-in user when ownerId is null.</summary>
+    Task<List<SelneVex.Models.Domain>> GetClientDomainsAsync(string? ownerId = null);
 }

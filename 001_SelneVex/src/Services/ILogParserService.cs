@@ -14,4 +14,7 @@ public interface ILogParserService
     /// Reads the access log for a given site and date as a stream of raw log lines.
     /// </summary>
     IAsyncEnumerable<string> ReadAccessLogAsync(int siteId, DateTime date);
+
+    /// <summary>Request count, top pages and top client addresses of one day's access log.</summary>
+    Task<LogSummary> GetDailySummaryAsync(int siteId, DateTime date);
 }

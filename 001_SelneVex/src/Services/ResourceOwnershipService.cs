@@ -6,7 +6,7 @@ namespace SelneVex.Services;
 
 /// <summary>
 /// Answers whether a user may touch a resource; admins pass every check, everyone else only for
-/// rows whose OwnerId matches.
+/// rows whose OwnerId matches (domains also through their reseller or a DomainAccess grant).
 /// </summary>
 public class ResourceOwnershipService
 {
@@ -24,8 +24,9 @@ public class ResourceOwnershipService
         // current user's role, not the given user's.
         userId ??= _currentUser.UserId;
         if (_currentUser.Role == "Admin") return true;
-        // Domains are also reachable by their reseller, not only by the direct owner.
-        return await _db.Domains.AnyAsync(d => d.Id == domainId && (d.OwnerId == userId || d.ResellerId == userId));
+        // Domains are also reachable by their reseller and by domain users granted access, not only by the direct owner.
+        return await _db.Domains.AnyAsync(d => d.Id == domainId && (d.OwnerId == userId || d.ResellerId == userId))
+            || await _db.DomainAccesses.AnyAsync(a => a.DomainId == domainId && a.UserId == userId);
     }
 
     /// <summary>

@@ -101,8 +101,8 @@ public class SoftwareInstallerService : ISoftwareInstallerService
             InstallMode = InstallMode.AutoDownload, DownloadPageUrl = "https://nodejs.org/en/download",
             AvailableVersions =
             {
-                Ver("22", DetectionMethod.FilePath, @"C:\Program Files\nodejs\node.exe", "https://nodejs.org/dist/latest-v22.x/", @"C:\Program Files\nodejs", latest: true, lts: true),
-                Ver("20", DetectionMethod.FilePath, @"C:\Program Files\nodejs\node.exe", "https://nodejs.org/dist/latest-v20.x/", @"C:\Program Files\nodejs", lts: true),
+                Ver("22", DetectionMethod.FilePath, @"C:\Program Files\nodejs\node.exe", "https://nodejs.org/dist/v22.12.0/node-v22.12.0-x64.msi", @"C:\Program Files\nodejs", latest: true, lts: true),
+                Ver("20", DetectionMethod.FilePath, @"C:\Program Files\nodejs\node.exe", "https://nodejs.org/dist/v20.18.1/node-v20.18.1-x64.msi", @"C:\Program Files\nodejs", lts: true),
                 Custom("https://nodejs.org/dist/v{version}/node-v{version}-x64.msi", DetectionMethod.FilePath, @"C:\Program Files\nodejs\node.exe", @"C:\Program Files\nodejs"),
             } },
         new() { Id = "python", DisplayName = "Python", Category = SoftwareCategory.Runtime, MultiVersion = true, CanSelectMultipleVersions = true,

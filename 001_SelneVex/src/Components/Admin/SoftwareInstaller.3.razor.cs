@@ -72,7 +72,7 @@ namespace SelneVex.Components.Admin
             builder.CloseRegion();
         }
 
-        private RenderFragment VersionStatus(SoftwareEntry sw, SoftwareVersionEntry ver) => __builder =>
+        private RenderFragment VersionStatus(InstallableSoftware sw, SoftwareVersionEntry ver) => __builder =>
         {
             // While detection is running for this software entry, a spinner replaces the state
             // text for every version of that entry, not just this one.
@@ -85,7 +85,7 @@ namespace SelneVex.Components.Admin
             }
             else
             {
-                __builder.AddContent(3, InstallStateText(ver));
+                __builder.AddContent(3, GetStatusChip(ver));
             }
             if (ver.State == InstallState.Installed)
             {
@@ -109,7 +109,7 @@ namespace SelneVex.Components.Admin
         /// the version is installed. Sequence numbers 0, 3 and 6 stay fixed per branch so the diff
         /// keeps each button distinct.
         /// </summary>
-        private RenderFragment ActionButtons(SoftwareEntry sw, SoftwareVersionEntry ver, string vKey, bool isExpanded, bool isInstalling) => __builder =>
+        private RenderFragment ActionButtons(InstallableSoftware sw, SoftwareVersionEntry ver, string vKey, bool isExpanded, bool isInstalling) => __builder =>
         {
             if (!string.IsNullOrEmpty(ver.DownloadPageUrl))
             {
@@ -167,7 +167,7 @@ namespace SelneVex.Components.Admin
             }
         };
 
-        private static RenderFragment InstallCaption(SoftwareEntry sw, SoftwareVersionEntry ver) => __builder =>
+        private static RenderFragment InstallCaption(InstallableSoftware sw, SoftwareVersionEntry ver) => __builder =>
         {
             __builder.AddContent(0, "Install ");
             __builder.AddContent(1, sw.DisplayName);

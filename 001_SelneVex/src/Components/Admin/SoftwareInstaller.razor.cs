@@ -7,8 +7,6 @@ using SelneVex.Services;
 
 namespace SelneVex.Components.Admin;
 
-[Authorize(Roles = "Admin")]
-[Route("/admin/software")]
 public partial class SoftwareInstallerPage : ComponentBase
 {
     // ── Catalog & page state ──────────────────────────────────────────────
@@ -140,6 +138,14 @@ public partial class SoftwareInstallerPage : ComponentBase
 
     // ── Styling helpers (render-time only) ────────────────────────────────
     private static readonly string[] _binaryExts = {".msi", ".exe", ".zip", ".phar", ".7z"};
+
+    /// <summary>
+    /// True when the entry or one of its versions has a direct link to an installer file, so the
+    /// panel can fetch it without the admin pasting a URL.
+    /// </summary>
+    private static bool IsAutoFetch(InstallableSoftware sw) =>
+        sw.AvailableVersions.Select(v => v.DirectDownloadUrl).Append(sw.DirectDownloadUrl)
+            .Any(u => !string.IsNullOrEmpty(u) && _binaryExts.Any(e => u.EndsWith(e, StringComparison.OrdinalIgnoreCase)));
 
     internal static RenderFragment RenderMethodChip(InstallableSoftware sw)
     {
@@ -293,13 +299,13 @@ public partial class SoftwareInstallerPage : ComponentBase
                 sw.Id,
                 progress,
                 versionLabel: null,
-                downloadUrl: string.IsNullOrWhiteSpace(localPath) ? url : null,
-                localFilePath: string.IsNullOrWhiteSpace(localPath) ? null : localPath,
-                fallbackUrl: null,
+                userDownloadUrl: string.IsNullOrWhiteSpace(localPath) ? url : null,
+                localInstallerPath: string.IsNullOrWhiteSpace(localPath) ? null : localPath,
+                installDestPath: null,
                 silentMode: _silentModes.GetValueOrDefault(sw.Id, false),
-                extraArgs: _extraArgs.GetValueOrDefault(sw.Id),
-                paramValues: _installParamValues.GetValueOrDefault(sw.Id),
-                cancel: cts.Token);
+                extraInstallArgs: _extraArgs.GetValueOrDefault(sw.Id),
+                installParams: _installParamValues.GetValueOrDefault(sw.Id),
+                ct: cts.Token);
 
             Snackbar.Add(sw.DisplayName + " installed successfully.", Severity.Success);
         }

@@ -6,8 +6,6 @@ using SelneVex.Models;
 
 namespace SelneVex.Components.Admin;
 
-[Route("/admin/software")]
-[Authorize(Roles = "Admin")]
 public partial class SoftwareInstallerPage : ComponentBase
 {
     // ── Icons ────────────────────────────────────────────────────────
@@ -163,11 +161,14 @@ public partial class SoftwareInstallerPage : ComponentBase
         CatalogSection(s => s.Category == SoftwareCategory.Mail, SoftwareCard);
 
     // ── Cards ────────────────────────────────────────────────────────
-    private RenderFragment SoftwareCard(InstallableSoftware sw) =>
-        builder => BuildSoftwareCard(builder, sw);
-
-    private RenderFragment VersionedSoftwareCard(InstallableSoftware sw) =>
-        builder => BuildVersionedSoftwareCard(builder, sw);
+    private RenderFragment VersionedSoftwareCard(InstallableSoftware sw) => builder =>
+    {
+        builder.OpenComponent<MudCard>(0);
+        builder.AddComponentParameter(1, "Elevation", 2);
+        builder.AddComponentParameter(2, "Class", "w-100");
+        builder.AddComponentParameter(3, "ChildContent", SoftwareCardContent(sw));
+        builder.CloseComponent();
+    };
 
     // ── Version progress ─────────────────────────────────────────────
     private static RenderFragment VersionProgress((int percent, string message, bool failed) progress) => builder =>
@@ -192,7 +193,7 @@ public partial class SoftwareInstallerPage : ComponentBase
     };
 
     // ── Install parameters editor ────────────────────────────────────
-    private RenderFragment ParamsEditor(InstallableSoftware sw, SoftwareVersionEntry ver, string key)
+    private RenderFragment ParamsEditor(InstallableSoftware sw, SoftwareVersionEntry? ver, string key)
     {
         // Software with no install parameters renders nothing at all, not even the divider or
         // header, so cards without settings stay compact.
@@ -265,7 +266,7 @@ public partial class SoftwareInstallerPage : ComponentBase
         };
     }
 
-    private RenderFragment ParamField(InstallableSoftware sw, SoftwareVersionEntry ver, string key, InstallParameter p) => builder =>
+    private RenderFragment ParamField(InstallableSoftware sw, SoftwareVersionEntry? ver, string key, InstallParameter p) => builder =>
     {
         builder.OpenComponent<MudTextField<string>>(0);
         // Required fields get " *" appended to the label, and the same flag is also passed as
@@ -286,4 +287,43 @@ public partial class SoftwareInstallerPage : ComponentBase
         builder.AddComponentParameter(8, "HelperText", p.HelperText);
         builder.CloseComponent();
     };
+
+    private static readonly RenderFragment ParamsHeader = builder =>
+    {
+        builder.OpenComponent<MudIcon>(0);
+        builder.AddComponentParameter(1, "Icon", Icons.Material.Filled.Tune);
+        builder.AddComponentParameter(2, "Size", Size.Small);
+        builder.AddComponentParameter(3, "Color", Color.Primary);
+        builder.CloseComponent();
+        builder.OpenComponent<MudText>(4);
+        builder.AddComponentParameter(5, "Typo", Typo.subtitle2);
+        builder.AddComponentParameter(6, "Color", Color.Primary);
+        builder.AddComponentParameter(7, "ChildContent", (RenderFragment)(text => text.AddContent(8, "Install options")));
+        builder.CloseComponent();
+    };
+
+    private static readonly RenderFragment PreviewLabel =
+        text => text.AddContent(0, "Command preview — review before installing (passwords masked):");
+
+    /// <summary>
+    /// The parameters filled in under this key as KEY="value" pairs, passwords masked.
+    /// </summary>
+    private string ParamPreview(InstallableSoftware sw, string key)
+    {
+        var values = _installParamValues.GetValueOrDefault(key);
+        if (values is null) return "";
+        return string.Join(" ", sw.InstallParameters
+            .Where(p => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(p.Key)))
+            .Select(p => p.Key + "=\"" + (p.Type == InstallParamType.Password ? "********" : values[p.Key]) + "\""));
+    }
+
+    private string GetParamValue(InstallableSoftware sw, SoftwareVersionEntry? ver, string key, InstallParameter p)
+        => _installParamValues.GetValueOrDefault(key)?.GetValueOrDefault(p.Key) ?? "";
+
+    private void OnParamChanged(string key, string paramKey, string value)
+    {
+        if (!_installParamValues.TryGetValue(key, out var values))
+            _installParamValues[key] = values = new();
+        values[paramKey] = value;
+    }
 }

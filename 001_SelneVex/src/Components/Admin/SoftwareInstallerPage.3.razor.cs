@@ -92,8 +92,8 @@ namespace SelneVex.Components.Admin
                 __builder5.AddComponentParameter(392, "Class", "mt-2");
                 __builder5.CloseComponent();
             }
-            // InstallOutput is given null as its second argument and the package Id as its third.
-            __builder5.AddContent(393, InstallOutput(sw, null, sw.Id));
+            // The parameters editor is given no version and the package Id as its key.
+            __builder5.AddContent(393, ParamsEditor(sw, null, sw.Id));
             // The progress block appears only once _installProgress holds an entry for this
             // package. A package that was never started shows no bar at all, not a bar at zero.
             if (_installProgress.TryGetValue(sw.Id, out var sProg))
@@ -287,7 +287,127 @@ namespace SelneVex.Components.Admin
             __builder2.AddComponentParameter(429, "Elevation", 2);
             __builder2.AddComponentParameter(430, "Class", "w-100");
             __builder2.AddAttribute(431, "ChildContent", SoftwareCardBody(sw));
+            // ToggleSingleExpand scrolls to this id when the card opens.
+            __builder2.AddAttribute(432, "id", "swcard-" + sw.Id);
             __builder2.CloseComponent();
+        };
+
+        private static readonly RenderFragment CancelButtonContent = b => b.AddContent(0, "Cancel");
+
+        /// <summary>
+        /// Header with the state chips, description, the last progress line, the action buttons
+        /// and, while expanded, the single install panel.
+        /// </summary>
+        private RenderFragment SoftwareCardBody(InstallableSoftware sw) => builder =>
+        {
+            bool expanded = _expandedSingle.Contains(sw.Id);
+            bool busy = _installing.Contains(sw.Id);
+
+            builder.OpenComponent<MudCardHeader>(0);
+            builder.AddAttribute(1, "CardHeaderContent", (RenderFragment)(header =>
+            {
+                header.OpenComponent<MudStack>(0);
+                header.AddComponentParameter(1, "Row", true);
+                header.AddComponentParameter(2, "AlignItems", AlignItems.Center);
+                header.AddComponentParameter(3, "Spacing", 2);
+                header.AddComponentParameter(4, "Wrap", Wrap.Wrap);
+                header.AddComponentParameter(5, "ChildContent", (RenderFragment)(row =>
+                {
+                    row.OpenComponent<MudText>(0);
+                    row.AddComponentParameter(1, "Typo", Typo.subtitle1);
+                    row.AddComponentParameter(2, "Style", "font-weight:700;");
+                    row.AddComponentParameter(3, "ChildContent", (RenderFragment)(t => t.AddContent(0, sw.DisplayName)));
+                    row.CloseComponent();
+                    if (sw.IsRequired)
+                    {
+                        row.OpenComponent<MudChip<string>>(4);
+                        row.AddComponentParameter(5, "Size", Size.Small);
+                        row.AddComponentParameter(6, "Color", Color.Error);
+                        row.AddComponentParameter(7, "Variant", Variant.Outlined);
+                        row.AddComponentParameter(8, "Style", "height:18px;font-size:.6rem;padding:0 5px;");
+                        row.AddComponentParameter(9, "ChildContent", RequiredChipContent);
+                        row.CloseComponent();
+                    }
+                    row.AddContent(10, RenderMethodChip(sw));
+                    row.AddContent(11, RenderStatusChip(sw.State, sw.InstalledVersion ?? ""));
+                }));
+                header.CloseComponent();
+            }));
+            builder.CloseComponent();
+
+            builder.OpenComponent<MudCardContent>(2);
+            builder.AddComponentParameter(3, "Style", "padding-top:0;");
+            builder.AddComponentParameter(4, "ChildContent", (RenderFragment)(content =>
+            {
+                content.OpenComponent<MudText>(0);
+                content.AddComponentParameter(1, "Typo", Typo.caption);
+                content.AddComponentParameter(2, "Color", Color.Secondary);
+                content.AddComponentParameter(3, "ChildContent", (RenderFragment)(t => t.AddContent(0, sw.Description)));
+                content.CloseComponent();
+                if (_detectingIds.Contains(sw.Id))
+                {
+                    content.OpenComponent<MudProgressLinear>(4);
+                    content.AddComponentParameter(5, "Indeterminate", true);
+                    content.AddComponentParameter(6, "Class", "mt-2");
+                    content.CloseComponent();
+                }
+                // While expanded, the panel shows the progress itself.
+                if (!expanded && _installProgress.TryGetValue(sw.Id, out var prog))
+                    content.AddContent(7, InstallProgressContent((prog.Pct, prog.Line, prog.IsError)));
+            }));
+            builder.CloseComponent();
+
+            builder.OpenComponent<MudCardActions>(5);
+            builder.AddComponentParameter(6, "ChildContent", (RenderFragment)(actions =>
+            {
+                if (!string.IsNullOrEmpty(sw.DownloadPageUrl))
+                {
+                    actions.OpenComponent<MudButton>(0);
+                    actions.AddComponentParameter(1, "Size", Size.Small);
+                    actions.AddComponentParameter(2, "Variant", Variant.Outlined);
+                    actions.AddComponentParameter(3, "StartIcon", Icons.Material.Filled.OpenInNew);
+                    actions.AddComponentParameter(4, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenUrlAsync(sw.DownloadPageUrl); }));
+                    actions.AddComponentParameter(5, "ChildContent", (RenderFragment)(t => t.AddContent(0, "Download page")));
+                    actions.CloseComponent();
+                }
+                actions.OpenComponent<MudButton>(6);
+                actions.AddComponentParameter(7, "Size", Size.Small);
+                actions.AddComponentParameter(8, "Variant", expanded ? Variant.Filled : Variant.Outlined);
+                actions.AddComponentParameter(9, "Color", expanded ? Color.Secondary : Color.Primary);
+                actions.AddComponentParameter(10, "Disabled", busy);
+                actions.AddComponentParameter(11, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleSingleExpand(sw.Id)));
+                actions.AddComponentParameter(12, "ChildContent", (RenderFragment)(t => t.AddContent(0,
+                    expanded ? "Cancel" : sw.State == InstallState.Installed ? "Reinstall" : "Install")));
+                actions.CloseComponent();
+                if (sw.State == InstallState.Installed)
+                {
+                    actions.OpenComponent<MudButton>(13);
+                    actions.AddComponentParameter(14, "Size", Size.Small);
+                    actions.AddComponentParameter(15, "Variant", Variant.Outlined);
+                    actions.AddComponentParameter(16, "Color", Color.Error);
+                    actions.AddComponentParameter(17, "Disabled", busy);
+                    actions.AddComponentParameter(18, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ConfirmUninstallAsync(sw)));
+                    actions.AddComponentParameter(19, "ChildContent", (RenderFragment)(t => t.AddContent(0, "Uninstall")));
+                    actions.CloseComponent();
+                }
+                actions.OpenComponent<MudIconButton>(20);
+                actions.AddComponentParameter(21, "Icon", Icons.Material.Filled.Refresh);
+                actions.AddComponentParameter(22, "Size", Size.Small);
+                actions.AddComponentParameter(23, "Disabled", _detectingIds.Contains(sw.Id) || _detectingAll);
+                actions.AddComponentParameter(24, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RedetectSingleAsync(sw.Id)));
+                actions.AddComponentParameter(25, "Title", "Re-detect");
+                actions.CloseComponent();
+            }));
+            builder.CloseComponent();
+
+            if (expanded)
+            {
+                builder.OpenComponent<MudPaper>(7);
+                builder.AddComponentParameter(8, "Outlined", true);
+                builder.AddComponentParameter(9, "Style", "margin:0 16px 12px;padding:16px;border-radius:8px;");
+                builder.AddComponentParameter(10, "ChildContent", SingleInstallPanel(sw));
+                builder.CloseComponent();
+            }
         };
     }
 }

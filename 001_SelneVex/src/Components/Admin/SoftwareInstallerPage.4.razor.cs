@@ -7,28 +7,17 @@ using SelneVex.Services;
 
 namespace SelneVex.Components.Admin;
 
-[Authorize(Roles = "Admin")]
-[Route("/admin/software")]
 public partial class SoftwareInstallerPage : ComponentBase
 {
-    [Inject] private SoftwareInstallerService Svc { get; set; } = null!;
-    [Inject] private WindowNotificationService NotifSvc { get; set; } = null!;
     [Inject] private NavigationManager Nav { get; set; } = null!;
 
     // ── State ──────────────────────────────────────────────────────────────────
     private bool _loading       = true;
     private bool _detectingAll  = false;
-    private bool _syncing       = false;
-    private bool _downloading   = false;
+    /// <summary>When the last full detection finished; shown in the header.</summary>
+    private DateTime? _lastDetected;
 
-    private HashSet<string>      _detectingIds    = new();
-    private HashSet<string>      _expandedInstall = new(); // keys in "swId::version" format with expanded install panel
-    private HashSet<string>      _installing      = new(); // keys in "swId::version" format currently running install
     private HashSet<string>      _urlOnly         = new(); // keys in "swId::version" format
-    private Dictionary<string, double> _installProgress = new(); // progress per install key (0–100)
-    private SoftwareInstallLog?  _log             = null;
-
-    private List<Models.InstallableSoftware> _catalog = new();
 
     // ── Stats ──────────────────────────────────────────────────────────────────
     private int _totalInstalled  => _catalog.Count(s => s.AvailableVersions.Any(v => v.State == InstallState.Installed));
@@ -36,81 +25,20 @@ public partial class SoftwareInstallerPage : ComponentBase
     /// A software entry counts once however many of its versions are installed or available.
     /// </summary>
     private int _totalAvailable  => _catalog.Count(s => s.AvailableVersions.Any(v => v.IsAvailable));
-    /// <summary>
-    /// Shows 0 until a log has been loaded.
-    /// </summary>
-    private int _totalFailed     => _log?.Summary.Failed ?? 0;
 
     // ── Lifecycle ──────────────────────────────────────────────────────────────
     protected override async Task OnInitializedAsync()
     {
         // Show static catalog immediately
-        _catalog = Svc.GetCatalog();
+        _catalog = await Installer.GetCatalogAsync();
         _loading = false;
         StateHasChanged();
 
-        // Run detection + API fetch concurrently (cached results if available)
-        await Svc.RunFullDetectionAsync();
-        // The catalog is read again after detection, because the first read shows the static
-        // entries before any status is known.
-        _catalog = Svc.GetCatalog();
-        // Fire release-channel fetch in background — don't block UI
-        _ = Svc.FetchReleaseChannelsAsync();
-        StateHasChanged();
+        // Detection runs after the first render; it re-renders when done.
+        await DetectAllAsync();
     }
 
-    // Subscribe to install progress events once we have a VM session
-    private async Task EnsureProgressSubscribedAsync()
-    {
-        // The log is loaded only once; after that the same instance is reused and only its
-        // handlers are re-attached.
-        if (_log is null && Svc.HasPersistedState())
-            _log = await Svc.LoadPersistedStateAsync();
-        // With no saved log and nothing persisted there is nothing to subscribe to, so the method
-        // returns and the page shows no live progress.
-        if (_log is null) return;
-
-        // Removing each handler before adding it keeps one subscription per event, so repeated
-        // calls never register a handler twice and progress or catalog updates fire once per
-        // event.
-        _log.InstallProgressChanged -= OnInstallProgressChanged;
-        _log.InstallProgressChanged += OnInstallProgressChanged;
-        _log.SoftwareStarted        -= OnSoftwareStarted;
-        _log.SoftwareStarted        += OnSoftwareStarted;
-        _log.CatalogUpdated         -= OnCatalogUpdated;
-        _log.CatalogUpdated         += OnCatalogUpdated;
-    }
-
-    private void OnInstallProgressChanged(string softwareId, string label, double pct)
-    {
-        double p = 0;
-        // The pct argument is not used; the value shown is read from the log's InstallProgress
-        // map, and 0 is stored when the key is absent.
-        _log?.InstallProgress.TryGetValue(softwareId, out p);
-        // Entries are stored under the id passed by the event, while the card looks them up as
-        // "swId::version", so a bar appears only when the two keys match.
-        _installProgress[softwareId] = p;
-        // These handlers may run off the renderer's thread, so the re-render goes through
-        // InvokeAsync; the returned task is discarded on purpose, since the handler is void.
-        _ = InvokeAsync(StateHasChanged);
-    }
-
-    private void OnCatalogUpdated()
-    {
-        _catalog = Svc.GetCatalog();
-        _ = InvokeAsync(StateHasChanged);
-    }
-
-    private void OnSoftwareStarted(string id, string label, bool success)
-    {
-        // Only the running flag is cleared here, and the success argument is ignored; the stored
-        // progress and the expanded panel are left as they are.
-        _installing.Remove(id);
-        // Don't remove progress/expanded yet — let the log banner show frozen-100 % state.
-        _ = InvokeAsync(StateHasChanged);
-    }
-
-    private void ToggleInstallExpanded(string id)
+    private void ToggleInstallForm(string id)
     {
         // HashSet.Remove returns false when the key was absent, so one call both collapses an open
         // panel and opens a closed one.
@@ -119,20 +47,17 @@ public partial class SoftwareInstallerPage : ComponentBase
     }
 
     // ── Actions ────────────────────────────────────────────────────────────────
-    private async Task RedetectAllAsync(bool force)
+    private async Task DetectAllAsync()
     {
         // This guard drops re-entrant clicks while a full detection is running; the flag also
         // disables every per-card refresh button.
         if (_detectingAll) return;
         _detectingAll = true;
-
-        // The catalog is re-read and rendered before the slow detection so the disabled state
-        // shows at once.
-        _catalog = Svc.GetCatalog();
         StateHasChanged();
 
-        await Svc.RunFullDetectionAsync(force: force);
-        _catalog = Svc.GetCatalog();
+        var detected = await Task.WhenAll(_catalog.Select(s => Installer.DetectAsync(s.Id)));
+        _catalog = detected.OfType<InstallableSoftware>().ToList();
+        _lastDetected = DateTime.UtcNow;
         _detectingAll = false;
         StateHasChanged();
     }
@@ -143,62 +68,10 @@ public partial class SoftwareInstallerPage : ComponentBase
         // on another card runs alongside, since each id is tracked separately.
         _detectingIds.Add(id);
         StateHasChanged();
-        await Svc.RunSingleDetectionAsync(id);
-        _catalog = Svc.GetCatalog();
+        var detected = await Installer.DetectAsync(id);
+        var index = _catalog.FindIndex(s => s.Id == id);
+        if (detected != null && index >= 0) _catalog[index] = detected;
         _detectingIds.Remove(id);
-        StateHasChanged();
-    }
-
-    private async Task SyncCatalogAsync()
-    {
-        if (_syncing) return;
-        _syncing = true;
-        NotifSvc.Info("Software Sync", "Fetching latest releases from vendor APIs…");
-        StateHasChanged();
-
-        // The catalog is read again right after the sync so new versions show before the forced
-        // re-detection, which can take longer.
-        var (added, updated) = await Svc.SyncAllFromApiAsync();
-        _catalog = Svc.GetCatalog();
-
-        _syncing = false;
-        if (added > 0 || updated > 0)
-            NotifSvc.Success("Sync Complete", $"{added} new version(s) added, {updated} updated. Re-detecting…");
-        else
-            NotifSvc.Info("Sync Complete", "Catalog is already up to date.");
-
-        StateHasChanged();
-        // Detection is forced here so versions added by the sync get a fresh status rather than a
-        // cached one.
-        await Svc.RunFullDetectionAsync(force: true);
-        _catalog = Svc.GetCatalog();
-        StateHasChanged();
-    }
-
-    private async Task DownloadAllAsync()
-    {
-        if (_downloading) return;
-        _downloading = true;
-        NotifSvc.Info("Download All", "Downloading all installer files from vendor pages…");
-        StateHasChanged();
-
-        var (ok, fail) = await Svc.DownloadAllPendingAsync();
-        _catalog = Svc.GetCatalog();
-
-        _downloading = false;
-        // A run with zero successes and zero failures also counts as complete, giving "All 0
-        // installer(s) downloaded successfully."
-        if (fail == 0)
-            NotifSvc.Success("Download Complete", $"All {ok} installer(s) downloaded successfully.");
-        else
-            NotifSvc.Warning("Download Finished with Errors", $"{ok} succeeded, {fail} failed — check log for details.");
-
-        StateHasChanged();
-        // Forced detection runs only when at least one download succeeded; with ok at 0 the
-        // catalog is re-read without detecting.
-        if (ok > 0)
-            await Svc.RunFullDetectionAsync(force: true);
-        _catalog = Svc.GetCatalog();
         StateHasChanged();
     }
 
@@ -263,7 +136,7 @@ public partial class SoftwareInstallerPage : ComponentBase
             builder.AddAttribute(14, "Row", true);
             builder.AddAttribute(15, "AlignItems", AlignItems.Center);
             builder.AddAttribute(16, "Spacing", 1);
-            builder.AddAttribute(17, "ChildContent", VersionLabelCell(sw, ver));
+            builder.AddAttribute(17, "ChildContent", VersionLabel(ver));
             builder.CloseComponent();
 
             builder.OpenComponent<MudStack>(18);
@@ -271,7 +144,7 @@ public partial class SoftwareInstallerPage : ComponentBase
             builder.AddAttribute(20, "AlignItems", AlignItems.Center);
             builder.AddAttribute(21, "Spacing", 2);
             builder.AddAttribute(22, "Style", "overflow:hidden;");
-            builder.AddAttribute(23, "ChildContent", VersionStatusCell(sw, ver));
+            builder.AddAttribute(23, "ChildContent", VersionStatus(sw, ver));
             builder.CloseComponent();
 
             builder.OpenComponent<MudStack>(24);
@@ -279,7 +152,7 @@ public partial class SoftwareInstallerPage : ComponentBase
             builder.AddAttribute(26, "AlignItems", AlignItems.Center);
             builder.AddAttribute(27, "Spacing", 0);
             builder.AddAttribute(28, "Justify", Justify.FlexEnd);
-            builder.AddAttribute(29, "ChildContent", VersionActionsCell(sw, ver, vKey, isInstalling, isExpanded));
+            builder.AddAttribute(29, "ChildContent", ActionButtons(sw, ver, vKey, isExpanded, isInstalling));
             builder.CloseComponent();
 
             builder.CloseElement();
@@ -300,7 +173,7 @@ public partial class SoftwareInstallerPage : ComponentBase
                 builder.OpenComponent<MudStack>(34);
                 builder.AddAttribute(35, "Spacing", 0);
                 builder.AddAttribute(36, "Style", "padding:4px 16px 8px;");
-                builder.AddAttribute(37, "ChildContent", InstallProgressLine(vKey, prog));
+                builder.AddAttribute(37, "ChildContent", VersionProgress((prog.Pct, prog.Line, prog.IsError)));
                 builder.CloseComponent();
             }
 
@@ -353,7 +226,7 @@ public partial class SoftwareInstallerPage : ComponentBase
                     title.AddAttribute(16, "ChildContent", VersionsChipContent);
                     title.CloseComponent();
 
-                    title.AddContent(17, SoftwareTags(sw));
+                    title.AddContent(17, RenderMethodChip(sw));
                 }));
                 info.CloseComponent();
 
@@ -405,6 +278,9 @@ public partial class SoftwareInstallerPage : ComponentBase
     };
 
     // ── Helpers ────────────────────────────────────────────────────────────────
+    private static readonly RenderFragment RequiredChipContent = b => b.AddContent(0, "Required");
+    private static readonly RenderFragment VersionsChipContent = b => b.AddContent(0, "Multi-version");
+
     private static string VendorColor(string vendor) => vendor switch
     {
         "microsoft" => "#0078d4",
@@ -421,19 +297,4 @@ public partial class SoftwareInstallerPage : ComponentBase
     /// </summary>
     private static string VendorInitial(string vendor) =>
         vendor.Length > 0 ? char.ToUpper(vendor[0]).ToString() : "?";
-
-    /// <summary>
-    /// The page does not declare IDisposable here, so this runs only if that interface is declared
-    /// elsewhere on the component; it detaches the handlers so the log does not keep the page
-    /// alive.
-    /// </summary>
-    public void Dispose()
-    {
-        if (_log is not null)
-        {
-            _log.InstallProgressChanged -= OnInstallProgressChanged;
-            _log.SoftwareStarted        -= OnSoftwareStarted;
-            _log.CatalogUpdated         -= OnCatalogUpdated;
-        }
-    }
 }

@@ -10,8 +10,6 @@ using SelneVex.Models;
 
 namespace SelneVex.Components.Admin;
 
-[Authorize(Roles = "Admin")]
-[Route("/admin/software")]
 public partial class SoftwareInstallerPage : ComponentBase
 {
     /// <summary>
@@ -26,8 +24,8 @@ public partial class SoftwareInstallerPage : ComponentBase
     /// and install state.
     /// </summary>
     private RenderFragment RenderInstallActions(
-        SoftwarePackage sw,
-        SoftwareVersion ver,
+        InstallableSoftware sw,
+        SoftwareVersionEntry ver,
         string vKey,
         bool isInstalling,
         RenderFragment toggleContent) => builder =>

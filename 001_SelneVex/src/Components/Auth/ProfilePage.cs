@@ -421,7 +421,7 @@ else
             var roles = await UserManager.GetRolesAsync(_user);
             // Only the first role returned is shown, and the order depends on the store. A user
             // with no roles gets the fixed fallback text instead of an empty field.
-            _role = roles.FirstOrDefault() ?? "‚ÄĒ";
+            _role = roles.FirstOrDefault() ?? "—";
         }
     }
 

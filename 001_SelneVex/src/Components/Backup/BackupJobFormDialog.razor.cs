@@ -399,8 +399,8 @@ namespace SelneVex.Components.Backup
             {
                 _dbLists[type] = type switch
                 {
-                    "MySQL" => (await MySqlService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
-                    "MSSQL" => (await MsSqlService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
+                    "MySQL" => (await MySqlService.GetDatabasesAsync("mysql_default")).Select(d => d.Name).ToList(),
+                    "MSSQL" => (await MsSqlService.GetDatabasesAsync("mssql_default")).Select(d => d.Name).ToList(),
                     "PostgreSQL" => (await PostgreSqlService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
                     "MongoDB" => (await MongoDbService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
                     _ => new List<string>(),

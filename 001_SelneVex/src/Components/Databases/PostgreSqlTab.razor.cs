@@ -494,7 +494,6 @@ namespace SelneVex.Components.Databases
                     { "Engine", ManageUsersDialog.DbEngine.PostgreSQL },
                     { "CreateMode", true },
                     { "ConnectionString", SelectedCs! },
-                { "InstanceId", _selectedInstance?.Id ?? "postgresql_default" },
                     { "InstanceId", _selectedInstance?.Id ?? "postgresql_default" }
                 });
             var result = await dialog.Result;

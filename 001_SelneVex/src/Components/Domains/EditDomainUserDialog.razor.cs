@@ -8,7 +8,7 @@ using SelneVex.Services;
 namespace SelneVex.Components.Domains
 {
     /// <summary>
-    /// Dialog that chooses which of the client's domains the sub-user UserId may access. Its result
+    /// Dialog that chooses which of the parent client's domains the sub-user UserId may access. Its result
     /// is Ok(true) after a successful save.
     /// </summary>
     public class EditDomainUserDialog : ComponentBase
@@ -16,6 +16,7 @@ namespace SelneVex.Components.Domains
         [CascadingParameter] private MudDialogInstance MudDialog { get; set; } = null!;
         [Inject] private ISnackbar Snackbar { get; set; } = null!;
         [Inject] private IDomainUserService DomainUserSvc { get; set; } = null!;
+        [Inject] private Microsoft.AspNetCore.Identity.UserManager<AppUser> UserMgr { get; set; } = null!;
 
         [Parameter] public string UserId { get; set; } = string.Empty;
         [Parameter] public string UserName { get; set; } = string.Empty;
@@ -130,7 +131,8 @@ namespace SelneVex.Components.Domains
                 // Domains load before the assignment is read, so the checkbox list exists even
                 // when the second call throws. In that case the boxes are shown with nothing
                 // selected.
-                _clientDomains = await DomainUserSvc.GetClientDomainsAsync();
+                // The edited user's parent client owns the domains on offer (the signed-in user's when none).
+                _clientDomains = await DomainUserSvc.GetClientDomainsAsync((await UserMgr.FindByIdAsync(UserId))?.ParentClientId);
                 // The current assignment is read from the full domain-user list, not fetched per
                 // user. If no entry matches UserId, the selection stays empty and every box starts
                 // unchecked.

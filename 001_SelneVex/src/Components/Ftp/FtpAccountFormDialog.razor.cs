@@ -71,6 +71,16 @@ public class FtpAccountFormDialog : ComponentBase
             content.AddAttribute(24, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _password = value));
             content.CloseComponent();
 
+            // PasswordField has no error parameters, so the password error is shown beneath it.
+            if (!string.IsNullOrEmpty(_passwordError))
+            {
+                content.OpenComponent<MudText>(25);
+                content.AddAttribute(64, "Color", Color.Error);
+                content.AddAttribute(65, "Typo", Typo.caption);
+                content.AddAttribute(66, "ChildContent", (RenderFragment)(text => text.AddContent(67, _passwordError)));
+                content.CloseComponent();
+            }
+
             content.OpenComponent<MudAlert>(26);
             content.AddAttribute(27, "Severity", Severity.Info);
             content.AddAttribute(28, "Class", "mb-3");

@@ -1,0 +1,191 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+using Npgsql;
+using SelneVex.Models;
+using SelneVex.Services;
+
+namespace SelneVex.Tests;
+
+/// <summary>
+/// Database jobs against the real MariaDB and PostgreSQL on 127.0.0.1 (bash .ci/databases), reached
+/// through database server groups as on /databases/server-groups, with the services wired as
+/// Program.cs wires them. Customer-side jobs run as a Client, so ownership records are exercised.
+/// </summary>
+public class DatabaseTests
+{
+    private const string Password = "SelneVexTest1!";
+    private static readonly string Dir = Path.Combine(Path.GetTempPath(), "selnevex-dbtests");
+
+    private static async Task<IServiceScope> ScopeAsync(bool asClient)
+    {
+        var (sp, _) = await TestDb.CreateAsync(s =>
+        {
+            s.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Database:SettingsPath"] = Path.Combine(Dir, "dbsettings.json"),
+                ["Security:EncryptionKeyPath"] = Path.Combine(Dir, "encryption.key"),
+                ["Database:Tools:WorkDir"] = Path.Combine(Dir, "db-transfer"),
+                ["Database:Tools:MySqlDumpPath"] = "/usr/bin/mysqldump",
+                ["Database:Tools:MySqlPath"] = "/usr/bin/mysql",
+                ["Database:Tools:PgDumpPath"] = "/usr/bin/pg_dump",
+                ["Database:Tools:PsqlPath"] = "/usr/bin/psql",
+            }).Build());
+            s.AddScoped<IMachineKeyService, WindowsMachineKeyService>();
+            s.AddScoped<EncryptionService>();
+            s.AddScoped<InputValidationService>();
+            s.AddScoped<IDbSettingsService, DbSettingsService>();
+            s.AddScoped<IDbInstanceService, DbInstanceService>();
+            s.AddScoped<IHostedDatabaseService, HostedDatabaseService>();
+            s.AddScoped<IDbTransferService, DbTransferService>();
+            s.AddScoped<IDbEditorService, DbEditorService>();
+            s.AddScoped<IScopedDbLoginService, ScopedDbLoginService>();
+            s.AddScoped<IMySqlService, MySqlService>();
+            s.AddScoped<IPostgreSqlService, PostgreSqlService>();
+        });
+        var scope = sp.CreateScope();
+        var user = scope.ServiceProvider.GetRequiredService<ICurrentUserService>();
+        if (!asClient) { user.SetSystemContext(); return scope; }
+        var client = new AppUser { UserName = "client@localhost", Email = "client@localhost", IsActive = true };
+        Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>().CreateAsync(client, "Client@SelneVex1!")).Succeeded);
+        user.SetFromClaims(new ClaimsPrincipal(new ClaimsIdentity(
+            new[] { new Claim(ClaimTypes.NameIdentifier, client.Id), new Claim(ClaimTypes.Role, "Client") }, "test")));
+        return scope;
+    }
+
+    /// <summary>Adds a server group for the local server of that engine, as DbServerGroupFormDialog does.</summary>
+    private static Task<string> AddGroupAsync(IServiceScope scope, string engine) =>
+        scope.ServiceProvider.GetRequiredService<IDbSettingsService>().AddServerGroupAsync(engine, "local " + engine,
+            "127.0.0.1", engine == "MySQL" ? 3306 : 5432, false, engine == "MySQL" ? "selnevex" : "postgres", Password, null);
+
+    private static string NewName() => "svt" + Guid.NewGuid().ToString("N")[..8];
+
+    [Fact]
+    public async Task ServerGroup_AddTestDisableDelete()
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var settings = scope.ServiceProvider.GetRequiredService<IDbSettingsService>();
+        var id = await AddGroupAsync(scope, "PostgreSQL");
+
+        var instances = scope.ServiceProvider.GetRequiredService<IDbInstanceService>();
+        Assert.Contains(await instances.GetPostgreSqlInstancesAsync(), i => i.Id == id);
+        Assert.True(await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>()
+            .TestConnectionAsync(instances.BuildConnectionString(id)));
+
+        var g = settings.GetServerGroup(id)!;
+        await settings.UpdateServerGroupAsync(id, g.Label, g.Host, g.Port, false, g.Username, "wrong", null, false);
+        Assert.False(await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>()
+            .TestConnectionAsync(instances.BuildConnectionString(id)));
+        Assert.DoesNotContain(await new DbInstanceService(settings).GetPostgreSqlInstancesAsync(), i => i.Id == id);
+
+        await settings.DeleteServerGroupAsync(id);
+        Assert.Null(settings.GetServerGroup(id));
+    }
+
+    [Fact]
+    public async Task MariaDb_CreateDatabaseAndUser_GrantRevokeDrop()
+    {
+        using var scope = await ScopeAsync(asClient: true);
+        var inst = await AddGroupAsync(scope, "MySQL");
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var my = scope.ServiceProvider.GetRequiredService<IMySqlService>();
+        var prefix = await scope.ServiceProvider.GetRequiredService<IHostedDatabaseService>().GetPrefixAsync();
+        var db = prefix + NewName();
+        var user = prefix + NewName();
+
+        await my.CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+        await my.CreateUserAsync(inst, user, Password, "localhost", cs);
+        Assert.Contains(await my.GetDatabasesAsync(inst, cs), d => d.Name == db);
+        Assert.Contains(await my.GetUsersAsync(inst, cs), u => u.Username == user);
+
+        await my.GrantAsync(inst, db, user, "localhost", cs);
+        Assert.Contains($"{user}@localhost", await my.GetGrantedUsersAsync(inst, db, cs));
+        await my.RevokeAsync(inst, db, user, "localhost", cs);
+        Assert.Empty(await my.GetGrantedUsersAsync(inst, db, cs));
+
+        await my.DropUserAsync(inst, user, "localhost", cs);
+        await my.DropDatabaseAsync(inst, db, cs);
+        Assert.DoesNotContain(await my.GetDatabasesAsync(inst, cs), d => d.Name == db);
+        Assert.Empty(await my.GetUsersAsync(inst, cs));
+    }
+
+    [Fact]
+    public async Task PostgreSql_CreateDatabaseAndRole_GrantRevokeDrop_OwnedUnderTheGroupInstance()
+    {
+        using var scope = await ScopeAsync(asClient: true);
+        var inst = await AddGroupAsync(scope, "PostgreSQL");
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var pg = scope.ServiceProvider.GetRequiredService<IPostgreSqlService>();
+        var owner = scope.ServiceProvider.GetRequiredService<IHostedDatabaseService>();
+        var prefix = await owner.GetPrefixAsync();
+        var db = prefix + NewName();
+        var user = prefix + NewName();
+
+        await pg.CreateDatabaseAsync(db, cs, inst);
+        await pg.CreateUserAsync(user, Password, cs, inst);
+        Assert.Contains(await pg.GetDatabasesAsync(cs, inst), d => d.Name == db);
+        Assert.Contains(await pg.GetUsersAsync(cs, inst), u => u.Username == user);
+        // The editor and api/dbtransfer check ownership under the instance the tab passed.
+        Assert.True(await owner.OwnsAsync("PostgreSQL", inst, db));
+
+        await pg.GrantAsync(db, user, cs, inst);
+        Assert.Contains(user, await pg.GetGrantedUsersAsync(db, cs));
+        await pg.RevokeAsync(db, user, cs, inst);
+        Assert.DoesNotContain(user, await pg.GetGrantedUsersAsync(db, cs));
+
+        await pg.DropUserAsync(user, cs, inst);
+        await pg.DropDatabaseAsync(db, cs, inst);
+        Assert.DoesNotContain(await pg.GetDatabasesAsync(cs, inst), d => d.Name == db);
+        Assert.Empty(await pg.GetUsersAsync(cs, inst));
+    }
+
+    [Theory]
+    [InlineData("MySQL")]
+    [InlineData("PostgreSQL")]
+    public async Task Export_ThenImport_RestoresTheDatabase(string engine)
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var inst = await AddGroupAsync(scope, engine);
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
+        var transfer = scope.ServiceProvider.GetRequiredService<IDbTransferService>();
+        var db = NewName();
+        if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+        else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+        try
+        {
+            // Through the editor as its Browse and SQL tabs call it.
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, "CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20))")).Error);
+            await editor.InsertRowAsync(inst, db, "t", new() { ["id"] = "1", ["name"] = "kept" });
+
+            var export = await transfer.ExportAsync(engine, inst, db);
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, "DROP TABLE t")).Error);
+            await using (var file = File.OpenRead(export.FilePath))
+                Assert.True((await transfer.ImportAsync(engine, inst, db, file, export.FileName)).Success);
+            File.Delete(export.FilePath);
+
+            var rows = await editor.GetRowsAsync(inst, db, "t", 1, 50, null, false, null, null);
+            Assert.Equal("kept", Assert.Single(rows.Rows)["name"]);
+        }
+        finally
+        {
+            if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
+            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+        }
+    }
+
+    [Fact]
+    public async Task InvalidDatabaseName_IsRefusedBeforeReachingTheServer()
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var inst = await AddGroupAsync(scope, "MySQL");
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+
+        await Assert.ThrowsAsync<ArgumentException>(() =>
+            scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, "x`; DROP DATABASE mysql; --", "utf8mb4", cs));
+        await Assert.ThrowsAsync<ArgumentException>(() =>
+            scope.ServiceProvider.GetRequiredService<IDbTransferService>().ExportAsync("MySQL", inst, "--all-databases"));
+    }
+}

@@ -1,0 +1,140 @@
+using System.Net.Http.Json;
+using Hangfire;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Web.Administration;
+using SelneVex.Controllers;
+using SelneVex.Data;
+using SelneVex.Models;
+using SelneVex.Services;
+
+namespace SelneVex.Tests;
+
+/// <summary>The panel as Program.cs starts it, with its data files in a temp folder.</summary>
+public sealed class FileManagerPanel : WebApplicationFactory<Program>
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("selnevex-fm-").FullName;
+
+    protected override void ConfigureWebHost(IWebHostBuilder b)
+    {
+        b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={Path.Combine(Dir, "panel.db")}");
+        b.UseSetting("Hangfire:StoragePath", Path.Combine(Dir, "hangfire.db"));
+        b.UseSetting("Security:EncryptionKeyPath", Path.Combine(Dir, "encryption.key"));
+        b.UseSetting("Panel:CaptchaEnabled", "false");
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
+
+/// <summary>
+/// api/files upload and download through FileController, and FTP accounts through FtpService, each
+/// resolved from the panel's own container.
+/// </summary>
+public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManagerPanel>
+{
+    private async Task<(IServiceScope sc, Domain domain)> DomainAsync()
+    {
+        var sc = panel.Services.CreateScope();
+        sc.ServiceProvider.GetRequiredService<ICurrentUserService>().SetSystemContext();
+        var db = sc.ServiceProvider.GetRequiredService<AppDbContext>();
+        var root = Directory.CreateDirectory(Path.Combine(panel.Dir, Guid.NewGuid().ToString("N"), "www")).FullName;
+        var domain = new Domain { Name = $"d{Guid.NewGuid():N}"[..12] + ".test", OwnerId = db.Users.First().Id, DocumentRoot = root, IsActive = true };
+        db.Domains.Add(domain);
+        await db.SaveChangesAsync();
+        return (sc, domain);
+    }
+
+    private static FileController Controller(IServiceScope sc) => ActivatorUtilities.CreateInstance<FileController>(sc.ServiceProvider);
+
+    private static FormFile Form(string name, string text)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name);
+    }
+
+    [Fact]
+    public async Task Upload_ThenDownload_RoundTripsOverHttp_AndQueuesTheMalwareScan()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        var client = panel.CreateClient();
+        (await client.PostAsJsonAsync("/api/auth/login", new { email = "admin@localhost", password = "Admin@SelneVex1!" })).EnsureSuccessStatusCode();
+        var csrf = await client.GetFromJsonAsync<System.Text.Json.JsonElement>("/api/files/csrf");
+
+        // As selnevex.js posts it: the form fields, the file, and the token in X-CSRF-TOKEN.
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(domain.Id.ToString()), "domainId" },
+            { new StringContent(""), "relativePath" },
+            { new ByteArrayContent("hello world"u8.ToArray()), "file", "hello.txt" },
+        };
+        using var upload = new HttpRequestMessage(HttpMethod.Post, "/api/files/upload") { Content = form };
+        upload.Headers.Add("X-CSRF-TOKEN", csrf.GetProperty("token").GetString());
+        var uploaded = await client.SendAsync(upload);
+        Assert.True(uploaded.IsSuccessStatusCode, await uploaded.Content.ReadAsStringAsync());
+        var saved = Path.Combine(domain.DocumentRoot, "hello.txt");
+
+        var monitor = JobStorage.Current.GetMonitoringApi();
+        var jobs = monitor.EnqueuedJobs("default", 0, 500).Select(j => j.Value.Job)
+            .Concat(monitor.ProcessingJobs(0, 500).Select(j => j.Value.Job))
+            .Concat(monitor.SucceededJobs(0, 500).Select(j => j.Value.Job));
+        Assert.Contains(jobs, j => j?.Method.Name == nameof(MalwareScanService.ScanAsync) && (string)j.Args[0] == saved);
+
+        Assert.Equal("hello world", await client.GetStringAsync($"/api/files/download?domainId={domain.Id}&path=hello.txt"));
+    }
+
+    [Fact]
+    public async Task Download_OfAPathClimbingOutOfTheDocumentRoot_IsRefused()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        await File.WriteAllTextAsync(Path.Combine(domain.DocumentRoot, "..", "secret.txt"), "secret");
+
+        Assert.IsType<BadRequestObjectResult>(await Controller(sc).Download(domain.Id, "../secret.txt"));
+    }
+
+    [Fact]
+    public async Task Upload_OfABlockedExtension_IsRefused_AndNothingIsWritten()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+
+        var refused = Assert.IsType<BadRequestObjectResult>(await Controller(sc).Upload(domain.Id, null, Form("shell.php", "<?php echo 1;")));
+        Assert.Contains(".php", refused.Value as string);
+        Assert.False(File.Exists(Path.Combine(domain.DocumentRoot, "shell.php")));
+    }
+
+    [Fact]
+    public async Task FtpAccount_CreateResetDelete_ReachesTheIisFtpSite()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        var ftp = sc.ServiceProvider.GetRequiredService<IFtpService>();
+        var db = sc.ServiceProvider.GetRequiredService<AppDbContext>();
+        var name = "u" + Guid.NewGuid().ToString("N")[..10];
+        VirtualDirectory? Vdir() => new ServerManager().Sites["SelneVex FTP"]?.Applications["/"].VirtualDirectories["/LocalUser/" + name];
+
+        await Assert.ThrowsAsync<ArgumentException>(() => ftp.CreateAccountAsync(new FtpAccount { DomainId = domain.Id, Username = name }, "short"));
+
+        await ftp.CreateAccountAsync(new FtpAccount { DomainId = domain.Id, Username = name, CanRead = true, CanWrite = true }, "Secret#Pass1");
+        var account = Assert.Single(await ftp.GetAccountsAsync(domain.Id));
+        Assert.Equal(domain.DocumentRoot, account.HomeDirectory);
+        Assert.Equal(domain.DocumentRoot, Vdir()?.PhysicalPath);
+
+        var pwd = await ftp.ResetPasswordAsync(account.Id);
+        Assert.True(pwd.Length >= 16);
+        Assert.NotEqual(account.PasswordEncrypted, (await db.FtpAccounts.AsNoTracking().SingleAsync(a => a.Id == account.Id)).PasswordEncrypted);
+
+        await ftp.DeleteAccountAsync(account.Id);
+        Assert.Empty(await ftp.GetAccountsAsync(domain.Id));
+        Assert.Null(Vdir());
+    }
+}
