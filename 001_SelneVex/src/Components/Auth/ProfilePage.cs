@@ -45,6 +45,17 @@ using Microsoft.AspNetCore.Authorization;
             __builder.AddComponentParameter(2, "Icon", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>("<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M12 6c1.1 0 2 .9 2 2s-.9 2-2 2-2-.9-2-2 .9-2 2-2m0 10c2.7 0 5.8 1.29 6 2H6c.23-.72 3.31-2 6-2m0-12C9.79 4 8 5.79 8 8s1.79 4 4 4 4-1.79 4-4-1.79-4-4-4zm0 10c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>"));
             __builder.AddComponentParameter(3, "Subtitle", "Account info, password, and security settings");
             __builder.CloseComponent();
+            // While an admin or reseller is acting as this account, the way back to their own.
+            if (_impersonating)
+            {
+                __builder.OpenComponent<global::MudBlazor.MudButton>(142);
+                __builder.AddComponentParameter(143, "Variant", global::MudBlazor.Variant.Filled);
+                __builder.AddComponentParameter(144, "Color", global::MudBlazor.Color.Warning);
+                __builder.AddComponentParameter(145, "Class", "mb-4");
+                __builder.AddComponentParameter(146, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, StopImpersonationAsync));
+                __builder.AddAttribute(147, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)(b => b.AddContent(148, "Stop impersonation")));
+                __builder.CloseComponent();
+            }
 #nullable restore
 #line 32 "Components/Auth/ProfilePage.razor"
 // _user is null both while OnInitializedAsync is still awaiting and when no user was found. Both
@@ -413,6 +424,7 @@ else
     protected override async Task OnInitializedAsync()
     {
         var state = await AuthProvider.GetAuthenticationStateAsync();
+        _impersonating = state.User.FindFirst("IsImpersonation")?.Value == "true";
         // GetUserAsync returns null when the principal's user id claim matches no stored user. In
         // that case _user stays null and the page keeps showing the loading spinner.
         _user = await UserManager.GetUserAsync(state.User);
@@ -424,6 +436,20 @@ else
             _role = roles.FirstOrDefault() ?? "—";
         }
     }
+
+    [Inject] private Microsoft.JSInterop.IJSRuntime JS { get; set; } = default!;
+    private bool _impersonating;
+
+    /// <summary>
+    /// Posts from the browser to api/auth/stop-impersonation, which clears the session key that
+    /// ImpersonationMiddleware reads, then reloads where the endpoint points.
+    /// </summary>
+    private async Task StopImpersonationAsync()
+    {
+        var result = await Microsoft.JSInterop.JSRuntimeExtensions.InvokeAsync<StopResult>(JS, "selnevexPostJson", "/api/auth/stop-impersonation", (object?)null);
+        Navigation.NavigateTo(result.RedirectUrl ?? "/dashboard", forceLoad: true);
+    }
+    private sealed record StopResult(bool Ok, string? RedirectUrl);
 
     private async Task ChangePasswordAsync()
     {

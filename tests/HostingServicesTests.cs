@@ -1,0 +1,157 @@
+using System.Net.Sockets;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Web.Administration;
+using SelneVex.Data;
+using SelneVex.Models;
+using SelneVex.Services;
+
+namespace SelneVex.Tests;
+
+/// <summary>
+/// Hosting engine, Python and WordPress services, wired as Program.cs wires them. The IIS stand-in
+/// keeps one state file per working folder, so each test uses its own site name.
+/// </summary>
+[Collection("IisState")]
+public class HostingServicesTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("sv-hosting-").FullName;
+    private readonly ServiceProvider _sp;
+
+    public HostingServicesTests()
+    {
+        var s = new ServiceCollection();
+        s.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        s.AddLogging();
+        s.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(_dir, "panel.db")};Pooling=False"), ServiceLifetime.Scoped);
+        s.AddScoped(sp => sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext());
+        s.AddScoped<ICurrentUserService, CurrentUserService>();
+        s.AddScoped<ResourceOwnershipService>();
+        s.AddScoped<IEventLogService, EventLogService>();
+        s.AddScoped<IPhpManagerService, PhpManagerService>();
+        s.AddScoped<IPythonManagerService, PythonManagerService>();
+        s.AddScoped<IHostingEngineService, HostingEngineService>();
+        s.AddScoped<IWordPressService, WordPressService>();
+        // No network: every connection of the "wordpress" client is refused.
+        s.AddHttpClient("wordpress").ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
+        {
+            ConnectCallback = (_, _) => throw new SocketException((int)SocketError.ConnectionRefused)
+        });
+        _sp = s.BuildServiceProvider();
+        using var db = _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        db.Database.Migrate();
+    }
+
+    public void Dispose()
+    {
+        _sp.Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    /// <summary>A scope with the current user set (admin, or a client with the given id).</summary>
+    private IServiceProvider Scope(string? clientId = null)
+    {
+        var scope = _sp.CreateScope().ServiceProvider;
+        var user = scope.GetRequiredService<ICurrentUserService>();
+        if (clientId == null) user.SetSystemContext();
+        else user.SetFromClaims(new(new System.Security.Claims.ClaimsIdentity(
+            new[] { new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.NameIdentifier, clientId) }, "test")));
+        return scope;
+    }
+
+    private async Task<Domain> AddDomainAsync(AppType type)
+    {
+        var name = $"t{Guid.NewGuid():N}.test";
+        var domain = new Domain { Name = name, OwnerId = "owner", AppType = type, IisSiteName = name,
+            DocumentRoot = Directory.CreateDirectory(Path.Combine(_dir, "www")).FullName };
+        await using (var db = _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
+        {
+            db.Domains.Add(domain);
+            await db.SaveChangesAsync();
+        }
+        using var sm = new ServerManager();
+        sm.ApplicationPools.Add("SelneVex_" + name);
+        sm.Sites.Add(name, "http", "*:80:" + name, domain.DocumentRoot).ApplicationDefaults.ApplicationPoolName = "SelneVex_" + name;
+        sm.CommitChanges();
+        return domain;
+    }
+
+    [Fact]
+    public async Task SavedConfig_RoundTrips_AndIsAppliedToTheSite()
+    {
+        var domain = await AddDomainAsync(AppType.AspNetCore);
+        var engine = Scope().GetRequiredService<IHostingEngineService>();
+
+        var cfg = await engine.GetConfigAsync(domain.Id);
+        cfg.AppType = AppType.AspNetCore;
+        cfg.ProcessModel = "OutOfProcess";
+        cfg.NodeEntryPoint = "App.dll";
+        cfg.Enable32Bit = true;
+        await engine.SaveConfigAsync(cfg);
+        cfg.ProcessModel = "InProcess";
+        await engine.SaveConfigAsync(cfg);
+
+        var again = await Scope().GetRequiredService<IHostingEngineService>().GetConfigAsync(domain.Id);
+        Assert.Equal((cfg.Id, "InProcess", "App.dll"), (again.Id, again.ProcessModel, again.NodeEntryPoint));
+        await using (var db = _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
+            Assert.Equal(1, await db.HostingEngineConfigs.CountAsync());
+        Assert.Contains("hostingModel=\"inprocess\"", File.ReadAllText(Path.Combine(domain.DocumentRoot, "web.config")));
+        using var sm = new ServerManager();
+        Assert.True(sm.ApplicationPools["SelneVex_" + domain.Name]!.Enable32BitAppOnWin64);
+    }
+
+    [Fact]
+    public async Task OtherClient_CannotReadTheConfig()
+    {
+        var domain = await AddDomainAsync(AppType.PHP);
+        var engine = Scope("someone-else").GetRequiredService<IHostingEngineService>();
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => engine.GetConfigAsync(domain.Id));
+    }
+
+    [Fact]
+    public async Task AppPoolSettings_AreWrittenToTheSitePool()
+    {
+        var domain = await AddDomainAsync(AppType.PHP);
+        var engine = Scope().GetRequiredService<IHostingEngineService>();
+        await engine.ApplyAppPoolSettingsAsync(domain.Id, new AppPoolSettings(5, 60, 1024, "AlwaysRunning", 2, 500));
+        Assert.Equal(new AppPoolSettings(5, 60, 1024, "AlwaysRunning", 2, 500), await engine.GetAppPoolSettingsAsync(domain.Id));
+    }
+
+    [Fact]
+    public async Task Venv_IsCreatedUnderTheDocRoot_AndTheSiteRunsUnderIt()
+    {
+        var domain = await AddDomainAsync(AppType.Python);
+        var scope = Scope();
+        var cfg = new HostingEngineConfig { DomainId = domain.Id, AppType = AppType.Python, PythonFramework = "Waitress",
+            PythonEntryPoint = "app.py", PythonExePath = "python3" };
+
+        await scope.GetRequiredService<IPythonManagerService>().CreateVirtualEnvAsync(cfg, domain);
+        await scope.GetRequiredService<IHostingEngineService>().SaveConfigAsync(cfg);
+
+        Assert.Equal(Path.Combine(domain.DocumentRoot, ".venv"), cfg.PythonVirtualEnvPath);
+        var webConfig = File.ReadAllText(Path.Combine(domain.DocumentRoot, "web.config"));
+        Assert.Contains(Path.Combine(cfg.PythonVirtualEnvPath, "bin", "python"), webConfig);
+        Assert.Contains("-m waitress", webConfig);
+    }
+
+    [Fact]
+    public async Task NodeDependencies_InstallInTheDocRoot()
+    {
+        var domain = await AddDomainAsync(AppType.NodeJs);
+        File.WriteAllText(Path.Combine(domain.DocumentRoot, "package.json"), "{\"name\":\"site\",\"version\":\"1.0.0\"}");
+        var output = await Scope().GetRequiredService<IHostingEngineService>().InstallDependenciesAsync(domain.Id);
+        Assert.Contains("up to date", output);
+    }
+
+    [Fact]
+    public async Task WordPress_FailedDownload_TellsTheUser_AndLeavesNoInstall()
+    {
+        var domain = await AddDomainAsync(AppType.PHP);
+        var wp = Scope().GetRequiredService<IWordPressService>();
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            wp.InstallAsync(domain, new WordPressInstallOptions { DbName = "wp", DbUser = "wp", DbPassword = "x" }));
+        Assert.Contains("Could not download WordPress", ex.Message);
+        Assert.False(wp.IsInstalled(domain.DocumentRoot));
+    }
+}
