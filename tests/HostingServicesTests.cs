@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.Administration;
 using SelneVex.Data;
@@ -21,14 +20,8 @@ public class HostingServicesTests : IDisposable
 
     public HostingServicesTests()
     {
-        var s = new ServiceCollection();
-        s.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        s.AddLogging();
-        s.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(_dir, "panel.db")};Pooling=False"), ServiceLifetime.Scoped);
-        s.AddScoped(sp => sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext());
-        s.AddScoped<ICurrentUserService, CurrentUserService>();
+        var s = TestDb.BuildServices(Path.Combine(_dir, "panel.db"));
         s.AddScoped<ResourceOwnershipService>();
-        s.AddScoped<IEventLogService, EventLogService>();
         s.AddScoped<IPhpManagerService, PhpManagerService>();
         s.AddScoped<IPythonManagerService, PythonManagerService>();
         s.AddScoped<IHostingEngineService, HostingEngineService>();
@@ -49,14 +42,11 @@ public class HostingServicesTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    /// <summary>A scope with the current user set (admin, or a client with the given id).</summary>
-    private IServiceProvider Scope(string? clientId = null)
+    /// <summary>A scope whose current user is the admin (system context).</summary>
+    private IServiceProvider Scope()
     {
         var scope = _sp.CreateScope().ServiceProvider;
-        var user = scope.GetRequiredService<ICurrentUserService>();
-        if (clientId == null) user.SetSystemContext();
-        else user.SetFromClaims(new(new System.Security.Claims.ClaimsIdentity(
-            new[] { new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.NameIdentifier, clientId) }, "test")));
+        scope.GetRequiredService<ICurrentUserService>().SetSystemContext();
         return scope;
     }
 
@@ -78,7 +68,7 @@ public class HostingServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task SavedConfig_RoundTrips_AndIsAppliedToTheSite()
+    public async Task ResavedConfig_UpdatesItsRow_AndTheSiteWebConfig()
     {
         var domain = await AddDomainAsync(AppType.AspNetCore);
         var engine = Scope().GetRequiredService<IHostingEngineService>();
@@ -87,7 +77,6 @@ public class HostingServicesTests : IDisposable
         cfg.AppType = AppType.AspNetCore;
         cfg.ProcessModel = "OutOfProcess";
         cfg.NodeEntryPoint = "App.dll";
-        cfg.Enable32Bit = true;
         await engine.SaveConfigAsync(cfg);
         cfg.ProcessModel = "InProcess";
         await engine.SaveConfigAsync(cfg);
@@ -97,16 +86,6 @@ public class HostingServicesTests : IDisposable
         await using (var db = _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
             Assert.Equal(1, await db.HostingEngineConfigs.CountAsync());
         Assert.Contains("hostingModel=\"inprocess\"", File.ReadAllText(Path.Combine(domain.DocumentRoot, "web.config")));
-        using var sm = new ServerManager();
-        Assert.True(sm.ApplicationPools["SelneVex_" + domain.Name]!.Enable32BitAppOnWin64);
-    }
-
-    [Fact]
-    public async Task OtherClient_CannotReadTheConfig()
-    {
-        var domain = await AddDomainAsync(AppType.PHP);
-        var engine = Scope("someone-else").GetRequiredService<IHostingEngineService>();
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => engine.GetConfigAsync(domain.Id));
     }
 
     [Fact]

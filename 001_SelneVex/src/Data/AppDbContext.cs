@@ -59,4 +59,26 @@ public class AppDbContext : IdentityDbContext<AppUser>
     public DbSet<HostedDatabaseUser> HostedDatabaseUsers => Set<HostedDatabaseUser>();
     public DbSet<MailSslCert> MailSslCerts => Set<MailSslCert>();
     public DbSet<DomainAlias> DomainAliases => Set<DomainAlias>();
+
+    // Tenant scope read by the query filters below, per query and per context instance. With no
+    // current-user service or no user set yet (seeder, tools), with the system context of
+    // background jobs, and for Admin, every row is visible.
+    private bool ScopeAll => _currentUser?.Role is null or "" or "Admin";
+    private string? ScopeUserId => _currentUser?.UserId;
+
+    /// <summary>
+    /// Owner filters on the hosting records the services list without an owner condition of their
+    /// own (Identity's tables are left unfiltered). Everyone else sees rows they own (OwnerId),
+    /// resell (ResellerId) or, for domains, hold a DomainAccess grant on, as
+    /// ResourceOwnershipService checks. Cross-tenant checks bypass them (IgnoreQueryFilters, raw SQL).
+    /// </summary>
+    protected override void OnModelCreating(ModelBuilder builder)
+    {
+        base.OnModelCreating(builder);
+        builder.Entity<Domain>().HasQueryFilter(d => ScopeAll || d.OwnerId == ScopeUserId || d.ResellerId == ScopeUserId
+            || Set<DomainAccess>().Any(a => a.DomainId == d.Id && a.UserId == ScopeUserId));
+        builder.Entity<HostedDatabase>().HasQueryFilter(h => ScopeAll || h.OwnerId == ScopeUserId || h.ResellerId == ScopeUserId);
+        builder.Entity<HostedDatabaseUser>().HasQueryFilter(u => ScopeAll || u.OwnerId == ScopeUserId || u.ResellerId == ScopeUserId);
+        builder.Entity<BackupJob>().HasQueryFilter(j => ScopeAll || j.OwnerId == ScopeUserId);
+    }
 }

@@ -1223,7 +1223,8 @@ namespace SelneVex.Services
             var flags = X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet;
             using var cert = new X509Certificate2(pfxBytes, (string?)null, flags);
 
-            using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            // Hosts without a machine store (not Windows) keep it in CurrentUser\My, as SslService does.
+            using var store = new X509Store(StoreName.My, OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             store.Add(cert);
             store.Close();

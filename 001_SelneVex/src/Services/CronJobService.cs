@@ -144,6 +144,34 @@ namespace SelneVex.Services
             }
         }
 
+        public async Task SetEnabledAsync(int id, bool enabled)
+        {
+            await using var _db = _dbf.CreateDbContext();
+
+            var job = await _db.CronJobs.FirstOrDefaultAsync(x => x.Id == id)
+                ?? throw new InvalidOperationException($"Cron job {id} not found.");
+            job.IsEnabled = enabled;
+            await _db.SaveChangesAsync();
+
+            // The row changes even when the task cannot be reached; the failure is only logged.
+            try
+            {
+                using var ts = new TaskService();
+                var task = ts.GetTask(TaskFolder + $"SelneVex_CronJob_{id}");
+                if (task != null) task.Enabled = enabled;
+            }
+            catch (Exception ex)
+            {
+                await _eventLog.LogAsync(EventSource.Hosting, EventType.Warning,
+                    $"Could not update Task Scheduler task for cron job '{job.Name}': {ex.Message}",
+                    _currentUser.UserId);
+            }
+
+            await _eventLog.LogAsync(EventSource.Hosting, EventType.Info,
+                $"Cron job {(enabled ? "enabled" : "disabled")}: {job.Name}",
+                _currentUser.UserId);
+        }
+
         private void RegisterWindowsTask(CronJob job)
         {
             using var ts = new TaskService();

@@ -160,6 +160,7 @@ namespace SelneVex.Services
 
             _db.DnsRecords.RemoveRange(records);
             await _db.SaveChangesAsync();
+            if (Provider == "File") await WriteZoneFileAsync(zoneId);
 
             var domain = await _db.Domains.FirstOrDefaultAsync(d => d.Id == zone.DomainId);
             if (domain != null)
@@ -359,6 +360,7 @@ namespace SelneVex.Services
                     "MX" => "MicrosoftDNS_MXType",
                     "TXT" => "MicrosoftDNS_TXTType",
                     "NS" => "MicrosoftDNS_NSType",
+                    "SRV" => "MicrosoftDNS_SRVType",
                     _ => null
                 };
                 if (className == null) return;

@@ -14,4 +14,5 @@ public interface ICronJobService
     Task<CronJob> CreateJobAsync(CronJob job);
     Task DeleteJobAsync(int id);
     Task RunJobAsync(int id);
+    Task SetEnabledAsync(int id, bool enabled);
 }

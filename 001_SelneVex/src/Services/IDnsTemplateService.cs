@@ -40,6 +40,6 @@ public interface IDnsTemplateService
     /// <summary>Apply with delete-first: wipes the zone's existing records then applies the template.</summary>
     Task<(int Added, int Deleted)> ApplyToZoneReplaceAsync(int templateId, int zoneId);
 
-    /// <summary>Replace %DOMAIN%, $DOMAIN, and @ with the actual domain name. Other % placeholders are left as-is.</summary>
+    /// <summary>Replace the &lt;domain&gt;, &lt;ip&gt;, &lt;ipv6&gt; and &lt;hostname&gt; placeholders (or their {curly} forms, and {serverip}). Other text is left as-is.</summary>
     string ResolvePlaceholders(string input, string? domain);
 }

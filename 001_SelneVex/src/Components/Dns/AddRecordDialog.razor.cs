@@ -32,6 +32,8 @@ namespace SelneVex.Components.Dns
             public string Value    { get; set; } = string.Empty;
             public string Ttl      { get; set; } = "3600";
             public string Priority { get; set; } = string.Empty;
+            public string Weight   { get; set; } = string.Empty;
+            public string Port     { get; set; } = string.Empty;
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -147,6 +149,40 @@ namespace SelneVex.Components.Dns
                         item.CloseComponent();
                     }));
                     grid.CloseComponent();
+
+                    // Weight and Port belong to SRV records only, so they show only for SRV.
+                    if (_form.Type.Trim().ToUpperInvariant() == "SRV")
+                    {
+                        grid.OpenComponent<MudItem>(80);
+                        grid.AddComponentParameter(81, "xs", 12);
+                        grid.AddComponentParameter(82, "sm", 6);
+                        grid.AddAttribute(83, "ChildContent", (RenderFragment)(item =>
+                        {
+                            item.OpenComponent<MudTextField<string>>(84);
+                            item.AddComponentParameter(85, "Label", "Weight (SRV)");
+                            item.AddComponentParameter(86, "Variant", Variant.Outlined);
+                            item.AddComponentParameter(87, "Value", _form.Weight);
+                            item.AddComponentParameter(88, "ValueChanged",
+                                EventCallback.Factory.Create<string>(this, v => { _form.Weight = v; }));
+                            item.CloseComponent();
+                        }));
+                        grid.CloseComponent();
+
+                        grid.OpenComponent<MudItem>(89);
+                        grid.AddComponentParameter(90, "xs", 12);
+                        grid.AddComponentParameter(91, "sm", 6);
+                        grid.AddAttribute(92, "ChildContent", (RenderFragment)(item =>
+                        {
+                            item.OpenComponent<MudTextField<string>>(93);
+                            item.AddComponentParameter(94, "Label", "Port (SRV)");
+                            item.AddComponentParameter(95, "Variant", Variant.Outlined);
+                            item.AddComponentParameter(96, "Value", _form.Port);
+                            item.AddComponentParameter(97, "ValueChanged",
+                                EventCallback.Factory.Create<string>(this, v => { _form.Port = v; }));
+                            item.CloseComponent();
+                        }));
+                        grid.CloseComponent();
+                    }
                 }));
                 content.CloseComponent();
             }));
@@ -184,6 +220,8 @@ namespace SelneVex.Components.Dns
                 _form.Ttl      = ExistingRecord.Ttl.ToString();
                 // A null priority shows as an empty field, which Submit then turns back into null.
                 _form.Priority = ExistingRecord.Priority?.ToString() ?? string.Empty;
+                _form.Weight   = ExistingRecord.Weight?.ToString() ?? string.Empty;
+                _form.Port     = ExistingRecord.Port?.ToString() ?? string.Empty;
             }
         }
 
@@ -213,7 +251,10 @@ namespace SelneVex.Components.Dns
                 Name     = _form.Name.Trim(),
                 Value    = _form.Value.Trim(),
                 Ttl      = int.TryParse(_form.Ttl, out var ttl) ? ttl : 3600,
-                Priority = priority
+                Priority = priority,
+                // Weight and Port are kept only for SRV, so editing an SRV record no longer wipes them.
+                Weight   = type == "SRV" && int.TryParse(_form.Weight, out var w) ? w : null,
+                Port     = type == "SRV" && int.TryParse(_form.Port, out var port) ? port : null
             }));
         }
 

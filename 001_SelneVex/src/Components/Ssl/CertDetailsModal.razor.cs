@@ -20,7 +20,7 @@ namespace SelneVex.Components.Ssl
                 __builder2.AddComponentParameter(3, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.h6));
                 __builder2.AddAttribute(4, "ChildContent", (RenderFragment)(__builder3 => {
                     __builder3.AddMarkupContent(5, "Certificate Details — ");
-                    __builder3.AddContent(6, Certificate.Domain);
+                    __builder3.AddContent(6, Certificate.Domain?.Name ?? Certificate.CommonName);
                 }));
                 __builder2.CloseComponent();
             }));
@@ -174,7 +174,7 @@ namespace SelneVex.Components.Ssl
         private MudDialogInstance MudDialog { get; set; } = default!;
 
         /// <summary>
-        /// Must not be null: its Domain is read for the title and it is passed to the lookup.
+        /// Must not be null: its domain name (else CommonName) is the title and it is passed to the lookup.
         /// </summary>
         [Parameter]
         public SslCertificate Certificate { get; set; } = null!;

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
 using MudBlazor;
 using SelneVex.Models;
 using SelneVex.Services;
@@ -11,6 +12,7 @@ namespace SelneVex.Components.Ssl
         [Inject] private ISnackbar Snackbar { get; set; } = null!;
         [Inject] private IAcmeService AcmeService { get; set; } = null!;
         [Inject] private ISslService SslService { get; set; } = null!;
+        [Inject] private IDbContextFactory<SelneVex.Data.AppDbContext> DbFactory { get; set; } = null!;
 
         [Inject] private Microsoft.Extensions.Configuration.IConfiguration Config { get; set; } = null!;
 
@@ -40,16 +42,16 @@ namespace SelneVex.Components.Ssl
             catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
         }
 
-        private Task ToggleAutoRenewAsync(SslCertificate cert, bool value)
+        private async Task ToggleAutoRenewAsync(SslCertificate cert, bool value)
         {
             cert.AutoRenew = value;
             try
             {
-                cert.AutoRenew = value;
+                await using var db = await DbFactory.CreateDbContextAsync();
+                await db.SslCertificates.Where(c => c.Id == cert.Id).ExecuteUpdateAsync(s => s.SetProperty(c => c.AutoRenew, value));
                 Snackbar.Add($"Auto-renew {(value ? "enabled" : "disabled")}.", Severity.Success);
             }
             catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
-            return Task.CompletedTask;
         }
 
         private async Task IssueNewAsync(int domainId)

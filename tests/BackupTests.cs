@@ -1,0 +1,205 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Security;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using SelneVex.Controllers;
+using SelneVex.Data;
+using SelneVex.Jobs;
+using SelneVex.Models;
+using SelneVex.Services;
+
+namespace SelneVex.Tests;
+
+/// <summary>The panel as Program.cs starts it, with its data files and backup root in a temp folder.</summary>
+public sealed class BackupPanel : WebApplicationFactory<Program>
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("selnevex-bak-").FullName;
+
+    protected override void ConfigureWebHost(IWebHostBuilder b)
+    {
+        b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={Path.Combine(Dir, "panel.db")}");
+        b.UseSetting("Hangfire:StoragePath", Path.Combine(Dir, "hangfire.db"));
+        b.UseSetting("Security:EncryptionKeyPath", Path.Combine(Dir, "encryption.key"));
+        b.UseSetting("Backup:AllowedDestinationRoots:0", Path.Combine(Dir, "backups"));
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
+
+/// <summary>
+/// Backups, cron jobs, notifications and the recurring jobs, through the panel's own container.
+/// </summary>
+public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>
+{
+    private IServiceProvider Scope(string userId, string role)
+    {
+        var sp = panel.Services.CreateScope().ServiceProvider;
+        sp.GetRequiredService<ICurrentUserService>().SetFromClaims(new ClaimsPrincipal(new ClaimsIdentity(
+            [new Claim(ClaimTypes.NameIdentifier, userId), new Claim(ClaimTypes.Role, role)], "test")));
+        return sp;
+    }
+
+    private async Task<BackupJob> FilesJobAsync(IServiceProvider sp, string ownerId, string destination)
+    {
+        var db = sp.GetRequiredService<AppDbContext>();
+        var root = Directory.CreateDirectory(Path.Combine(panel.Dir, Guid.NewGuid().ToString("N"), "www")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(root, "index.html"), "hello");
+        var domain = new Domain { Name = $"d{Guid.NewGuid():N}"[..12] + ".test", OwnerId = ownerId, DocumentRoot = root, IsActive = true };
+        db.Domains.Add(domain);
+        await db.SaveChangesAsync();
+        return await sp.GetRequiredService<IBackupService>().CreateJobAsync(new BackupJob
+        {
+            Name = "Site A/Daily", OwnerId = ownerId, DomainId = domain.Id, Schedule = "0 2 * * *", Destination = destination,
+            Targets = $"[{{\"Type\":\"Files\",\"Path\":{System.Text.Json.JsonSerializer.Serialize(root)}}}]",
+        });
+    }
+
+    [Fact]
+    public async Task ScheduledFilesBackup_ZipIsServedToItsOwner_AndRefusedToAnotherClient()
+    {
+        var sp = Scope("owner-1", "Client");
+        var job = await FilesJobAsync(sp, "owner-1", Path.Combine(panel.Dir, "backups", "site"));
+
+        await ActivatorUtilities.CreateInstance<BackupRunnerJob>(sp).RunScheduledAsync(job.Id);
+
+        var h = await sp.GetRequiredService<AppDbContext>().BackupHistories.SingleAsync(x => x.BackupJobId == job.Id);
+        Assert.Equal("Success", h.Status);
+        using (var zip = ZipFile.OpenRead(h.FilePath!))
+            Assert.Equal("index.html", Assert.Single(zip.Entries).FullName);
+
+        Task<IActionResult> Download(string user) =>
+            ActivatorUtilities.CreateInstance<BackupController>(Scope(user, "Client")).Download(h.Id);
+        var r1 = await Download("owner-1"); Assert.Fail(System.Text.Json.JsonSerializer.Serialize((object)r1));
+        Assert.Equal(403, Assert.IsType<ObjectResult>(await Download("someone-else")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Backup_ToADestinationOutsideTheAllowedRoots_IsRefusedAndRecordedFailed()
+    {
+        var sp = Scope("owner-2", "Client");
+        var job = await FilesJobAsync(sp, "owner-2", Path.Combine(panel.Dir, "elsewhere"));
+
+        await Assert.ThrowsAsync<SecurityException>(() => sp.GetRequiredService<IBackupService>().RunNowAsync(job.Id));
+
+        var h = await sp.GetRequiredService<AppDbContext>().BackupHistories.SingleAsync(x => x.BackupJobId == job.Id);
+        Assert.Equal("Failed", h.Status);
+        Assert.False(Directory.Exists(Path.Combine(panel.Dir, "elsewhere")));
+    }
+
+    [Fact]
+    public async Task CronCreate_WithoutTaskScheduler_ThrowsButKeepsTheRow()
+    {
+        var sp = Scope("owner-3", "Client");
+        var cron = sp.GetRequiredService<ICronJobService>();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => cron.CreateJobAsync(new CronJob { Name = "nightly", Command = "php run.php", CronExpression = "0 3 * * *" }));
+
+        var row = Assert.Single(await cron.GetJobsAsync(), j => j.OwnerId == "owner-3");
+        Assert.Equal(("nightly", null), (row.Name, row.TaskSchedulerPath));
+        await cron.SetEnabledAsync(row.Id, false);
+        Assert.False((await cron.GetJobsAsync()).Single(j => j.Id == row.Id).IsEnabled);
+    }
+
+    [Fact]
+    public async Task EventLogRetention_ArchivesOldRowsToCsv_AndDeletesThem()
+    {
+        var sp = Scope("system", "Admin");
+        var db = sp.GetRequiredService<AppDbContext>();
+        var marker = Guid.NewGuid().ToString("N");
+        db.EventLogs.Add(new EventLog { Timestamp = DateTime.UtcNow.AddDays(-200), Source = EventSource.System, EventType = EventType.Info, Message = "old \"" + marker });
+        db.EventLogs.Add(new EventLog { Timestamp = DateTime.UtcNow, Source = EventSource.System, EventType = EventType.Info, Message = "new " + marker });
+        await db.SaveChangesAsync();
+
+        await sp.GetRequiredService<EventLogRetentionJob>().ExecuteAsync();
+
+        Assert.Equal(["new " + marker], await db.EventLogs.AsNoTracking().Where(e => e.Message.Contains(marker)).Select(e => e.Message).ToListAsync());
+        var csv = await File.ReadAllTextAsync(Path.Combine(@"C:\selnevex.com\data\logs\archive", $"eventlog-{DateTime.UtcNow.AddDays(-90):yyyyMMdd}.csv"));
+        Assert.Contains($"\"old \"\"{marker}\"", csv);
+    }
+
+    [Theory]
+    [InlineData(typeof(LicenseRevalidationJob))]
+    [InlineData(typeof(SslRenewalJob))]
+    [InlineData(typeof(UsageSnapshotJob))]
+    [InlineData(typeof(AlertCheckJob))]
+    [InlineData(typeof(SecuritySummaryJob))]
+    [InlineData(typeof(DependencyAuditJob))]
+    [InlineData(typeof(EventLogRetentionJob))]
+    [InlineData(typeof(MailSslRenewalJob))]
+    [InlineData(typeof(StatsCollectorJob))]
+    public async Task RecurringJob_RunsToItsEnd(Type jobType)
+    {
+        using var sc = panel.Services.CreateScope();
+        var job = sc.ServiceProvider.GetRequiredService(jobType);
+        await (Task)jobType.GetMethod("ExecuteAsync")!.Invoke(job, null)!;
+    }
+
+    [Fact]
+    public async Task WebhookChannel_AlertIsPostedWithAValidSignature()
+    {
+        // A minimal HTTPS listener on 127.0.0.1; the "webhook" client reaches it for the public
+        // host name the channel uses, so the URL passes the SSRF check unchanged.
+        using var rsa = RSA.Create(2048);
+        var cert = new CertificateRequest("CN=hooks.example.com", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var received = new TaskCompletionSource<(string body, string sig)>();
+        var web = WebApplication.CreateSlimBuilder();
+        web.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(cert)));
+        await using var listener = web.Build();
+        listener.MapPost("/hook", async (HttpRequest r) =>
+        {
+            received.TrySetResult((await new StreamReader(r.Body).ReadToEndAsync(), r.Headers["X-Hub-Signature-256"].ToString()));
+            return Results.Ok();
+        });
+        await listener.StartAsync();
+        var port = new Uri(listener.Urls.First()).Port;
+
+        var (root, _) = await TestDb.CreateAsync(s =>
+        {
+            s.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+                { ["Security:EncryptionKeyPath"] = Path.Combine(Path.GetTempPath(), $"selnevex-test-{Guid.NewGuid():N}.key") }).Build());
+            s.AddScoped<IMachineKeyService, WindowsMachineKeyService>();
+            s.AddScoped<EncryptionService>();
+            s.AddScoped<InputValidationService>();
+            s.AddScoped<INotificationService, NotificationService>();
+            s.AddHttpClient("webhook").ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
+            {
+                ConnectCallback = async (_, ct) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, ct);
+                    return new NetworkStream(socket, ownsSocket: true);
+                },
+                SslOptions = { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Subject == cert.Subject },
+            });
+        });
+        var sp = root.CreateScope().ServiceProvider;
+        var notifications = sp.GetRequiredService<INotificationService>();
+        await notifications.CreateChannelAsync(new NotificationChannel
+            { Name = "hook", Type = "Webhook", WebhookUrl = "https://hooks.example.com/hook", WebhookSecretEncrypted = "s3cret" });
+
+        await notifications.SendAlertAsync("Disk Usage High: a.test", "at 91%");
+
+        var (body, sig) = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var expected = "sha256=" + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("s3cret"), Encoding.UTF8.GetBytes(body))).ToLowerInvariant();
+        Assert.Equal(expected, sig);
+        Assert.Contains("at 91%", body);
+        Assert.True(Assert.Single(await notifications.GetRecentLogsAsync(10)).Success);
+    }
+}
