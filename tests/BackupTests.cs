@@ -7,10 +7,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,29 +20,20 @@ using SelneVex.Services;
 
 namespace SelneVex.Tests;
 
-/// <summary>The panel as Program.cs starts it, with its data files and backup root in a temp folder.</summary>
-public sealed class BackupPanel : WebApplicationFactory<Program>
+/// <summary>The panel with its backup root in its temp folder, and its own IIS stand-in state file.</summary>
+public sealed class BackupPanel : PanelFactory
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("selnevex-bak-").FullName;
+    public BackupPanel() => Environment.SetEnvironmentVariable("SELNEVEX_IIS_STATE", Path.Combine(Dir, "iis-state.json"));
 
-    protected override void ConfigureWebHost(IWebHostBuilder b)
-    {
-        b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={Path.Combine(Dir, "panel.db")}");
-        b.UseSetting("Hangfire:StoragePath", Path.Combine(Dir, "hangfire.db"));
-        b.UseSetting("Security:EncryptionKeyPath", Path.Combine(Dir, "encryption.key"));
-        b.UseSetting("Backup:AllowedDestinationRoots:0", Path.Combine(Dir, "backups"));
-    }
-
-    public override async ValueTask DisposeAsync()
-    {
-        await base.DisposeAsync();
-        try { Directory.Delete(Dir, true); } catch { }
-    }
+    protected override IEnumerable<(string Key, string Value)> Settings => [("Backup:AllowedDestinationRoots:0", Path.Combine(Dir, "backups"))];
 }
 
 /// <summary>
 /// Backups, cron jobs, notifications and the recurring jobs, through the panel's own container.
+/// In the IisState collection: the jobs reach the IIS stand-in, and the panel's Hangfire sets
+/// JobStorage.Current, which DomainTests reads.
 /// </summary>
+[Collection("IisState")]
 public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>
 {
     private IServiceProvider Scope(string userId, string role)
@@ -85,8 +74,9 @@ public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>
 
         Task<IActionResult> Download(string user) =>
             ActivatorUtilities.CreateInstance<BackupController>(Scope(user, "Client")).Download(h.Id);
-        var r1 = await Download("owner-1"); Assert.Fail(System.Text.Json.JsonSerializer.Serialize((object)r1));
-        Assert.Equal(403, Assert.IsType<ObjectResult>(await Download("someone-else")).StatusCode);
+        Assert.Equal(h.FilePath, Assert.IsType<PhysicalFileResult>(await Download("owner-1")).FileName);
+        // The owner filter on BackupJobs hides another client's history row, so it reads as not found.
+        Assert.IsType<NotFoundResult>(await Download("someone-else"));
     }
 
     [Fact]

@@ -119,7 +119,7 @@ public class DnsTests
         Assert.Equal((3, 6), (added, deleted));
         Assert.Equal(new[] { $"A {d.Name}. 203.0.113.5 ", $"MX @ mail.{d.Name}. 5", "TXT @ v=spf1 +a:host.example.net -all " },
             Rows(await dns.GetRecordsAsync(zone.Id)));
-        Assert.DoesNotContain("ns1", ZoneFile(d.Name));
+        Assert.DoesNotContain(" IN NS ", ZoneFile(d.Name));
     }
 
     [Fact]

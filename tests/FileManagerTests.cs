@@ -14,25 +14,7 @@ using SelneVex.Services;
 
 namespace SelneVex.Tests;
 
-/// <summary>The panel as Program.cs starts it, with its data files in a temp folder.</summary>
-public sealed class FileManagerPanel : WebApplicationFactory<Program>
-{
-    public readonly string Dir = Directory.CreateTempSubdirectory("selnevex-fm-").FullName;
-
-    protected override void ConfigureWebHost(IWebHostBuilder b)
-    {
-        b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={Path.Combine(Dir, "panel.db")}");
-        b.UseSetting("Hangfire:StoragePath", Path.Combine(Dir, "hangfire.db"));
-        b.UseSetting("Security:EncryptionKeyPath", Path.Combine(Dir, "encryption.key"));
-        b.UseSetting("Panel:CaptchaEnabled", "false");
-    }
-
-    public override async ValueTask DisposeAsync()
-    {
-        await base.DisposeAsync();
-        try { Directory.Delete(Dir, true); } catch { }
-    }
-}
+public sealed class FileManagerPanel : PanelFactory;
 
 /// <summary>
 /// api/files upload and download through FileController, and FTP accounts through FtpService, each
@@ -66,7 +48,7 @@ public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManage
         var (sc, domain) = await DomainAsync();
         using var _ = sc;
         var client = panel.CreateClient();
-        (await client.PostAsJsonAsync("/api/auth/login", new { email = "admin@localhost", password = "Admin@SelneVex1!" })).EnsureSuccessStatusCode();
+        (await panel.LoginAsync(client, "admin@localhost", "Admin@SelneVex1!")).EnsureSuccessStatusCode();
         var csrf = await client.GetFromJsonAsync<System.Text.Json.JsonElement>("/api/files/csrf");
 
         // As selnevex.js posts it: the form fields, the file, and the token in X-CSRF-TOKEN.

@@ -124,6 +124,9 @@ namespace SelneVex.Services
                 throw new InvalidOperationException($"Domain '{domain.Name}' already exists.");
 
             domain.OwnerId = _currentUser.UserId ?? throw new InvalidOperationException("No user context.");
+            // The reseller scope (query filters, ownership checks) reads ResellerId: a reseller's own
+            // domain, else the owner's reseller.
+            domain.ResellerId ??= _currentUser.Role == "Reseller" ? _currentUser.UserId : (await _db.Users.FindAsync(domain.OwnerId))?.ResellerId;
             domain.CreatedAt = DateTime.UtcNow;
 
             // Create document root directory

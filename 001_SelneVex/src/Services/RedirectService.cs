@@ -210,7 +210,7 @@ public class RedirectService : IRedirectService
         var domain = await db.Domains.FindAsync(domainId)
             ?? throw new KeyNotFoundException("Domain not found.");
 
-        if (await db.Domains.AnyAsync(d => d.Name == name) || await db.DomainAliases.AnyAsync(a => a.AliasName == name))
+        if (await db.Domains.IgnoreQueryFilters().AnyAsync(d => d.Name == name) || await db.DomainAliases.AnyAsync(a => a.AliasName == name))
             return null;
 
         var alias = new DomainAlias { DomainId = domainId, AliasName = name, IsActive = true };

@@ -88,7 +88,7 @@ public class UserManagementService : IUserManagementService
     {
         var user = await GetManageableUserAsync(id);
 
-        var ownedDomains = await _db.Domains.CountAsync(d => d.OwnerId == id);
+        var ownedDomains = await _db.Domains.IgnoreQueryFilters().CountAsync(d => d.OwnerId == id);
         if (ownedDomains > 0)
             throw new InvalidOperationException(
                 $"{user.Email} still owns {ownedDomains} domain(s). Delete or reassign them first.");
