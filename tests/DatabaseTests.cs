@@ -176,6 +176,38 @@ public class DatabaseTests
         }
     }
 
+    [Theory]
+    [InlineData("MySQL")]
+    [InlineData("PostgreSQL")]
+    public async Task Export_ThenImportIntoAnotherDatabase_LandsThereNotInTheSource(string engine)
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var inst = await AddGroupAsync(scope, engine);
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
+        var transfer = scope.ServiceProvider.GetRequiredService<IDbTransferService>();
+        var (src, dst) = (NewName(), NewName());
+        foreach (var db in new[] { src, dst })
+            if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+        try
+        {
+            Assert.Null((await editor.ExecuteQueryAsync(inst, src, "CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20))")).Error);
+            await editor.InsertRowAsync(inst, src, "t", new() { ["id"] = "1", ["name"] = "copied" });
+            var export = await transfer.ExportAsync(engine, inst, src);
+            await using (var file = File.OpenRead(export.FilePath))
+                Assert.True((await transfer.ImportAsync(engine, inst, dst, file, export.FileName)).Success);
+            File.Delete(export.FilePath);
+            Assert.Equal("copied", Assert.Single((await editor.GetRowsAsync(inst, dst, "t", 1, 50, null, false, null, null)).Rows)["name"]);
+        }
+        finally
+        {
+            foreach (var db in new[] { src, dst })
+                if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
+                else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+        }
+    }
+
     [Fact]
     public async Task InvalidDatabaseName_IsRefusedBeforeReachingTheServer()
     {

@@ -84,6 +84,17 @@ public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManage
     }
 
     [Fact]
+    public async Task Download_KeepsTheFileNameAsItIs()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        await File.WriteAllTextAsync(Path.Combine(domain.DocumentRoot, "my file&1.txt"), "x");
+
+        var file = Assert.IsType<PhysicalFileResult>(await Controller(sc).Download(domain.Id, "my file&1.txt"));
+        Assert.Equal("my file&1.txt", file.FileDownloadName);
+    }
+
+    [Fact]
     public async Task Upload_OfABlockedExtension_IsRefused_AndNothingIsWritten()
     {
         var (sc, domain) = await DomainAsync();

@@ -52,7 +52,7 @@ public class FileController : ControllerBase
                 return NotFound();
 
             var fileName = System.IO.Path.GetFileName(fullPath);
-            return PhysicalFile(fullPath, "application/octet-stream", System.Uri.EscapeDataString(fileName));
+            return PhysicalFile(fullPath, "application/octet-stream", fileName);
         }
         catch (KeyNotFoundException) { return NotFound(); }
         catch (Exception ex) { return BadRequest(ex.Message); }

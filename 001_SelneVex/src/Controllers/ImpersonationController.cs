@@ -72,7 +72,8 @@ public class ImpersonationController : ControllerBase
         await _eventLog.LogAsync(EventSource.Auth, EventType.Warning,
             $"Impersonation started: {callerId} → {target.Email} ({target.Id}).", userId: callerId);
 
-        return LocalRedirect("/dashboard");
+        // /dashboard is for admins only; other accounts land where sign-in sends them.
+        return LocalRedirect(roles.Contains("Admin") ? "/dashboard" : "/domains");
     }
 
     [HttpGet("/api/impersonate/stop")]

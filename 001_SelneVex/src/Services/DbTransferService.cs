@@ -84,7 +84,8 @@ public class DbTransferService : IDbTransferService
         psi.ArgumentList.Add("--routines");
         psi.ArgumentList.Add("--triggers");
         psi.ArgumentList.Add("--events");
-        psi.ArgumentList.Add("--databases");
+        // The database is named without --databases, so the dump carries no CREATE DATABASE or
+        // USE line and an import lands in the database it is imported into.
         psi.ArgumentList.Add(dbName);
         // The password is passed through the environment rather than the argument list, so it does
         // not appear on the tool's command line. A null password becomes an empty string.
@@ -102,8 +103,11 @@ public class DbTransferService : IDbTransferService
         // --no-password stops pg_dump from prompting. Standard input is also closed below, so the
         // process never waits on it.
         psi.ArgumentList.Add("--no-password");
-        // --create makes the dump include the CREATE DATABASE statement.
-        psi.ArgumentList.Add("--create");
+        // No --create: the dump then has no CREATE DATABASE or \connect line, so an import lands in
+        // the database it is imported into. --clean --if-exists makes it drop each object first, so
+        // the import overwrites (as mysqldump's DROP TABLE IF EXISTS does).
+        psi.ArgumentList.Add("--clean");
+        psi.ArgumentList.Add("--if-exists");
         psi.ArgumentList.Add("-d");
         psi.ArgumentList.Add(uri);
         psi.Environment["PGPASSWORD"] = csb.Password ?? "";

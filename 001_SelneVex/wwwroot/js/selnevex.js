@@ -41,9 +41,10 @@ window.solrovexFileUpload = {
         if (input) input.value = '';
     },
 
-    upload: async function (inputId, domainId, relativePath, dotnetRef) {
+    // names, when given, limits the upload to the picked files of those names.
+    upload: async function (inputId, domainId, relativePath, dotnetRef, names) {
         const input = document.getElementById(inputId);
-        const files = input && input.files ? Array.from(input.files) : [];
+        const files = (input && input.files ? Array.from(input.files) : []).filter(f => !names || names.includes(f.name));
         try {
             let token = '';
             if (files.length > 0) {

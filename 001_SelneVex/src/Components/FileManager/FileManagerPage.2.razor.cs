@@ -439,6 +439,7 @@ public partial class FileManagerPage : ComponentBase, IDisposable
 
         var picked = await JS.InvokeAsync<PickedFile[]>("solrovexFileUpload.listSelected", "solrovex-file-upload-input");
         var rejects = new List<string>();
+        var accepted = new List<string>();
         foreach (var f in picked)
         {
             // Trailing dots and spaces are stripped before the extension check, so a name like
@@ -448,14 +449,18 @@ public partial class FileManagerPage : ComponentBase, IDisposable
             var ext = Path.GetExtension(cleanName).ToLowerInvariant();
             if (_blockedUploadExtensions.Contains(ext)) { rejects.Add($"{f.Name}: extension '{ext}' is blocked"); continue; }
             if (f.Size > _maxUploadBytes) { rejects.Add($"{f.Name}: {FormatSize(f.Size)} exceeds the {FormatSize(_maxUploadBytes)} limit"); continue; }
+            accepted.Add(f.Name);
         }
         if (rejects.Count > 0)
         {
             foreach (var r in rejects) Snackbar.Add(r, Severity.Error);
-            await JS.InvokeVoidAsync("solrovexFileUpload.clearSelection", "solrovex-file-upload-input");
-            // Only when every picked file is rejected does the upload stop; if some pass, the
-            // selection is still cleared and the upload call below reads the input afresh.
-            if (rejects.Count == picked.Length) return;
+            // Only when every picked file is rejected does the upload stop and the selection get
+            // cleared; if some pass, the upload call below sends only the accepted names.
+            if (accepted.Count == 0)
+            {
+                await JS.InvokeVoidAsync("solrovexFileUpload.clearSelection", "solrovex-file-upload-input");
+                return;
+            }
         }
 
         _uploadBusy = true;
@@ -470,7 +475,7 @@ public partial class FileManagerPage : ComponentBase, IDisposable
             // methods; _uploadBusy stays true until OnUploadFinished, or is reset here only when
             // the call fails.
             await JS.InvokeVoidAsync("solrovexFileUpload.upload",
-                "solrovex-file-upload-input", _domainId.Value, _currentPath, _uploadRef);
+                "solrovex-file-upload-input", _domainId.Value, _currentPath, _uploadRef, accepted);
         }
         catch (Exception ex)
         {

@@ -705,13 +705,13 @@ public class HostingEnginePage : ComponentBase
     private static void SeedConfigFromDomain(HostingEngineConfig cfg, Domain d)
     {
         cfg.AppType = d.AppType;
-        if (string.IsNullOrEmpty(cfg.PhpVersion)) cfg.PhpVersion = d.PhpVersion;
+        if (string.IsNullOrEmpty(cfg.PhpVersion)) cfg.PhpVersion = d.PhpVersion ?? string.Empty;
         if (string.IsNullOrEmpty(cfg.DotNetCoreRuntime) && d.AppType == AppType.AspNetCore)
-            cfg.DotNetCoreRuntime = d.RuntimeVersion;
+            cfg.DotNetCoreRuntime = d.RuntimeVersion ?? string.Empty;
         if (string.IsNullOrEmpty(cfg.NodeVersion) && d.AppType == AppType.NodeJs)
-            cfg.NodeVersion = d.RuntimeVersion;
+            cfg.NodeVersion = d.RuntimeVersion ?? string.Empty;
         if (string.IsNullOrEmpty(cfg.DotNetClrVersion) && d.AppType == AppType.AspNet)
-            cfg.DotNetClrVersion = d.RuntimeVersion;
+            cfg.DotNetClrVersion = d.RuntimeVersion ?? string.Empty;
     }
 
     private async Task LoadUserIniAsync()
