@@ -21,6 +21,17 @@ window.solrovexScrollIntoView = function (id) {
     if (el) el.scrollIntoView({ behavior: 'smooth', block: 'start' });
 };
 
+// Live server figures: joins StatsHub (/hubs/stats) and hands each "StatsUpdate" push to the
+// component's [JSInvokable] OnStatsUpdate. The returned handle's stop() leaves the hub.
+window.solrovexStatsHub = {
+    start: function (dotnetRef) {
+        const conn = new signalR.HubConnectionBuilder().withUrl('/hubs/stats').withAutomaticReconnect().build();
+        conn.on('StatsUpdate', data => dotnetRef.invokeMethodAsync('OnStatsUpdate', data));
+        conn.start();
+        return { stop: () => conn.stop() };
+    }
+};
+
 // File manager uploads: a hidden <input type="file"> picked by id, then one POST per file to
 // api/files/upload with the antiforgery token from api/files/csrf. Progress and results go back to
 // the component's [JSInvokable] methods OnUploadProgress, OnUploadResult and OnUploadFinished.
