@@ -57,7 +57,7 @@ public class ConfigurationElement
         set => SetAttributeValue(attributeName, value);
     }
 
-    public object? GetAttributeValue(string attributeName)
+    private object? GetAttributeValue(string attributeName)
     {
         if (!Attributes.TryGetValue(attributeName, out var value)) return null;
         if (value is JsonElement json)
@@ -65,7 +65,7 @@ public class ConfigurationElement
         return value;
     }
 
-    public void SetAttributeValue(string attributeName, object? value)
+    private void SetAttributeValue(string attributeName, object? value)
     {
         if (value is not null && UIntAttributes.Contains(attributeName) && value is IConvertible and not string)
             value = unchecked((uint)Convert.ToInt64(value));
