@@ -33,21 +33,10 @@ public class DomainTests
         {
             s.AddSingleton<IConfiguration>(new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?> { ["Security:EncryptionKeyPath"] = keyPath }).Build());
-            s.AddScoped<IMachineKeyService, WindowsMachineKeyService>();
-            s.AddScoped<EncryptionService>();
             s.AddScoped<ResourceOwnershipService>();
-            s.AddScoped<PathTraversalGuard>();
-            s.AddScoped<InputValidationService>();
-            s.AddScoped<IDomainService, DomainService>();
-            s.AddScoped<IFtpService, FtpService>();
-            s.AddScoped<MailEnableComBridge>();
-            s.AddScoped<IMailService, MailEnableService>();
             s.AddScoped<IDnsService, DnsService>();
             s.AddScoped<IDnsTemplateService, DnsTemplateService>();
-            s.AddScoped<IDbSettingsService, DbSettingsService>();
-            s.AddScoped<IHostedDatabaseService, HostedDatabaseService>();
-            s.AddScoped<IMySqlService, MySqlService>();
-            s.AddScoped<IMsSqlService, MsSqlService>();
+            TestDb.AddDomainServices(s);
             s.AddScoped<IPhpManagerService, PhpManagerService>();
             s.AddScoped<IPythonManagerService, PythonManagerService>();
             s.AddScoped<IHostingEngineService, HostingEngineService>();

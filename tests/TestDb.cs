@@ -47,4 +47,21 @@ public static class TestDb
         services.AddScoped<IEventLogService, EventLogService>();
         return services;
     }
+
+    /// <summary>What DomainService needs besides ownership and DNS, registered as Program.cs does.</summary>
+    public static void AddDomainServices(IServiceCollection s)
+    {
+        s.AddScoped<IMachineKeyService, WindowsMachineKeyService>();
+        s.AddScoped<EncryptionService>();
+        s.AddScoped<PathTraversalGuard>();
+        s.AddScoped<InputValidationService>();
+        s.AddScoped<IDomainService, DomainService>();
+        s.AddScoped<IFtpService, FtpService>();
+        s.AddScoped<MailEnableComBridge>();
+        s.AddScoped<IMailService, MailEnableService>();
+        s.AddScoped<IDbSettingsService, DbSettingsService>();
+        s.AddScoped<IHostedDatabaseService, HostedDatabaseService>();
+        s.AddScoped<IMySqlService, MySqlService>();
+        s.AddScoped<IMsSqlService, MsSqlService>();
+    }
 }
