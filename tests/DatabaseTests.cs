@@ -158,7 +158,10 @@ public class DatabaseTests
         {
             // Through the editor as its Browse and SQL tabs call it.
             Assert.Null((await editor.ExecuteQueryAsync(inst, db, "CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20))")).Error);
-            await editor.InsertRowAsync(inst, db, "t", new() { ["id"] = "1", ["name"] = "kept" });
+            await editor.InsertRowAsync(inst, db, "t", new() { ["id"] = "1", ["name"] = "new" });
+            // The SQL tab's result: an UPDATE's rows affected, a bad statement's server error.
+            Assert.Equal(1, (await editor.ExecuteQueryAsync(inst, db, "UPDATE t SET name = 'kept' WHERE id = 1")).RowsAffected);
+            Assert.Contains("nope", (await editor.ExecuteQueryAsync(inst, db, "SELECT nope FROM t")).Error);
 
             var export = await transfer.ExportAsync(engine, inst, db);
             Assert.Null((await editor.ExecuteQueryAsync(inst, db, "DROP TABLE t")).Error);

@@ -50,11 +50,11 @@ public class HostingServicesTests : IDisposable
         return scope;
     }
 
-    private async Task<Domain> AddDomainAsync(AppType type)
+    private async Task<Domain> AddDomainAsync(AppType type, string? documentRoot = null)
     {
         var name = $"t{Guid.NewGuid():N}.test";
         var domain = new Domain { Name = name, OwnerId = "owner", AppType = type, IisSiteName = name,
-            DocumentRoot = Directory.CreateDirectory(Path.Combine(_dir, "www")).FullName };
+            DocumentRoot = documentRoot ?? Directory.CreateDirectory(Path.Combine(_dir, "www")).FullName };
         await using (var db = _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext())
         {
             db.Domains.Add(domain);
@@ -70,7 +70,8 @@ public class HostingServicesTests : IDisposable
     [Fact]
     public async Task ResavedConfig_UpdatesItsRow_AndTheSiteWebConfig()
     {
-        var domain = await AddDomainAsync(AppType.AspNetCore);
+        // A root as the panel makes them (C:\inetpub\...): off Windows, a relative path that is no URI.
+        var domain = await AddDomainAsync(AppType.AspNetCore, $@"C:\inetpub\{Guid.NewGuid():N}");
         var engine = Scope().GetRequiredService<IHostingEngineService>();
 
         var cfg = await engine.GetConfigAsync(domain.Id);

@@ -930,7 +930,7 @@ public class DbEditorService : IDbEditorService
                         if (rows.Count >= 500) break;
                     }
                     sw.Stop();
-                    return new QueryResult(cols, rows, rows.Count, null, sw.ElapsedMilliseconds);
+                    return new QueryResult(cols, rows, cols.Count > 0 ? rows.Count : r.RecordsAffected, null, sw.ElapsedMilliseconds);
                 }
                 catch { } // non-SELECT / no result set -> report rows affected
                 {
@@ -959,7 +959,7 @@ public class DbEditorService : IDbEditorService
                         if (rows.Count >= 500) break;
                     }
                     sw.Stop();
-                    return new QueryResult(cols, rows, rows.Count, null, sw.ElapsedMilliseconds);
+                    return new QueryResult(cols, rows, cols.Count > 0 ? rows.Count : r.RecordsAffected, null, sw.ElapsedMilliseconds);
                 }
                 catch { }
                 {
@@ -989,7 +989,7 @@ public class DbEditorService : IDbEditorService
                         if (rows.Count >= 500) break;
                     }
                     sw.Stop();
-                    return new QueryResult(cols, rows, rows.Count, null, sw.ElapsedMilliseconds);
+                    return new QueryResult(cols, rows, cols.Count > 0 ? rows.Count : r.RecordsAffected, null, sw.ElapsedMilliseconds);
                 }
                 catch { }
                 {

@@ -42,7 +42,8 @@ namespace SelneVex.Components.Admin
             _listenUrl = AppSettings.GetValue("Urls") ?? "";
 
             // Load Security
-            _captchaEnabled = bool.TryParse(AppSettings.GetValue("Panel:CaptchaEnabled"), out var ce) && ce;
+            // On unless set off: the default AuthController and the login page read.
+            _captchaEnabled = !bool.TryParse(AppSettings.GetValue("Panel:CaptchaEnabled"), out var ce) || ce;
             _enforceHttps = bool.TryParse(AppSettings.GetValue("Security:EnforceHttps"), out var ehttps) && ehttps;
             _hstsMaxAgeDays = int.TryParse(AppSettings.GetValue("Security:HstsMaxAgeDays"), out var hstsD) ? hstsD : 365;
             _sessionTimeoutMinutes = int.TryParse(AppSettings.GetValue("Identity:SessionTimeoutMinutes"), out var sess) ? sess : 480;

@@ -44,6 +44,8 @@ namespace SelneVex.Components.Databases
             try
             {
                 _result = await Editor.ExecuteQueryAsync(InstanceId, DbName, _sql.Trim());
+                // A failed statement comes back in Error, not as an exception.
+                if ((_error = _result.Error) is not null) return;
                 // Remove-then-insert keeps each query once and moves a rerun to the top; history
                 // changes only after the query succeeds, so failed queries are never kept.
                 _history.Remove(_sql.Trim());
