@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
 using SelneVex.Controllers;
 using SelneVex.Data;
 using SelneVex.Jobs;
@@ -26,7 +27,8 @@ public sealed class BackupPanel : PanelFactory
 {
     public BackupPanel() => Environment.SetEnvironmentVariable("SELNEVEX_IIS_STATE", Path.Combine(Dir, "iis-state.json"));
 
-    protected override IEnumerable<(string Key, string Value)> Settings => [("Backup:AllowedDestinationRoots:0", Path.Combine(Dir, "backups"))];
+    protected override IEnumerable<(string Key, string Value)> Settings =>
+        [("Backup:AllowedDestinationRoots:0", Path.Combine(Dir, "backups")), ("Database:SettingsPath", Path.Combine(Dir, "dbsettings.json"))];
 }
 
 /// <summary>
@@ -78,6 +80,39 @@ public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>
         Assert.Equal(h.FilePath, Assert.IsType<PhysicalFileResult>(await Download("owner-1")).FileName);
         // The owner filter on BackupJobs hides another client's history row, so it reads as not found.
         Assert.IsType<NotFoundResult>(await Download("someone-else"));
+    }
+
+    [Fact]
+    public async Task MariaDbBackup_OfADatabaseOnAServerGroup_AsTheDialogSavesIt_DumpsItsRows()
+    {
+        var sp = Scope("owner-5", "Client");
+        var inst = await sp.GetRequiredService<IDbSettingsService>().AddServerGroupAsync(
+            "MySQL", "local MySQL", "127.0.0.1", 3306, false, "selnevex", "SelneVexTest1!", null);
+        var cs = sp.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var my = sp.GetRequiredService<IMySqlService>();
+        var db = "svb" + Guid.NewGuid().ToString("N")[..8];
+        await my.CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+        try
+        {
+            await using (var conn = new MySqlConnection(new MySqlConnectionStringBuilder(cs) { Database = db }.ConnectionString))
+            {
+                await conn.OpenAsync();
+                await new MySqlCommand("CREATE TABLE t (name VARCHAR(20)); INSERT INTO t VALUES ('kept-row')", conn).ExecuteNonQueryAsync();
+            }
+            var backups = sp.GetRequiredService<IBackupService>();
+            var job = await backups.CreateJobAsync(new BackupJob
+            {
+                Name = "db", OwnerId = "owner-5", Schedule = "0 2 * * *", Destination = Path.Combine(panel.Dir, "backups", "db"),
+                Targets = System.Text.Json.JsonSerializer.Serialize(new[] { new BackupTarget { Type = "MySQL", InstanceId = inst, DatabaseName = db } }),
+            });
+
+            await backups.RunNowAsync(job.Id);
+
+            var h = await sp.GetRequiredService<AppDbContext>().BackupHistories.SingleAsync(x => x.BackupJobId == job.Id);
+            Assert.Equal("Success", h.Status);
+            Assert.Contains("kept-row", await File.ReadAllTextAsync(h.FilePath!));
+        }
+        finally { await my.DropDatabaseAsync(inst, db, cs); }
     }
 
     [Fact]

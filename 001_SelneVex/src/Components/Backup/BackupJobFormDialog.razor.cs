@@ -21,6 +21,7 @@ namespace SelneVex.Components.Backup
         [Inject] private IMySqlService MySqlService { get; set; } = null!;
         [Inject] private IDomainService DomainService { get; set; } = null!;
         [Inject] private IBackupService BackupService { get; set; } = null!;
+        [Inject] private IDbInstanceService Instances { get; set; } = null!;
 
         [Parameter] public BackupJob? ExistingJob { get; set; }
 
@@ -39,8 +40,8 @@ namespace SelneVex.Components.Backup
         private string _targets = string.Empty;
         private int _selectedDomainId;
 
-        // Database selection
-        private readonly Dictionary<string, List<string>> _dbLists = DbTypes.ToDictionary(t => t.Item1, _ => new List<string>());
+        // Database selection: each item's value is "instanceId|database", so _targets names both.
+        private readonly Dictionary<string, List<(string Value, string Text)>> _dbLists = DbTypes.ToDictionary(t => t.Item1, _ => new List<(string Value, string Text)>());
         private readonly Dictionary<string, bool> _dbLoading = DbTypes.ToDictionary(t => t.Item1, _ => false);
         private readonly Dictionary<string, string?> _dbLoadErrors = DbTypes.ToDictionary(t => t.Item1, _ => (string?)null);
 
@@ -175,11 +176,14 @@ namespace SelneVex.Components.Backup
                     : _dbLoadErrors[_targetType] ?? "Select the database to back up");
                 b.AddComponentParameter(35, "Value", _targets);
                 b.AddComponentParameter(36, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _targets = v));
+                // The item's text; until the list has loaded, the database name.
+                b.AddComponentParameter(38, "ToStringFunc", new Func<string, string>(v =>
+                    _dbLists[_targetType].FirstOrDefault(d => d.Value == v).Text ?? v[(v.IndexOf('|') + 1)..]));
                 b.AddAttribute(37, "ChildContent", (RenderFragment)(items =>
                 {
-                    foreach (var dbName in _dbLists[_targetType])
+                    foreach (var (value, text) in _dbLists[_targetType])
                     {
-                        AddSelectItem(items, 0, dbName, dbName);
+                        AddSelectItem(items, 0, value, text);
                     }
                 }));
                 b.CloseComponent();
@@ -397,14 +401,35 @@ namespace SelneVex.Components.Backup
             StateHasChanged();
             try
             {
-                _dbLists[type] = type switch
+                var instances = type switch
                 {
-                    "MySQL" => (await MySqlService.GetDatabasesAsync("mysql_default")).Select(d => d.Name).ToList(),
-                    "MSSQL" => (await MsSqlService.GetDatabasesAsync("mssql_default")).Select(d => d.Name).ToList(),
-                    "PostgreSQL" => (await PostgreSqlService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
-                    "MongoDB" => (await MongoDbService.GetDatabasesAsync()).Select(d => d.Name).ToList(),
-                    _ => new List<string>(),
+                    "MySQL" => await Instances.GetMySqlInstancesAsync(),
+                    "MSSQL" => await Instances.GetMsSqlInstancesAsync(),
+                    "PostgreSQL" => await Instances.GetPostgreSqlInstancesAsync(),
+                    "MongoDB" => await Instances.GetMongoDbInstancesAsync(),
+                    _ => new List<DbInstance>(),
                 };
+                // Every instance the panel knows for the engine, each reached with its own
+                // connection string as the Databases page does; one that cannot answer is skipped.
+                var errors = new List<string>();
+                foreach (var inst in instances)
+                {
+                    try
+                    {
+                        var cs = Instances.BuildConnectionString(inst.Id);
+                        var names = type switch
+                        {
+                            "MySQL" => (await MySqlService.GetDatabasesAsync(inst.Id, cs)).Select(d => d.Name),
+                            "MSSQL" => (await MsSqlService.GetDatabasesAsync(inst.Id, cs)).Select(d => d.Name),
+                            "PostgreSQL" => (await PostgreSqlService.GetDatabasesAsync(cs, inst.Id)).Select(d => d.Name),
+                            _ => (await MongoDbService.GetDatabasesAsync(cs, inst.Id)).Select(d => d.Name),
+                        };
+                        _dbLists[type].AddRange(names.Select(n => ($"{inst.Id}|{n}", $"{n} ({inst.DisplayName})")));
+                    }
+                    catch (Exception ex) { errors.Add($"{inst.DisplayName}: {ex.Message}"); }
+                }
+                if (_dbLists[type].Count == 0 && errors.Count > 0)
+                    throw new InvalidOperationException(string.Join("; ", errors));
                 _dbLoadErrors[type] = null;
             }
             catch (Exception ex)
@@ -458,7 +483,7 @@ namespace SelneVex.Components.Backup
                     }
                     else
                     {
-                        _targets = first.DatabaseName ?? "";
+                        _targets = $"{first.InstanceId}|{first.DatabaseName}";
                     }
                 }
             }
@@ -521,7 +546,8 @@ namespace SelneVex.Components.Backup
                     return false;
                 }
                 _model.DomainId = null;
-                var target = new BackupTarget { Type = _targetType, DatabaseName = _targets };
+                var sep = _targets.IndexOf('|');
+                var target = new BackupTarget { Type = _targetType, InstanceId = _targets[..sep], DatabaseName = _targets[(sep + 1)..] };
                 _model.Targets = JsonSerializer.Serialize(new[] { target });
             }
 
