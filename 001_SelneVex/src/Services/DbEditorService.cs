@@ -932,7 +932,7 @@ public class DbEditorService : IDbEditorService
                     sw.Stop();
                     return new QueryResult(cols, rows, cols.Count > 0 ? rows.Count : r.RecordsAffected, null, sw.ElapsedMilliseconds);
                 }
-                catch { } // non-SELECT / no result set -> report rows affected
+                catch { } // the reader failed: run it once as a non-query, whose failure reaches Error
                 {
                     await using var cmd2 = new MySqlCommand(sql, conn) { CommandTimeout = 30 };
                     var affected = await cmd2.ExecuteNonQueryAsync();
