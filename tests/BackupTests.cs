@@ -34,7 +34,7 @@ public sealed class BackupPanel : PanelFactory
 /// <summary>
 /// Backups, cron jobs, notifications and the recurring jobs, through the panel's own container.
 /// In the IisState collection: the jobs reach the IIS stand-in, and the panel's Hangfire sets
-/// JobStorage.Current, which DomainTests reads.
+/// JobStorage.Current, which DomainTests and FileManagerTests read.
 /// </summary>
 [Collection("IisState")]
 public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>

@@ -18,8 +18,10 @@ public sealed class FileManagerPanel : PanelFactory;
 
 /// <summary>
 /// api/files upload and download through FileController, and FTP accounts through FtpService, each
-/// resolved from the panel's own container.
+/// resolved from the panel's own container. In the IisState collection: the upload test reads
+/// JobStorage.Current, which every panel start and DomainTests set.
 /// </summary>
+[Collection("IisState")]
 public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManagerPanel>
 {
     private async Task<(IServiceScope sc, Domain domain)> DomainAsync()
