@@ -219,7 +219,7 @@ public class DbEditorPage : ComponentBase
 
             b.OpenComponent<MudExpansionPanels>(46);
             b.AddComponentParameter(47, "Dense", true);
-            b.AddComponentParameter(48, "DisableBorders", "true");
+            b.AddComponentParameter(48, "Outlined", false);
             b.AddAttribute(49, "ChildContent", (RenderFragment)RenderProcedures);
             b.CloseComponent();
         }
