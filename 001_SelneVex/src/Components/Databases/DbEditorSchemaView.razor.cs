@@ -91,7 +91,7 @@ public class DbEditorSchemaView : ComponentBase
     {
         builder.OpenComponent<MudExpansionPanel>(0);
         builder.AddComponentParameter(1, "Text", $"Columns ({_columns.Count})");
-        builder.AddComponentParameter(2, "IsInitiallyExpanded", "true");
+        builder.AddComponentParameter(2, "Expanded", true);
         builder.AddComponentParameter(3, "ChildContent", (RenderFragment)(content =>
         {
             AddToolbarButton(content, "Add Column", OpenAddColumnAsync);
@@ -230,10 +230,10 @@ public class DbEditorSchemaView : ComponentBase
     {
         builder.OpenComponent<MudDialog>(100);
         builder.AddComponentParameter(101, "Options", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
-        // Visibility is two-way. IsVisibleChanged writes the flag back when the dialog closes
+        // Visibility is two-way. VisibleChanged writes the flag back when the dialog closes
         // itself, keeping _showAddColumn in step with what is on screen.
-        builder.AddComponentParameter(102, "IsVisible", _showAddColumn);
-        builder.AddComponentParameter(103, "IsVisibleChanged", EventCallback.Factory.Create<bool>(this, v => _showAddColumn = v));
+        builder.AddComponentParameter(102, "Visible", _showAddColumn);
+        builder.AddComponentParameter(103, "VisibleChanged", EventCallback.Factory.Create<bool>(this, v => _showAddColumn = v));
         builder.AddComponentParameter(104, "TitleContent", DialogTitle("Add Column"));
         builder.AddComponentParameter(105, "DialogContent", (RenderFragment)(content => AddGrid(content, grid =>
         {
@@ -253,8 +253,8 @@ public class DbEditorSchemaView : ComponentBase
     {
         builder.OpenComponent<MudDialog>(110);
         builder.AddComponentParameter(111, "Options", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
-        builder.AddComponentParameter(112, "IsVisible", _showAddIndex);
-        builder.AddComponentParameter(113, "IsVisibleChanged", EventCallback.Factory.Create<bool>(this, v => _showAddIndex = v));
+        builder.AddComponentParameter(112, "Visible", _showAddIndex);
+        builder.AddComponentParameter(113, "VisibleChanged", EventCallback.Factory.Create<bool>(this, v => _showAddIndex = v));
         builder.AddComponentParameter(114, "TitleContent", DialogTitle("Add Index"));
         builder.AddComponentParameter(115, "DialogContent", (RenderFragment)(content => AddGrid(content, grid =>
         {
@@ -430,7 +430,7 @@ public class DbEditorSchemaView : ComponentBase
         b.OpenComponent<MudTextField<string>>(0);
         b.AddComponentParameter(1, "Label", label);
         b.AddComponentParameter(2, "Variant", Variant.Outlined);
-        b.AddComponentParameter(3, "DisableUnderLine", "true");
+        b.AddComponentParameter(3, "Underline", false);
         if (placeholder != null)
             b.AddComponentParameter(4, "Placeholder", placeholder);
         b.AddComponentParameter(5, "Value", value);
