@@ -47,6 +47,10 @@ public class MongoDbEditorPage : ComponentBase
     /// Null while inserting; for an edit it holds the string form of the edited document's "_id".
     /// </summary>
     private string? _editDocId;
+    /// <summary>
+    /// The original "_id" value of the edited document, kept with its BSON type.
+    /// </summary>
+    private BsonValue _editDocIdValue = BsonNull.Value;
     private string _docJson = "{}";
 
     private IMongoDatabase? _mongoDb;
@@ -734,6 +738,7 @@ public class MongoDbEditorPage : ComponentBase
         // The id is captured here and passed both to the dialog and to the save, so the replace
         // targets the row that was clicked.
         _editDocId = doc["_id"]?.ToString();
+        _editDocIdValue = doc["_id"];
         _docJson = doc.ToJson(new MongoDB.Bson.IO.JsonWriterSettings { Indent = true });
         var parameters = new DialogParameters<MongoDocEditorDialog>
         {
@@ -766,11 +771,11 @@ public class MongoDbEditorPage : ComponentBase
             }
             else
             {
-                // The filter uses the id string taken when the dialog opened, converted back with
-                // BsonObjectId.Create. The same value is written into the replacement so the
+                // The filter uses the original "_id" value taken when the dialog opened, with its
+                // BSON type kept. The same value is written into the replacement so the
                 // document keeps its id whatever the edited JSON says.
-                var filter = Builders<BsonDocument>.Filter.Eq("_id", BsonObjectId.Create(editDocId));
-                newDoc["_id"] = BsonObjectId.Create(editDocId);
+                var filter = Builders<BsonDocument>.Filter.Eq("_id", _editDocIdValue);
+                newDoc["_id"] = _editDocIdValue;
                 // IsUpsert is false, so if the document was deleted in the meantime nothing is
                 // written.
                 await collection.ReplaceOneAsync(filter, newDoc, new ReplaceOptions { IsUpsert = false });
