@@ -23,6 +23,7 @@ public class MongoDbTab : ComponentBase
     private List<MongoDatabase> _databases = new();
     private List<MongoDbUser> _users = new();
     private bool _loading = true;
+    private int _loadVersion;
     private bool _connOk = false;
     private string _serverVersion = "";
     private bool _showCreateUser = false;
@@ -67,6 +68,7 @@ public class MongoDbTab : ComponentBase
     private async Task OnInstanceChangedAsync(DbInstance? inst)
     {
         _selectedInstance = inst;
+        CloseCollections();
         await LoadAsync();
     }
 
@@ -90,14 +92,23 @@ public class MongoDbTab : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
+        var cs = SelectedCs;
+        var instId = _selectedInstance?.Id;
         try
         {
             // The three calls run in sequence and any failure jumps to the catch, so a partial
             // load never leaves stale lists beside a true connection flag.
-            _databases = await Mongo.GetDatabasesAsync(SelectedCs, _selectedInstance?.Id);
-            _users     = await Mongo.GetUsersAsync(SelectedCs, _selectedInstance?.Id);
-            _serverVersion = await Mongo.GetServerVersionAsync(SelectedCs);
+            var databases = await Mongo.GetDatabasesAsync(cs, instId);
+            var users     = await Mongo.GetUsersAsync(cs, instId);
+            var serverVersion = await Mongo.GetServerVersionAsync(cs);
+            // A load overtaken by a later one, such as after another instance was picked, leaves
+            // the lists and the flag to that later load.
+            if (version != _loadVersion) return;
+            _databases = databases;
+            _users     = users;
+            _serverVersion = serverVersion;
             _connOk = true;
             // Keeps the create-user form's database choice valid after a reload: if the chosen
             // database has vanished (for example, it was just dropped), fall back to the first
@@ -110,6 +121,7 @@ public class MongoDbTab : ComponentBase
             // On failure every list and the version are cleared together; the render then shows
             // the connection alert instead of tables, because it keys off _connOk with _loading
             // false.
+            if (version != _loadVersion) return;
             _connOk = false;
             _databases = new();
             _users = new();
@@ -119,16 +131,19 @@ public class MongoDbTab : ComponentBase
         finally
         {
             // Cleared in finally so the progress bar never sticks after an exception.
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 
     private async Task TestConnAsync()
     {
         var ok = await Mongo.TestConnectionAsync(SelectedCs);
+        // A success after a failed state reloads the lists before the tables show.
+        var wasOk = _connOk;
         _connOk = ok;
         Snackbar.Add(ok ? "MongoDB connection OK." : "MongoDB connection FAILED.",
             ok ? Severity.Success : Severity.Error);
+        if (ok && !wasOk) await LoadAsync();
     }
 
     private async Task OpenCreateDbAsync()
