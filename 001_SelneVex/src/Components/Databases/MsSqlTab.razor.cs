@@ -20,6 +20,7 @@ public class MsSqlTab : ComponentBase
     private List<MsSqlDatabase> _databases = [];
     private List<MsSqlLogin> _logins = [];
     private bool _loading = true;
+    private int _loadVersion;
     private bool _connOk;
     private string _serverVersion = "";
 
@@ -387,7 +388,9 @@ public class MsSqlTab : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
+        var instId = InstId;
         // The connection string is built only when an instance is selected. Otherwise null goes to
         // the service together with the "mssql_default" id, and the service decides what null
         // means.
@@ -397,30 +400,37 @@ public class MsSqlTab : ComponentBase
         // empties the databases that had already loaded.
         try
         {
-            _databases = await MsSql.GetDatabasesAsync(InstId, cs);
-            _logins = await MsSql.GetLoginsAsync(InstId, cs);
-            _serverVersion = await MsSql.GetServerVersionAsync(cs);
+            var databases = await MsSql.GetDatabasesAsync(instId, cs);
+            var logins = await MsSql.GetLoginsAsync(instId, cs);
+            var serverVersion = await MsSql.GetServerVersionAsync(cs);
+            if (version != _loadVersion) return;
+            _databases = databases;
+            _logins = logins;
+            _serverVersion = serverVersion;
             _connOk = true;
         }
         catch
         {
+            if (version != _loadVersion) return;
             _connOk = false;
             _databases = [];
             _logins = [];
             _serverVersion = "";
         }
-        finally { _loading = false; }
+        finally { if (version == _loadVersion) _loading = false; }
     }
 
     private async Task TestConnAsync()
     {
         var cs = _selectedInstance is not null ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
         var ok = await MsSql.TestConnectionAsync(cs);
-        // A successful test only changes the chips and the button state. It does not reload, so
-        // the tables stay hidden until something calls LoadAsync. A failed test hides the tables
-        // on the next render, but the old _databases and _logins are kept.
+        // A successful test after a failed state reloads the lists before the tables show. A
+        // failed test hides the tables on the next render, but the old _databases and _logins
+        // are kept.
+        var wasOk = _connOk;
         _connOk = ok;
         Snackbar.Add(ok ? "MSSQL connection OK." : "MSSQL connection FAILED.", ok ? Severity.Success : Severity.Error);
+        if (ok && !wasOk) { await LoadAsync(); }
     }
 
     private async Task OpenTransferAsync(string dbName)
