@@ -357,6 +357,7 @@ public class DnsManagerPage : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _selectedZone = null;
         _records      = null;
         if (_domainId <= 0) return;
@@ -378,14 +379,18 @@ public class DnsManagerPage : ComponentBase
 
             // Zones are fetched in full and matched by DomainId. The first match is used.
             var zones = await DnsService.GetZonesAsync();
-            var zone  = zones.FirstOrDefault(z => z.DomainId == _domainId);
+            if (version != _loadVersion) return;
+            var zone  = zones.FirstOrDefault(z => z.DomainId == domain.Id);
 
             // Auto-create zone if it doesn't exist
             zone ??= await DnsService.CreateZoneAsync(domain.Id, domain.Name, domain.OwnerId, true);
+            if (version != _loadVersion) return;
             _selectedZone = zone;
             // This reads the records only after _selectedZone is set, so a failure here leaves the
             // zone shown with _records null, which shows the spinner.
-            _records      = await DnsService.GetRecordsAsync(_selectedZone.Id);
+            var records   = await DnsService.GetRecordsAsync(zone.Id);
+            if (version != _loadVersion) return;
+            _records      = records;
         }
         catch (Exception ex)
         {
@@ -393,7 +398,7 @@ public class DnsManagerPage : ComponentBase
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 
@@ -527,5 +532,6 @@ public class DnsManagerPage : ComponentBase
     /// </summary>
     private int               _domainId;
     private bool              _loading;
+    private int               _loadVersion;
     private bool              _applyingTemplate;
 }
