@@ -22,6 +22,7 @@ namespace SelneVex.Components.Domains
         [Parameter] public string UserName { get; set; } = string.Empty;
 
         private bool _loading = true;
+        private bool _loadFailed;
         private List<Domain> _clientDomains = new();
         private HashSet<int>  _selected     = new();
 
@@ -111,9 +112,9 @@ namespace SelneVex.Components.Domains
                 actions.AddComponentParameter(42, "Variant", Variant.Filled);
                 actions.AddComponentParameter(43, "Color", Color.Primary);
                 actions.AddComponentParameter(44, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
-                // Save is disabled only while loading. After a failed load it still sends whatever
-                // is in _selected.
-                actions.AddComponentParameter(45, "Disabled", _loading);
+                // Save is disabled while loading and after a failed load, so an incomplete
+                // selection is never sent.
+                actions.AddComponentParameter(45, "Disabled", _loading || _loadFailed);
                 actions.AddAttribute(46, "ChildContent", (RenderFragment)(b => b.AddContent(47, "Save")));
                 actions.CloseComponent();
             }));
@@ -141,7 +142,7 @@ namespace SelneVex.Components.Domains
                 if (detail != null)
                     _selected = detail.AssignedDomains.Select(d => d.Id).ToHashSet();
             }
-            catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
+            catch (Exception ex) { _loadFailed = true; Snackbar.Add(ex.Message, Severity.Error); }
             finally { _loading = false; }
         }
 
