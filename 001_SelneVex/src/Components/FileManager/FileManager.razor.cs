@@ -309,9 +309,15 @@ public partial class FileManagerPage : ComponentBase, IDisposable
         }
     }
 
+    // True when LoadAcl would have listed this identity in the dialog for the given pool.
+    private static bool ShownInDialog(string identity, string appPoolIdentity) =>
+        string.IsNullOrEmpty(appPoolIdentity)
+        || identity.Equals(appPoolIdentity, StringComparison.OrdinalIgnoreCase);
+
     private async Task SavePermissionsAsync()
     {
         _permsSaving = true;
+        var appPoolIdentity = GetAppPoolIdentity();
         try
         {
             if (_permsIsDir)
@@ -319,14 +325,15 @@ public partial class FileManagerPage : ComponentBase, IDisposable
                 var dirInfo  = new DirectoryInfo(_permsEntryPath);
                 var security = dirInfo.GetAccessControl();
 
-                // Remove all explicitly configured (non-inherited) rules
+                // Remove the explicitly configured (non-inherited) rules that the dialog showed
                 foreach (System.Security.AccessControl.FileSystemAccessRule existing
-                    in security.GetAccessRules(true, false, typeof(System.Security.Principal.SecurityIdentifier)))
-                    security.RemoveAccessRule(existing);
+                    in security.GetAccessRules(true, false, typeof(System.Security.Principal.NTAccount)))
+                    if (ShownInDialog(existing.IdentityReference.Value, appPoolIdentity))
+                        security.RemoveAccessRule(existing);
 
                 // Only explicit rules were removed just above; inherited ones stay. The dialog's
-                // rows then become the complete explicit set, so any explicit rule for a principal
-                // not listed (including ones filtered out in LoadAcl) is dropped. Nothing reaches
+                // rows then replace the shown explicit rules, so a shown rule no longer listed is
+                // dropped, while rules filtered out in LoadAcl are kept. Nothing reaches
                 // disk until SetAccessControl, so if BuildRule throws partway through, the ACL on
                 // disk is unchanged.
                 foreach (var entry in _permsAcl)
@@ -342,8 +349,9 @@ public partial class FileManagerPage : ComponentBase, IDisposable
                 var security = fileInfo.GetAccessControl();
 
                 foreach (System.Security.AccessControl.FileSystemAccessRule existing
-                    in security.GetAccessRules(true, false, typeof(System.Security.Principal.SecurityIdentifier)))
-                    security.RemoveAccessRule(existing);
+                    in security.GetAccessRules(true, false, typeof(System.Security.Principal.NTAccount)))
+                    if (ShownInDialog(existing.IdentityReference.Value, appPoolIdentity))
+                        security.RemoveAccessRule(existing);
 
                 // This replaces the file's explicit rules in the same way as the directory branch,
                 // with no inheritance flags.
