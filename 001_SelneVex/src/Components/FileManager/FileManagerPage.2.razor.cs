@@ -41,6 +41,7 @@ public partial class FileManagerPage : ComponentBase, IDisposable
         // the upload checks treat as "nothing selected".
         _basePath = string.IsNullOrWhiteSpace(root) ? null! : root;
         _homeLabel = d?.Name ?? "root";
+        _clipboard = null;
         _manualPath = string.Empty;
         _currentPath = string.Empty;
         _selectedItems.Clear();
@@ -60,6 +61,7 @@ public partial class FileManagerPage : ComponentBase, IDisposable
         // Setting _basePath here replaces the domain root as the base for every later file
         // operation until another domain is chosen.
         _basePath = _manualPath.Trim();
+        _clipboard = null;
         _currentPath = string.Empty;
         _selectedItems.Clear();
         _searchResults = null;
@@ -429,13 +431,14 @@ public partial class FileManagerPage : ComponentBase, IDisposable
             Snackbar.Add("Select a domain first.", Severity.Warning);
             return;
         }
+        if (IsCustomBasePath()) { Snackbar.Add("Upload is only available inside the domain's document root.", Severity.Warning); return; }
         await JS.InvokeVoidAsync("solrovexFileUpload.trigger", "solrovex-file-upload-input");
     }
 
     // Called when the hidden file input reports a new selection.
     private async Task OnUploadInputChangedAsync()
     {
-        if (_domainId is null or 0 || _basePath == null) return;
+        if (_domainId is null or 0 || _basePath == null || IsCustomBasePath()) return;
 
         var picked = await JS.InvokeAsync<PickedFile[]>("solrovexFileUpload.listSelected", "solrovex-file-upload-input");
         var rejects = new List<string>();
@@ -528,6 +531,7 @@ public partial class FileManagerPage : ComponentBase, IDisposable
 
     private async Task DownloadFile(string name)
     {
+        if (IsCustomBasePath()) { Snackbar.Add("Download is only available inside the domain's document root.", Severity.Warning); return; }
         // The relative path is escaped so slashes, spaces and "&" survive as one query value.
         var rel = Uri.EscapeDataString(Join(_currentPath, name));
         // DomainId via Query-String
@@ -538,6 +542,8 @@ public partial class FileManagerPage : ComponentBase, IDisposable
     // ── Hilfsmethoden ─────────────────────────────────────────────────────
 
     private static string Join(string folder, string name) => string.IsNullOrEmpty(folder) ? name : $"{folder}/{name}";
+
+    private bool IsCustomBasePath() => _basePath != _domains.FirstOrDefault(d => d.Id == _domainId)?.DocumentRoot;
 
     private static string FormatSize(long bytes)
     {
