@@ -201,17 +201,29 @@ public class ServicesPage : ComponentBase, IDisposable
         // by the renderer.
         _ = Task.Run(async () =>
         {
-            var catalog = await SoftwareInstaller.GetCatalogAsync();
-            await InvokeAsync(async () =>
+            try
             {
-                _families = BuildFamilies(catalog);
-                await RefreshServicesAsync();
-                // RefreshServicesAsync returns early when the catalog yields no families and
-                // leaves _services null. This turns the spinner into the empty-table message in
-                // that case.
-                _services ??= new List<ManagedService>();
-                StateHasChanged();
-            });
+                var catalog = await SoftwareInstaller.GetCatalogAsync();
+                await InvokeAsync(async () =>
+                {
+                    _families = BuildFamilies(catalog);
+                    await RefreshServicesAsync();
+                    // RefreshServicesAsync returns early when the catalog yields no families and
+                    // leaves _services null. This turns the spinner into the empty-table message in
+                    // that case.
+                    _services ??= new List<ManagedService>();
+                    StateHasChanged();
+                });
+            }
+            catch (Exception ex)
+            {
+                await InvokeAsync(() =>
+                {
+                    Snackbar.Add($"Error loading services: {ex.Message}", MudBlazor.Severity.Error);
+                    _services ??= new List<ManagedService>();
+                    StateHasChanged();
+                });
+            }
         });
         // The first tick comes 10 seconds after init, then every 10 seconds. Timer callbacks run
         // on the thread pool, so they go through InvokeAsync. Ticks that arrive before the catalog
