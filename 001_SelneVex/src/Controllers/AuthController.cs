@@ -234,7 +234,6 @@ public class AuthController : ControllerBase
     public async Task<IActionResult> Impersonate(string userId)
     {
         var currentUserId = User.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
-        var currentRole = User.FindFirstValue(System.Security.Claims.ClaimTypes.Role) ?? "";
         var isImpersonating = User.FindFirstValue("IsImpersonation") == "true";
 
         if (isImpersonating)
@@ -245,7 +244,7 @@ public class AuthController : ControllerBase
         if (!target.IsActive) return StatusCode(403, "Target user is suspended.");
 
         // Resellers can only impersonate their own clients
-        if (currentRole == "Reseller")
+        if (!User.IsInRole("Admin"))
         {
             if (target.ResellerId != currentUserId)
                 return StatusCode(403, "You can only impersonate your own clients.");
