@@ -39,10 +39,23 @@ public class DependencyAuditJob
             await Task.WhenAll(stdOutTask, stdErrTask);
             await proc.WaitForExitAsync();
 
+            if (proc.ExitCode != 0)
+            {
+                string error = stdErrTask.Result;
+                await _eventLog.LogAsync(
+                    EventSource.DependencyAudit, EventType.Error,
+                    $"Dependency audit failed (exit code {proc.ExitCode}):\n" + error,
+                    null);
+
+                await _notifications.SendAlertAsync(
+                    "SelneVex Dependency Audit",
+                    $"Dependency audit failed (exit code {proc.ExitCode}):\n" + error);
+                return;
+            }
+
             string output = stdOutTask.Result;
 
-            // A plain substring test: any occurrence of "Critical" or "High" in the output counts,
-            // whatever the exit code.
+            // A plain substring test: any occurrence of "Critical" or "High" in the output counts.
             bool hasCriticalOrHigh = output.Contains("Critical") || output.Contains("High");
 
             if (hasCriticalOrHigh)
