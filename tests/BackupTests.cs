@@ -155,8 +155,15 @@ public class BackupTests(BackupPanel panel) : IClassFixture<BackupPanel>
         await sp.GetRequiredService<EventLogRetentionJob>().ExecuteAsync();
 
         Assert.Equal(["new " + marker], await db.EventLogs.AsNoTracking().Where(e => e.Message.Contains(marker)).Select(e => e.Message).ToListAsync());
-        var csv = await File.ReadAllTextAsync(Path.Combine(@"C:\selnevex.com\data\logs\archive", $"eventlog-{DateTime.UtcNow.AddDays(-90):yyyyMMdd}.csv"));
-        Assert.Contains($"\"old \"\"{marker}\"", csv);
+        var csv = Path.Combine(@"C:\selnevex.com\data\logs\archive", $"eventlog-{DateTime.UtcNow.AddDays(-90):yyyyMMdd}.csv");
+        Assert.Contains($"\"old \"\"{marker}\"", await File.ReadAllTextAsync(csv));
+
+        // A second run on the same day adds to that archive and keeps what the first one wrote.
+        db.EventLogs.Add(new EventLog { Timestamp = DateTime.UtcNow.AddDays(-200), Source = EventSource.System, EventType = EventType.Info, Message = "older " + marker });
+        await db.SaveChangesAsync();
+        await sp.GetRequiredService<EventLogRetentionJob>().ExecuteAsync();
+        Assert.Contains($"\"old \"\"{marker}\"", await File.ReadAllTextAsync(csv));
+        Assert.Contains($"\"older {marker}\"", await File.ReadAllTextAsync(csv));
     }
 
     [Theory]

@@ -30,7 +30,7 @@ public class EventLogRetentionJob
         string archiveDir    = @"C:\selnevex.com\data\logs\archive";
         Directory.CreateDirectory(archiveDir);
         // The file is named after the cutoff date, e.g. cutoff 2-Mar yields eventlog-…0302.csv. A
-        // second run on the same day overwrites that file on its first batch.
+        // second run on the same day appends to that file.
         string archivePath   = Path.Combine(archiveDir, $"eventlog-{cutoff:yyyyMMdd}.csv");
 
         int totalDeleted = 0;
@@ -47,8 +47,9 @@ public class EventLogRetentionJob
 
             if (batch.Count == 0) break;
 
-            // The first batch creates the file with a header, and later batches append to it.
-            await WriteCsvAsync(archivePath, batch, append: totalDeleted > 0);
+            // The first batch creates the file with a header unless it already exists, and later
+            // batches append to it.
+            await WriteCsvAsync(archivePath, batch, append: totalDeleted > 0 || File.Exists(archivePath));
             _db.EventLogs.RemoveRange(batch);
             await _db.SaveChangesAsync();
             totalDeleted += batch.Count;
