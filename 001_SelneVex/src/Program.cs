@@ -573,8 +573,8 @@ static void TryDeleteStartupHangfireFile(string file)
             System.IO.File.Delete(file);
             return;
         }
-        catch (System.IO.IOException) when (attempt < 4) { System.Threading.Thread.Sleep(200); }
-        catch (UnauthorizedAccessException) when (attempt < 4) { System.Threading.Thread.Sleep(200); }
+        catch (System.IO.IOException) { if (attempt < 4) System.Threading.Thread.Sleep(200); }
+        catch (UnauthorizedAccessException) { if (attempt < 4) System.Threading.Thread.Sleep(200); }
     }
 
     // Still locked — rename it instead, which Windows allows even while the
