@@ -248,13 +248,13 @@ public class BackupService : IBackupService
             var targets = JsonSerializer.Deserialize<List<BackupTarget>>(job.Targets) ?? new List<BackupTarget>();
             string? lastFile = null;
             long totalSize = 0;
+            var targetIndex = 0;
 
             foreach (var target in targets)
             {
-                // The timestamp has one-second resolution and is recomputed per target, so two
-                // targets finishing in the same second share a name; the zip branch then throws
-                // because the file exists, while the dump branch overwrites it.
-                var ts = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
+                // The timestamp has one-second resolution and is recomputed per target, so the
+                // target's position in the list is appended to keep each file name distinct.
+                var ts = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss") + "_" + targetIndex++;
                 // Every character other than letters, digits, underscore and hyphen becomes "_",
                 // e.g. "Site A/Daily" gives "Site_A_Daily", so the job name cannot add path
                 // segments to the archive name.
@@ -347,13 +347,13 @@ public class BackupService : IBackupService
                 && lastFile != null && !string.IsNullOrEmpty(job.FtpHost))
             {
                 var ftpPassword = _encryption.DecryptNullable(job.FtpPasswordEncrypted) ?? string.Empty;
-                // An explicit FtpPort always wins; otherwise 990 with SSL and 21 without. The
-                // encryption mode is then set to Explicit, which negotiates TLS on the control
-                // connection after connect.
+                // An explicit FtpPort always wins; otherwise 990 with SSL and 21 without. With an
+                // explicit port the encryption mode is Explicit, which negotiates TLS on the control
+                // connection after connect; the default 990 uses Implicit TLS.
                 var ftpPort = job.FtpPort ?? (job.FtpUseSsl ? 990 : 21);
                 var ftp = new AsyncFtpClient(job.FtpHost, job.FtpUsername ?? "anonymous", ftpPassword, ftpPort);
                 if (job.FtpUseSsl)
-                    ftp.Config.EncryptionMode = FtpEncryptionMode.Explicit;
+                    ftp.Config.EncryptionMode = job.FtpPort == null ? FtpEncryptionMode.Implicit : FtpEncryptionMode.Explicit;
                 await ftp.Connect();
                 try
                 {
