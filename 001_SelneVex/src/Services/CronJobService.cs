@@ -260,8 +260,13 @@ namespace SelneVex.Services
                         4 => DaysOfTheWeek.Thursday,
                         5 => DaysOfTheWeek.Friday,
                         6 => DaysOfTheWeek.Saturday,
+                        7 => DaysOfTheWeek.Sunday,
                         _ => DaysOfTheWeek.AllDays,
                     };
+                }
+                else
+                {
+                    days = ParseDaysOfWeek(dayOfWeek);
                 }
                 return new WeeklyTrigger(days, 1)
                 {
@@ -280,8 +285,38 @@ namespace SelneVex.Services
                 };
             }
 
+            // Monthly: MM HH DOM MON *
+            if (dayOfWeek == "*" && int.TryParse(dayOfMonth, out int dom) && dom >= 1 && dom <= 31 &&
+                int.TryParse(hour, out int mh) && int.TryParse(minute, out int mm) &&
+                (month == "*" || (int.TryParse(month, out int mon) && mon >= 1 && mon <= 12)))
+            {
+                var months = month == "*" ? MonthsOfTheYear.AllMonths : (MonthsOfTheYear)(1 << (int.Parse(month) - 1));
+                return new MonthlyTrigger(dom, months)
+                {
+                    StartBoundary = DateTime.Now.Date.AddHours(mh).AddMinutes(mm)
+                };
+            }
+
             // Fallback: daily at midnight
             return new DailyTrigger(1) { StartBoundary = DateTime.Now.Date };
+        }
+
+        private static DaysOfTheWeek ParseDaysOfWeek(string field)
+        {
+            DaysOfTheWeek days = 0;
+            foreach (var item in field.Split(','))
+            {
+                var range = item.Split('-');
+                if (!int.TryParse(range[0], out int from)) return DaysOfTheWeek.AllDays;
+                int to = from;
+                if (range.Length > 1 && !int.TryParse(range[1], out to)) return DaysOfTheWeek.AllDays;
+                if (from < 0 || to > 7) return DaysOfTheWeek.AllDays;
+                for (int d = from; d <= to; d++)
+                {
+                    days |= (DaysOfTheWeek)(1 << (d % 7));
+                }
+            }
+            return days == 0 ? DaysOfTheWeek.AllDays : days;
         }
 
         private static void ParseCommand(string command, out string exe, out string args)
