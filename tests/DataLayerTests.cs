@@ -32,6 +32,15 @@ public class DataLayerTests
         Assert.Equal((admin.Id, admin.SecurityStamp), (after.Id, after.SecurityStamp));
         Assert.Equal(4, db.Roles.Count());
         Assert.Single(db.HostingPlans.ToList());
+
+        // The seeded admin is kept once its password changed, even with another admin beside it.
+        await users.ChangePasswordAsync(after, "Admin@SelneVex1!", "Changed@Pass123!");
+        var other = new AppUser { UserName = "second@localhost", Email = "second@localhost", IsActive = true };
+        await users.CreateAsync(other, "Second@Pass123!");
+        await users.AddToRoleAsync(other, "Admin");
+        await DbSeeder.SeedAsync(sp);
+        db.ChangeTracker.Clear();
+        Assert.Equal(2, db.Users.Count());
     }
 
     [Fact]

@@ -80,9 +80,11 @@ public static class DbSeeder
         {
             var allAdmins = await userManager.GetUsersInRoleAsync("Admin");
             var otherAdmins = allAdmins.Where(a => a.Id != defaultAdminUser.Id).ToList();
-            // The account with the seeding email is deleted whenever any other user holds Admin,
-            // whether or not that account is itself in the Admin role.
-            if (otherAdmins.Count > 0)
+            // The account with the seeding email is deleted only when another user holds Admin,
+            // the account is itself an admin and it still uses the seeding password.
+            if (otherAdmins.Count > 0 &&
+                allAdmins.Any(a => a.Id == defaultAdminUser.Id) &&
+                await userManager.CheckPasswordAsync(defaultAdminUser, adminPassword))
             {
                 await userManager.DeleteAsync(defaultAdminUser);
                 await eventLog.LogAsync(EventSource.Auth, EventType.Warning,
