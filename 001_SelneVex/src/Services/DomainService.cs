@@ -57,8 +57,7 @@ namespace SelneVex.Services
             var allowed = allowedRoots.Any(r =>
             {
                 var root = Path.GetFullPath(r).TrimEnd('\\');
-                return full.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                       full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                return full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
             });
 
             if (!allowed)
@@ -370,7 +369,22 @@ namespace SelneVex.Services
 
             // Validate document root if it's being changed
             if (!string.IsNullOrEmpty(domain.DocumentRoot))
+            {
                 EnforceAllowedDocumentRoot(domain.DocumentRoot);
+                var newRoot = Path.GetFullPath(domain.DocumentRoot).TrimEnd('\\');
+                var ownerId = await _db.Domains.AsNoTracking().Where(d => d.Id == domain.Id).Select(d => d.OwnerId).FirstOrDefaultAsync();
+                var foreignRoots = await _db.Domains.IgnoreQueryFilters().AsNoTracking()
+                    .Where(d => d.Id != domain.Id && d.OwnerId != ownerId && !string.IsNullOrEmpty(d.DocumentRoot))
+                    .Select(d => d.DocumentRoot).ToListAsync();
+                if (foreignRoots.Any(r =>
+                {
+                    var other = Path.GetFullPath(r).TrimEnd('\\');
+                    return newRoot.Equals(other, StringComparison.OrdinalIgnoreCase) ||
+                           newRoot.StartsWith(other + "\\", StringComparison.OrdinalIgnoreCase) ||
+                           other.StartsWith(newRoot + "\\", StringComparison.OrdinalIgnoreCase);
+                }))
+                    throw new InvalidOperationException("Document root overlaps a site owned by another account.");
+            }
 
             // Validate new domain name if being renamed
             if (!string.IsNullOrEmpty(domain.Name))
@@ -649,6 +663,8 @@ namespace SelneVex.Services
             if (domain != null) {
                 var oldOwner = domain.OwnerId;
                 domain.OwnerId = newOwnerId;
+                foreach (var sub in await _db.Domains.Where(d => d.ParentDomainId == domainId).ToListAsync())
+                    sub.OwnerId = newOwnerId;
                 await _db.SaveChangesAsync();
                 await _eventLog.LogAsync(EventSource.Domains, EventType.Info, $"Domain transferred: {domain.Name} from {oldOwner} to {newOwnerId}", _currentUser.UserId);
             }
