@@ -17,8 +17,8 @@ namespace SelneVex.Tests;
 public sealed class FileManagerPanel : PanelFactory;
 
 /// <summary>
-/// api/files upload and download through FileController, and FTP accounts through FtpService, each
-/// resolved from the panel's own container. In the IisState collection: the upload test reads
+/// api/files upload and download through FileController, a folder copy through FileManagerService,
+/// and FTP accounts through FtpService, each resolved from the panel's own container. In the IisState collection: the upload test reads
 /// JobStorage.Current, which every panel start and DomainTests set.
 /// </summary>
 [Collection("IisState")]
@@ -94,6 +94,20 @@ public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManage
 
         var file = Assert.IsType<PhysicalFileResult>(await Controller(sc).Download(domain.Id, "my file&1.txt"));
         Assert.Equal("my file&1.txt", file.FileDownloadName);
+    }
+
+    [Fact]
+    public async Task CopyItem_OfAFolderIntoItsOwnSubfolder_CopiesItOnce()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        Directory.CreateDirectory(Path.Combine(domain.DocumentRoot, "site", "css"));
+        await File.WriteAllTextAsync(Path.Combine(domain.DocumentRoot, "site", "index.html"), "x");
+
+        await sc.ServiceProvider.GetRequiredService<IFileManagerService>().CopyItemAsync(domain.DocumentRoot, "site", "site/copy");
+
+        Assert.True(File.Exists(Path.Combine(domain.DocumentRoot, "site", "copy", "index.html")));
+        Assert.Equal(["css"], Directory.GetDirectories(Path.Combine(domain.DocumentRoot, "site", "copy")).Select(Path.GetFileName));
     }
 
     [Fact]

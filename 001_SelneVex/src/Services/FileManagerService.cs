@@ -194,12 +194,21 @@ public class FileManagerService : IFileManagerService
 
     // ---- Private helpers ----
     private static void CopyDirectory(string src, string dest)
+        => CopyDirectory(src, dest, Path.TrimEndingDirectorySeparator(Path.GetFullPath(dest)));
+
+    private static void CopyDirectory(string src, string dest, string root)
     {
         Directory.CreateDirectory(dest);
         foreach (var file in Directory.GetFiles(src))
             File.Copy(file, Path.Combine(dest, Path.GetFileName(file)), overwrite: false);
         foreach (var dir in Directory.GetDirectories(src))
-            CopyDirectory(dir, Path.Combine(dest, Path.GetFileName(dir)));
+        {
+            // The destination folder itself is not copied again when it lies inside the source.
+            if (string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir)), root,
+                    OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+                continue;
+            CopyDirectory(dir, Path.Combine(dest, Path.GetFileName(dir)), root);
+        }
     }
 
     /// <summary>
