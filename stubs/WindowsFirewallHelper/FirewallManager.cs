@@ -31,6 +31,7 @@ public sealed class FirewallManager
         public FirewallDirection Direction { get; set; } = FirewallDirection.Inbound;
         public bool IsEnable { get; set; } = true;
         public ushort[] LocalPorts { get; set; } = Array.Empty<ushort>();
+        public FirewallProtocol Protocol { get; set; } = FirewallProtocol.TCP;
         public IAddress[] RemoteAddresses { get; set; } = { SingleIP.Any };
     }
 

@@ -10,12 +10,22 @@ public interface IFirewallRule
     FirewallDirection Direction { get; set; }
     bool IsEnable { get; set; }
     ushort[] LocalPorts { get; set; }
+    FirewallProtocol Protocol { get; set; }
     IAddress[] RemoteAddresses { get; set; }
 }
 
 /// <summary>An address or address range a rule applies to.</summary>
 public interface IAddress
 {
+}
+
+/// <summary>The IP protocol a rule matches.</summary>
+public sealed class FirewallProtocol
+{
+    private FirewallProtocol() { }
+
+    public static FirewallProtocol Any { get; } = new();
+    public static FirewallProtocol TCP { get; } = new();
 }
 
 public enum FirewallAction

@@ -57,7 +57,12 @@ public class FirewallService : IFirewallService
 
         await using var _db = _dbf.CreateDbContext();
         _db.FirewallRules.Update(rule);
+        var dbValues = await _db.Entry(rule).GetDatabaseValuesAsync();
+        var oldName = dbValues?.GetValue<string>(nameof(FirewallRule.Name));
         await _db.SaveChangesAsync();
+
+        if (!string.IsNullOrEmpty(oldName) && oldName != rule.Name)
+            RemoveWindowsRule(oldName);
 
         // This is called even when the rule is disabled, so turning a rule off removes it from the
         // OS.
@@ -220,6 +225,12 @@ public class FirewallService : IFirewallService
                 rule.Name,
                 action,
                 (ushort)(rule.Port ?? 0));
+
+            if (rule.Port == null && rule.Protocol == "Any")
+            {
+                newRule.LocalPorts = Array.Empty<ushort>();
+                newRule.Protocol   = WindowsFirewallHelper.FirewallProtocol.Any;
+            }
 
             newRule.Direction = direction;
             newRule.IsEnable  = rule.IsEnabled;
