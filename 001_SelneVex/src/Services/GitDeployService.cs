@@ -79,7 +79,16 @@ public class GitDeployService : IGitDeployService
         if (cfg.Id == 0)
             _db.GitDeployConfigs.Add(cfg);
         else
+        {
+            if (_currentUser.Role != "Admin")
+            {
+                var existingDomainId = await _db.GitDeployConfigs.AsNoTracking()
+                    .Where(c => c.Id == cfg.Id).Select(c => (int?)c.DomainId).FirstOrDefaultAsync();
+                if (existingDomainId == null || !await _db.Domains.AnyAsync(d => d.Id == existingDomainId))
+                    throw new UnauthorizedAccessException("You do not have access to this deploy configuration.");
+            }
             _db.GitDeployConfigs.Update(cfg);
+        }
 
         await _db.SaveChangesAsync();
         return cfg;
@@ -149,8 +158,13 @@ public class GitDeployService : IGitDeployService
                     throw new InvalidOperationException($"Branch '{cfg.Branch}' not found.");
 
                 var localBranch = repo.Branches[cfg.Branch];
-                if (localBranch == null || !localBranch.IsTracking)
-                    Commands.Checkout(repo, localBranch ?? trackingBranch);
+                var remoteBranch = repo.Branches["origin/" + cfg.Branch];
+                if (localBranch == null)
+                    localBranch = repo.CreateBranch(cfg.Branch, trackingBranch.Tip);
+                if (!localBranch.IsTracking && remoteBranch != null)
+                    localBranch = repo.Branches.Update(localBranch, b => b.TrackedBranch = remoteBranch.CanonicalName);
+                if (!localBranch.IsCurrentRepositoryHead)
+                    Commands.Checkout(repo, localBranch);
 
                 Signature sig = new("SelneVex", "velap@localhost", DateTimeOffset.UtcNow);
                 var pullResult = Commands.Pull(repo, sig, new PullOptions
