@@ -318,12 +318,12 @@ try {
   # 2. Assign the cert to the secure ports, creating standard SSL ports if missing.
   #    Map: portNumber => @(protocol, connectionSecurity)
   $want = @{
-    25  = @(1,3);   # SMTP  STARTTLS optional
-    587 = @(1,2);   # SMTP  STARTTLS required (submission)
+    25  = @(1,2);   # SMTP  STARTTLS optional
+    587 = @(1,3);   # SMTP  STARTTLS required (submission)
     465 = @(1,1);   # SMTP  implicit SSL
-    110 = @(3,3);   # POP3  STARTTLS optional
+    110 = @(3,2);   # POP3  STARTTLS optional
     995 = @(3,1);   # POP3  implicit SSL
-    143 = @(5,3);   # IMAP  STARTTLS optional
+    143 = @(5,2);   # IMAP  STARTTLS optional
     993 = @(5,1);   # IMAP  implicit SSL
   }
   $ports = $app.Settings.TCPIPPorts
@@ -567,6 +567,7 @@ try {
   if($env:HM_CWEXE){ $v.ClamWinExecutable = $env:HM_CWEXE }
   if($env:HM_CWDB){  $v.ClamWinDBFolder   = $env:HM_CWDB }
   $v.EnableAttachmentBlocking = ([int]$env:HM_ATTBLOCK -eq 1)
+  $v.Action                  = [int]$env:HM_ACTION
   $v.NotifySender            = ([int]$env:HM_NOTIFYS -eq 1)
   $v.NotifyReceiver          = ([int]$env:HM_NOTIFYR -eq 1)
   try { $v.Save() } catch {}
@@ -1018,7 +1019,7 @@ try {
             ("HM_CLAMAV", v.ClamAvEnabled ? "1" : "0"), ("HM_CLAMHOST", v.ClamAvHost ?? ""),
             ("HM_CLAMPORT", v.ClamAvPort.ToString()), ("HM_CLAMWIN", v.ClamWinEnabled ? "1" : "0"),
             ("HM_CWEXE", v.ClamWinExe ?? ""), ("HM_CWDB", v.ClamWinDb ?? ""),
-            ("HM_ATTBLOCK", v.AttachmentBlocking ? "1" : "0"),
+            ("HM_ATTBLOCK", v.AttachmentBlocking ? "1" : "0"), ("HM_ACTION", v.Action.ToString()),
             ("HM_NOTIFYS", v.NotifySender ? "1" : "0"), ("HM_NOTIFYR", v.NotifyReceiver ? "1" : "0")));
 
     public Task AddBlockedAttachmentAsync(string wildcard, string? description)
