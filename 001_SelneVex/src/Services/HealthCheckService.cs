@@ -314,7 +314,12 @@ public class HealthCheckService : IHealthCheckService
                     using var svc = new ServiceController(name);
                     if (svc.Status == ServiceControllerStatus.Running)
                         return Task.FromResult<(HealthStatus, string)>((HealthStatus.Ok, "Already running"));
-                    svc.Start();
+                    try { svc.Start(); }
+                    catch (InvalidOperationException ex)
+                    {
+                        return Task.FromResult<(HealthStatus, string)>((HealthStatus.Fail,
+                            "Start failed: " + (ex.InnerException?.Message ?? ex.Message)));
+                    }
                     // Throws System.ServiceProcess.TimeoutException if the service has not reached
                     // Running within 20 seconds, and RepairStep records that as Fail; this is not
                     // caught by the InvalidOperationException handler.
