@@ -16,7 +16,7 @@ public class LogParserService : ILogParserService
         // Indexes start at -1 so data lines before any #Fields header render every column as "-".
         int dateIdx = -1, timeIdx = -1, methodIdx = -1, uriStemIdx = -1, statusIdx = -1, bytesIdx = -1, cipIdx = -1;
 
-        using var reader = new StreamReader(logFile);
+        using var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         string? line;
         while ((line = await reader.ReadLineAsync()) != null)
         {
@@ -64,7 +64,7 @@ public class LogParserService : ILogParserService
 
         int uriIdx = -1, ipIdx = -1;
 
-        using var reader = new StreamReader(logFile);
+        using var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         string? line;
         while ((line = await reader.ReadLineAsync()) != null)
         {
