@@ -375,7 +375,9 @@ try {
   } catch {}
   # Login: credential is full email address, account is the PO (domain name)
   $l=New-Object -ComObject 'MEAOAU.Login'; $l.Account=$po; $l.UserName=$email; $l.Password=$pwd; $l.Rights='USER'; $l.Status=1
-  try { $l.AddLogin() | Out-Null } catch {}
+  $g=New-Object -ComObject 'MEAOAU.Login'; $g.Account=$po; $g.UserName=$email
+  try { if($g.GetLogin()){ $g.RemoveLogin() | Out-Null } } catch {}
+  $l.AddLogin() | Out-Null
   Write-Output 'OK'; exit 0
 } catch { Write-Output (""ERR: "" + $_.Exception.Message); exit 1 }
 ";
@@ -1042,8 +1044,8 @@ Write-Output 'OK'
 $ErrorActionPreference='SilentlyContinue'
 Add-PSSnapin MailEnable.Provision.Command
 $dom=$env:VP_DOMAIN; $sel=$env:VP_SELECTOR; $bits=[int]$env:VP_BITS
-$sys=Join-Path $env:VP_MEROOT ('Config\DKIM-' + $dom + '.SYS')
-$keyfile=Join-Path $env:VP_MEROOT ('Config\DKIM\' + $sel + '-' + $dom + '.key')
+$sys=Join-Path $env:VP_MECONFIG ('DKIM-' + $dom + '.SYS')
+$keyfile=Join-Path $env:VP_MECONFIG ('DKIM\' + $sel + '-' + $dom + '.key')
 # Generate the selector's RSA keypair (.key). Enable first so the option table exists, then New.
 Set-MailEnableDomainDkim -Domain $dom -EnableDKIM | Out-Null
 $all=(Get-MailEnableDomainDkimSelector -Domain $dom | Out-String)
@@ -1171,14 +1173,14 @@ catch { Write-Output ('ERR: ' + $_.Exception.Message) }
                 $"Mail domain {domain} auto-created in MailEnable for DKIM signing.");
         }
 
-        // MeRoot is passed so the script can find Config\DKIM-{domain}.SYS and the key file under
-        // the install root.
+        // ConfigDir is passed so the script can find DKIM-{domain}.SYS and the key file in the
+        // MailEnable Config directory.
         var lines = await RunProvisionAsync(ScriptDkimEnable, new Dictionary<string, string>
         {
             ["VP_DOMAIN"]   = domain,
             ["VP_SELECTOR"] = DkimSelector,
             ["VP_BITS"]     = DkimKeyBits.ToString(),
-            ["VP_MEROOT"]   = MeRoot
+            ["VP_MECONFIG"] = ConfigDir
         });
         // The script writes KEY: only after checking the key file and the rewritten .SYS options.
         // Without that line RunProvisionAsync has already thrown on ERR:, so this throw covers
