@@ -121,8 +121,8 @@ public class MfaService
                 user.MfaBackupCodesJson = JsonSerializer.Serialize(hashedCodes);
                 // The used hash is removed and saved only on a match, and the loop stops there, so
                 // each code works once.
-                await _userManager.UpdateAsync(user);
-                return true;
+                var result = await _userManager.UpdateAsync(user);
+                return result.Succeeded;
             }
         }
 
