@@ -210,7 +210,7 @@ public partial class MySqlService : IMySqlService
         await conn.OpenAsync();
         // GRANT and FLUSH PRIVILEGES are sent as one two-statement command on this connection.
         await using var cmd = new MySqlCommand(
-            $"GRANT ALL PRIVILEGES ON `{EscapeIdentifier(dbName)}`.* TO '{EscapeString(username)}'@'{EscapeString(host)}'; FLUSH PRIVILEGES",
+            $"GRANT ALL PRIVILEGES ON `{EscapeIdentifier(EscapeGrantPattern(dbName))}`.* TO '{EscapeString(username)}'@'{EscapeString(host)}'; FLUSH PRIVILEGES",
             conn);
         await cmd.ExecuteNonQueryAsync();
     }
@@ -227,8 +227,16 @@ public partial class MySqlService : IMySqlService
         await _owner.AssertUserOwnershipAsync("MySQL", instanceId, username, host);
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
+        // A grant made before names were escaped is stored under the plain name; that form is
+        // revoked when it is the one on record.
+        await using var find = new MySqlCommand(
+            "SELECT COUNT(*) FROM mysql.db WHERE Db = @db AND User = @user AND Host = @host", conn);
+        find.Parameters.AddWithValue("@db", dbName);
+        find.Parameters.AddWithValue("@user", username);
+        find.Parameters.AddWithValue("@host", host);
+        var grantName = Convert.ToInt64(await find.ExecuteScalarAsync()) > 0 ? dbName : EscapeGrantPattern(dbName);
         await using var cmd = new MySqlCommand(
-            $"REVOKE ALL PRIVILEGES ON `{EscapeIdentifier(dbName)}`.* FROM '{EscapeString(username)}'@'{EscapeString(host)}'; FLUSH PRIVILEGES",
+            $"REVOKE ALL PRIVILEGES ON `{EscapeIdentifier(grantName)}`.* FROM '{EscapeString(username)}'@'{EscapeString(host)}'; FLUSH PRIVILEGES",
             conn);
         await cmd.ExecuteNonQueryAsync();
     }
@@ -248,8 +256,9 @@ public partial class MySqlService : IMySqlService
         await using var conn = Open(connectionString);
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
-            "SELECT User, Host FROM mysql.db WHERE Db = @db", conn);
+            "SELECT User, Host FROM mysql.db WHERE Db = @db OR Db = @dbp", conn);
         cmd.Parameters.AddWithValue("@db", dbName);
+        cmd.Parameters.AddWithValue("@dbp", EscapeGrantPattern(dbName));
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             result.Add($"{r.GetString(0)}@{r.GetString(1)}");
@@ -269,6 +278,10 @@ public partial class MySqlService : IMySqlService
     /// A backtick is escaped by doubling it, so a`b becomes a``b inside the backtick-quoted name.
     /// </summary>
     static string EscapeIdentifier(string s) => s.Replace("`", "``");
+    /// <summary>
+    /// In a grant's database name, _ and % are wildcards unless preceded by a backslash.
+    /// </summary>
+    private static string EscapeGrantPattern(string s) => s.Replace("_", "\\_").Replace("%", "\\%");
     /// <summary>
     /// Backslashes are doubled before quotes are escaped, so the backslash added in front of a
     /// quote is not doubled again. For example, O'Br\en becomes O\'Br\\en.
