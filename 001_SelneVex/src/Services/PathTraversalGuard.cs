@@ -41,11 +41,14 @@ public class PathTraversalGuard
 
         // Input that resolves to the base itself, such as "." or "sub/..", has no trailing
         // separator and is only accepted by this exact comparison.
-        var isExactMatch   = string.Equals(resolved, normalizedBaseNoTrailing, StringComparison.OrdinalIgnoreCase);
+        var pathComparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+                           ? StringComparison.OrdinalIgnoreCase
+                           : StringComparison.Ordinal;
+        var isExactMatch   = string.Equals(resolved, normalizedBaseNoTrailing, pathComparison);
         // Comparing against the base with its trailing separator keeps a sibling such as
         // "/srv/site2" from passing as inside "/srv/site", since "/srv/site2/x" does not start
         // with "/srv/site/".
-        var isWithinBase   = resolved.StartsWith(normalizedBase, StringComparison.OrdinalIgnoreCase);
+        var isWithinBase   = resolved.StartsWith(normalizedBase, pathComparison);
 
         if (!isExactMatch && !isWithinBase)
             throw new SecurityException(
