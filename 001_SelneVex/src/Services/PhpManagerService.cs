@@ -573,7 +573,7 @@ namespace SelneVex.Services
                     case "max_input_time":        if (int.TryParse(val, out var mit))  s.MaxInputTime     = mit;  break;
                     case "max_file_uploads":      if (int.TryParse(val, out var mfu))  s.MaxFileUploads   = mfu;  break;
                     case "default_charset":       s.DefaultCharset  = val; break;
-                    case "default_timezone":      s.DefaultTimezone = val; break;
+                    case "date.timezone":         s.DefaultTimezone = val; break;
                     // Only the literal "On" counts as true. Values like "1" or "true" read back as
                     // false, and the next save writes "Off".
                     case "display_errors":        s.DisplayErrors   = val.Equals("On", StringComparison.OrdinalIgnoreCase); break;
@@ -632,7 +632,7 @@ namespace SelneVex.Services
             Set("max_input_time",      s.MaxInputTime.ToString());
             Set("max_file_uploads",    s.MaxFileUploads.ToString());
             if (!string.IsNullOrWhiteSpace(s.DefaultCharset))  Set("default_charset",  s.DefaultCharset);
-            if (!string.IsNullOrWhiteSpace(s.DefaultTimezone)) Set("default_timezone", s.DefaultTimezone);
+            if (!string.IsNullOrWhiteSpace(s.DefaultTimezone)) Set("date.timezone", s.DefaultTimezone);
             // The booleans are always written as On or Off, so saving makes both directives
             // explicit even if the file lacked them.
             Set("display_errors", s.DisplayErrors ? "On" : "Off");
