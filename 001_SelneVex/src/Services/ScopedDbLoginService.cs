@@ -104,9 +104,10 @@ public class ScopedDbLoginService : IScopedDbLoginService
             await conn.OpenAsync();
 
             // Backticks and single quotes are doubled so the values stay inside their quoted
-            // identifier or string.
+            // identifier or string. In the granted database name, _ and % would be wildcards, so
+            // they are escaped with a backslash.
             string escUser = loginUser.Replace("`", "``").Replace("'", "''");
-            string escDb   = dbName.Replace("`", "``");
+            string escDb   = dbName.Replace("`", "``").Replace("_", "\\_").Replace("%", "\\%");
 
             await using (var create = new MySqlCommand(
                 "CREATE USER IF NOT EXISTS '" + escUser + "'@'localhost' IDENTIFIED BY @pwd", conn))
@@ -146,10 +147,15 @@ public class ScopedDbLoginService : IScopedDbLoginService
                 login.Parameters.AddWithValue("@p", password);
                 await login.ExecuteNonQueryAsync();
             }
+            // ALTER LOGIN takes no variable as its password, so the statement is built on the
+            // server from the parameters, each quoted by QUOTENAME.
             await using (var alt = new SqlCommand(
-                $"ALTER LOGIN [{escUser}] WITH PASSWORD = @p, DEFAULT_DATABASE = [{escDb}]", conn))
+                "DECLARE @sql nvarchar(max) = N'ALTER LOGIN ' + QUOTENAME(@n) + N' WITH PASSWORD = ' + QUOTENAME(@p, '''') + " +
+                "N', DEFAULT_DATABASE = ' + QUOTENAME(@d); EXEC (@sql)", conn))
             {
+                alt.Parameters.AddWithValue("@n", loginUser);
                 alt.Parameters.AddWithValue("@p", password);
+                alt.Parameters.AddWithValue("@d", dbName);
                 await alt.ExecuteNonQueryAsync();
             }
             // USE switches the batch to the target database, so the user and its db_owner
