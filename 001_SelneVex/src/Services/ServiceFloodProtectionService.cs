@@ -30,6 +30,7 @@ namespace SelneVex.Services
             public DateTime WindowStartUtc = DateTime.UtcNow;
             public DateTime LastSeenUtc = DateTime.UtcNow;
             public bool Blocked;
+            public DateTime BlockedAtUtc;
             public readonly object Sync = new();
         }
 
@@ -340,6 +341,9 @@ namespace SelneVex.Services
             lock (c.Sync)
             {
                 c.LastSeenUtc = now;
+                // A block latch lapses once BlockMinutes have passed, matching the BlockedIp expiry.
+                if (c.Blocked && now - c.BlockedAtUtc >= TimeSpan.FromMinutes(_settings.BlockMinutes))
+                    c.Blocked = false;
                 // The window is fixed, not sliding. It restarts on the first failure after
                 // windowSeconds have passed since its start, so with a budget of 5 in 60s, 4
                 // failures at 0s and 4 at 61s never escalate.
@@ -356,6 +360,7 @@ namespace SelneVex.Services
                     // the budget in the same window raises another alert. In block mode the latch
                     // stops repeat escalation.
                     c.Blocked = autoBlock; // latch only when we will actually drop the IP
+                    c.BlockedAtUtc = now;
                 }
             }
 
