@@ -17,6 +17,7 @@ namespace SelneVex.Components.Databases
         private List<MySqlDatabase> _databases = new();
         private List<MySqlUser> _users = new();
         private bool _loading = true;
+        private int _loadVersion;
         private bool _connOk;
         private string _serverVersion = "";
         private string _loadError = "";
@@ -50,40 +51,50 @@ namespace SelneVex.Components.Databases
         {
             // Setting _loading first switches the markup to the progress bar, and clearing
             // _loadError stops a previous failure's message showing after a retry.
+            var version = ++_loadVersion;
             _loading = true; _loadError = "";
+            var instId = InstId;
             string? cs = _selectedInstance is not null
                         ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
             try
             {
-                _databases = await MySql.GetDatabasesAsync(InstId, cs);
-                _users = await MySql.GetUsersAsync(InstId, cs);
-                _serverVersion = await MySql.GetServerVersionAsync(cs);
+                var databases = await MySql.GetDatabasesAsync(instId, cs);
+                var users = await MySql.GetUsersAsync(instId, cs);
+                var serverVersion = await MySql.GetServerVersionAsync(cs);
+                // A load overtaken by a later one, such as after another instance was picked,
+                // leaves the lists and the flag to that later load.
+                if (version != _loadVersion) return;
+                _databases = databases;
+                _users = users;
+                _serverVersion = serverVersion;
                 _connOk = true;
             }
             catch (Exception ex)
             {
+                if (version != _loadVersion) return;
                 _connOk = false;
                 _loadError = ex.Message;
                 _databases = new();
                 _users = new();
                 _serverVersion = "";
             }
-            finally { _loading = false; }
+            finally { if (version == _loadVersion) _loading = false; }
         }
 
         /// <summary>
-        /// Only updates _connOk and shows a snackbar; the database and user lists are not reloaded,
-        /// so a success here can enable New Database while the tables are still empty from a failed
-        /// load.
+        /// Updates _connOk and shows a snackbar. A success after a failed state reloads the
+        /// database and user lists before the tables show.
         /// </summary>
         private async Task TestConnAsync()
         {
             string? cs = _selectedInstance is not null
                         ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
             bool ok = await MySql.TestConnectionAsync(cs);
+            var wasOk = _connOk;
             _connOk = ok;
             Snackbar.Add(ok ? "MySQL connection OK." : "MySQL connection FAILED.",
                          ok ? Severity.Success : Severity.Error);
+            if (ok && !wasOk) await LoadAsync();
         }
 
         private async Task OpenTransferAsync(string dbName)

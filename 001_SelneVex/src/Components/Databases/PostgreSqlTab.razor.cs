@@ -29,6 +29,7 @@ namespace SelneVex.Components.Databases
         private List<PostgreSqlDatabase> _databases = new();
         private List<PostgreSqlUser> _users = new();
         private bool _loading = true;
+        private int _loadVersion;
         private bool _connOk = false;
         private string _serverVersion = "";
 
@@ -435,33 +436,45 @@ namespace SelneVex.Components.Databases
         /// </summary>
         private async Task LoadAsync()
         {
+            var version = ++_loadVersion;
             _loading = true;
+            var cs = SelectedCs;
+            var instId = _selectedInstance?.Id;
             try
             {
-                _databases = await PgSql.GetDatabasesAsync(SelectedCs, _selectedInstance?.Id);
-                _users = await PgSql.GetUsersAsync(SelectedCs, _selectedInstance?.Id);
-                _serverVersion = await PgSql.GetServerVersionAsync(SelectedCs);
+                var databases = await PgSql.GetDatabasesAsync(cs, instId);
+                var users = await PgSql.GetUsersAsync(cs, instId);
+                var serverVersion = await PgSql.GetServerVersionAsync(cs);
+                // A load overtaken by a later one, such as after another instance was picked,
+                // leaves the lists and the flag to that later load.
+                if (version != _loadVersion) return;
+                _databases = databases;
+                _users = users;
+                _serverVersion = serverVersion;
                 _connOk = true;
             }
             catch
             {
+                if (version != _loadVersion) return;
                 _connOk = false;
                 // Clears the lists so the tables never keep showing data from a previously
                 // selected instance after a failed load.
                 _databases = new(); _users = new();
                 _serverVersion = "";
             }
-            finally { _loading = false; }
+            finally { if (version == _loadVersion) _loading = false; }
         }
 
         /// <summary>
-        /// Only the status flag and a snackbar are updated here. The database and user lists are
-        /// not reloaded.
+        /// The status flag and a snackbar are updated here. A success after a failed state
+        /// reloads the database and user lists before the tables show.
         /// </summary>
         private async Task TestConnAsync()
         {
+            var wasOk = _connOk;
             _connOk = await PgSql.TestConnectionAsync(SelectedCs);
             Snackbar.Add(_connOk ? "PostgreSQL connection OK." : "PostgreSQL connection FAILED.", _connOk ? Severity.Success : Severity.Error);
+            if (_connOk && !wasOk) await LoadAsync();
         }
 
         // ── CRUD: Databases ───────────────────────────────────────────────────────
