@@ -183,11 +183,12 @@ public class UsageService : IUsageService
     }
 
     /// <summary>
-    /// Lines are streamed so large logs are never loaded whole into memory.
+    /// Lines are streamed so large logs are never loaded whole into memory. The file is shared for
+    /// writing, so the log the web server still writes can be read.
     /// </summary>
     private static async IAsyncEnumerable<string> ReadLinesAsync(string path)
     {
-        using var reader = new StreamReader(path);
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         string? line;
         while ((line = await reader.ReadLineAsync()) != null)
             yield return line;
