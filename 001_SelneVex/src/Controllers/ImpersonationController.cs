@@ -31,8 +31,6 @@ public class ImpersonationController : ControllerBase
     public async Task<IActionResult> Impersonate(string userId)
     {
         var callerId   = User.FindFirstValue(ClaimTypes.NameIdentifier)!;
-        var callerRole = User.FindFirstValue(ClaimTypes.Role)
-            ?? (User.IsInRole("Admin") ? "Admin" : User.IsInRole("Reseller") ? "Reseller" : "Client");
 
         var target = await _um.FindByIdAsync(userId);
         if (target is null) return BadRequest("User not found.");
@@ -40,7 +38,7 @@ public class ImpersonationController : ControllerBase
         if (!target.IsActive) return BadRequest("Cannot impersonate a suspended user.");
 
         // Resellers cannot impersonate other resellers, admins, or other resellers' clients.
-        if (callerRole == "Reseller")
+        if (!User.IsInRole("Admin"))
         {
             if (target.ResellerId != callerId) return Forbid();
             if (await _um.IsInRoleAsync(target, "Admin") || await _um.IsInRoleAsync(target, "Reseller"))
