@@ -7,7 +7,7 @@ using SelneVex.Services;
 
 namespace SelneVex.Tests;
 
-/// <summary>The rules of the core services (issue 4) that the jobs rest on.</summary>
+/// <summary>The rules of the core services that the jobs rest on.</summary>
 public class CoreServicesTests
 {
     private readonly InputValidationService _v = new();
