@@ -42,7 +42,7 @@ using Microsoft.AspNetCore.Authorization;
 #line hidden
 #nullable disable
             ));
-            __builder.AddComponentParameter(2, "Icon", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>("<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M12 6c1.1 0 2 .9 2 2s-.9 2-2 2-2-.9-2-2 .9-2 2-2m0 10c2.7 0 5.8 1.29 6 2H6c.23-.72 3.31-2 6-2m0-12C9.79 4 8 5.79 8 8s1.79 4 4 4 4-1.79 4-4-1.79-4-4-4zm0 10c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>"));
+            __builder.AddComponentParameter(2, "Icon", "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M12 6c1.1 0 2 .9 2 2s-.9 2-2 2-2-.9-2-2 .9-2 2-2m0 10c2.7 0 5.8 1.29 6 2H6c.23-.72 3.31-2 6-2m0-12C9.79 4 8 5.79 8 8s1.79 4 4 4 4-1.79 4-4-1.79-4-4-4zm0 10c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>");
             __builder.AddComponentParameter(3, "Subtitle", "Account info, password, and security settings");
             __builder.CloseComponent();
             // While an admin or reseller is acting as this account, the way back to their own.
@@ -68,7 +68,7 @@ if (_user is null)
 #nullable disable
 
             __builder.OpenComponent<global::MudBlazor.MudProgressCircular>(5);
-            __builder.AddComponentParameter(6, "Indeterminate", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
+            __builder.AddComponentParameter(6, "Indeterminate", true);
             __builder.CloseComponent();
 #nullable restore
 #line 34 "Components/Auth/ProfilePage.razor"
@@ -82,16 +82,16 @@ else
             __builder.OpenComponent<global::MudBlazor.MudGrid>(7);
             __builder.AddAttribute(8, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::MudBlazor.MudItem>(9);
-                __builder2.AddComponentParameter(10, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(12));
-                __builder2.AddComponentParameter(11, "md", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(6));
+                __builder2.AddComponentParameter(10, "xs", 12);
+                __builder2.AddComponentParameter(11, "md", 6);
                 __builder2.AddAttribute(12, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenComponent<global::MudBlazor.MudCard>(13);
-                    __builder3.AddComponentParameter(14, "Elevation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(2));
+                    __builder3.AddComponentParameter(14, "Elevation", 2);
                     __builder3.AddAttribute(15, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                         __builder4.OpenComponent<global::MudBlazor.MudCardHeader>(16);
                         __builder4.AddAttribute(17, "CardHeaderContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                             __builder5.OpenComponent<global::MudBlazor.MudText>(18);
-                            __builder5.AddComponentParameter(19, "Typo", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(global::MudBlazor.Typo.h6));
+                            __builder5.AddComponentParameter(19, "Typo", global::MudBlazor.Typo.h6);
                             __builder5.AddAttribute(20, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddContent(21, "Account Info");
                             }
@@ -116,8 +116,8 @@ else
                             __builder5.AddComponentParameter(27, "Label", "Full Name");
                             // The account fields are read-only and have no ValueChanged binding,
                             // so nothing typed here is saved back to _user.
-                            __builder5.AddComponentParameter(28, "ReadOnly", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
-                            __builder5.AddComponentParameter(29, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(28, "ReadOnly", true);
+                            __builder5.AddComponentParameter(29, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.AddComponentParameter(30, "Class", "mb-3");
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(31, "\n                    ");
@@ -132,8 +132,8 @@ else
 #nullable disable
                             ));
                             __builder5.AddComponentParameter(34, "Label", "Email");
-                            __builder5.AddComponentParameter(35, "ReadOnly", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
-                            __builder5.AddComponentParameter(36, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(35, "ReadOnly", true);
+                            __builder5.AddComponentParameter(36, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.AddComponentParameter(37, "Class", "mb-3");
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(38, "\n                    ");
@@ -150,8 +150,8 @@ else
 #nullable disable
                             ));
                             __builder5.AddComponentParameter(41, "Label", "Role");
-                            __builder5.AddComponentParameter(42, "ReadOnly", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
-                            __builder5.AddComponentParameter(43, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(42, "ReadOnly", true);
+                            __builder5.AddComponentParameter(43, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.AddComponentParameter(44, "Class", "mb-3");
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(45, "\n                    ");
@@ -169,8 +169,8 @@ else
 #nullable disable
                             ));
                             __builder5.AddComponentParameter(48, "Label", "Member Since");
-                            __builder5.AddComponentParameter(49, "ReadOnly", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
-                            __builder5.AddComponentParameter(50, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(49, "ReadOnly", true);
+                            __builder5.AddComponentParameter(50, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.CloseComponent();
                         }
                         ));
@@ -183,16 +183,16 @@ else
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(51, "\n\n        ");
                 __builder2.OpenComponent<global::MudBlazor.MudItem>(52);
-                __builder2.AddComponentParameter(53, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(12));
-                __builder2.AddComponentParameter(54, "md", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(6));
+                __builder2.AddComponentParameter(53, "xs", 12);
+                __builder2.AddComponentParameter(54, "md", 6);
                 __builder2.AddAttribute(55, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenComponent<global::MudBlazor.MudCard>(56);
-                    __builder3.AddComponentParameter(57, "Elevation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(2));
+                    __builder3.AddComponentParameter(57, "Elevation", 2);
                     __builder3.AddAttribute(58, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                         __builder4.OpenComponent<global::MudBlazor.MudCardHeader>(59);
                         __builder4.AddAttribute(60, "CardHeaderContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                             __builder5.OpenComponent<global::MudBlazor.MudText>(61);
-                            __builder5.AddComponentParameter(62, "Typo", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(global::MudBlazor.Typo.h6));
+                            __builder5.AddComponentParameter(62, "Typo", global::MudBlazor.Typo.h6);
                             __builder5.AddAttribute(63, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddContent(64, "Change Password");
                             }
@@ -206,8 +206,8 @@ else
                         __builder4.AddAttribute(67, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                             __builder5.OpenComponent<global::MudBlazor.MudTextField<System.String>>(68);
                             __builder5.AddComponentParameter(69, "Label", "Current Password");
-                            __builder5.AddComponentParameter(70, "InputType", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.InputType>(global::MudBlazor.InputType.Password));
-                            __builder5.AddComponentParameter(71, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(70, "InputType", global::MudBlazor.InputType.Password);
+                            __builder5.AddComponentParameter(71, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.AddComponentParameter(72, "Class", "mb-3");
                             // Current Password uses a plain masked field. The new password goes
                             // through PasswordField, and the confirmation is again a plain masked
@@ -215,13 +215,13 @@ else
                             __builder5.AddComponentParameter(73, "Value", _currentPassword);
                             // Two-way binding: each edit writes straight into _currentPassword,
                             // which ChangePasswordAsync reads at click time.
-                            __builder5.AddComponentParameter(74, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<System.String>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _currentPassword = __value, _currentPassword))));
+                            __builder5.AddComponentParameter(74, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _currentPassword = __value, _currentPassword)));
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(75, "\n                    ");
                             __builder5.OpenComponent<global::SelneVex.Components.Shared.PasswordField>(76);
                             __builder5.AddComponentParameter(77, "Label", "New Password");
                             __builder5.AddComponentParameter(78, "Class", "mb-3");
-                            __builder5.AddComponentParameter(79, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.String>(
+                            __builder5.AddComponentParameter(79, "Value", 
 #nullable restore
 #line 55 "Components/Auth/ProfilePage.razor"
                                                _newPassword
@@ -229,21 +229,21 @@ else
 #line default
 #line hidden
 #nullable disable
-                            ));
+                            );
                             // Binds _newPassword the same way, so the checks in
                             // ChangePasswordAsync always see the latest input.
-                            __builder5.AddComponentParameter(80, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<System.String>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _newPassword = __value, _newPassword))));
+                            __builder5.AddComponentParameter(80, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _newPassword = __value, _newPassword)));
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(81, "\n                    ");
                             __builder5.OpenComponent<global::MudBlazor.MudTextField<System.String>>(82);
                             __builder5.AddComponentParameter(83, "Label", "Confirm New Password");
-                            __builder5.AddComponentParameter(84, "InputType", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.InputType>(global::MudBlazor.InputType.Password));
-                            __builder5.AddComponentParameter(85, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(84, "InputType", global::MudBlazor.InputType.Password);
+                            __builder5.AddComponentParameter(85, "Variant", global::MudBlazor.Variant.Outlined);
                             __builder5.AddComponentParameter(86, "Class", "mb-3");
                             __builder5.AddComponentParameter(87, "Value", _confirmPassword);
                             // Binds _confirmPassword, which is compared with _newPassword before
                             // any call to Identity.
-                            __builder5.AddComponentParameter(88, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<System.String>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _confirmPassword = __value, _confirmPassword))));
+                            __builder5.AddComponentParameter(88, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _confirmPassword = __value, _confirmPassword)));
                             __builder5.CloseComponent();
                         }
                         ));
@@ -252,12 +252,12 @@ else
                         __builder4.OpenComponent<global::MudBlazor.MudCardActions>(90);
                         __builder4.AddAttribute(91, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                             __builder5.OpenComponent<global::MudBlazor.MudButton>(92);
-                            __builder5.AddComponentParameter(93, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Filled));
-                            __builder5.AddComponentParameter(94, "Color", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Color>(global::MudBlazor.Color.Primary));
-                            __builder5.AddComponentParameter(95, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ChangePasswordAsync)));
+                            __builder5.AddComponentParameter(93, "Variant", global::MudBlazor.Variant.Filled);
+                            __builder5.AddComponentParameter(94, "Color", global::MudBlazor.Color.Primary);
+                            __builder5.AddComponentParameter(95, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ChangePasswordAsync));
                             // Disabled follows _saving, so the button is inactive exactly while a
                             // change is in progress.
-                            __builder5.AddComponentParameter(96, "Disabled", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(_saving));
+                            __builder5.AddComponentParameter(96, "Disabled", _saving);
                             __builder5.AddAttribute(97, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
 #nullable restore
 #line 61 "Components/Auth/ProfilePage.razor"
@@ -270,8 +270,8 @@ else
 #line hidden
 #nullable disable
                                 __builder6.OpenComponent<global::MudBlazor.MudProgressCircular>(98);
-                                __builder6.AddComponentParameter(99, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Size>(global::MudBlazor.Size.Small));
-                                __builder6.AddComponentParameter(100, "Indeterminate", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
+                                __builder6.AddComponentParameter(99, "Size", global::MudBlazor.Size.Small);
+                                __builder6.AddComponentParameter(100, "Indeterminate", true);
                                 __builder6.AddComponentParameter(101, "Class", "mr-2");
                                 __builder6.CloseComponent();
 #nullable restore
@@ -296,16 +296,16 @@ else
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(103, "\n\n        ");
                 __builder2.OpenComponent<global::MudBlazor.MudItem>(104);
-                __builder2.AddComponentParameter(105, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(12));
-                __builder2.AddComponentParameter(106, "md", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(6));
+                __builder2.AddComponentParameter(105, "xs", 12);
+                __builder2.AddComponentParameter(106, "md", 6);
                 __builder2.AddAttribute(107, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenComponent<global::MudBlazor.MudCard>(108);
-                    __builder3.AddComponentParameter(109, "Elevation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(2));
+                    __builder3.AddComponentParameter(109, "Elevation", 2);
                     __builder3.AddAttribute(110, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                         __builder4.OpenComponent<global::MudBlazor.MudCardHeader>(111);
                         __builder4.AddAttribute(112, "CardHeaderContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                             __builder5.OpenComponent<global::MudBlazor.MudText>(113);
-                            __builder5.AddComponentParameter(114, "Typo", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(global::MudBlazor.Typo.h6));
+                            __builder5.AddComponentParameter(114, "Typo", global::MudBlazor.Typo.h6);
                             __builder5.AddAttribute(115, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddContent(116, "Multi-Factor Authentication");
                             }
@@ -320,8 +320,8 @@ else
                             __builder5.OpenComponent<global::MudBlazor.MudAlert>(120);
                             // Green success when MFA is on and a warning colour when off, so a
                             // disabled second factor stands out.
-                            __builder5.AddComponentParameter(121, "Severity", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Severity>(_user.MfaEnabled ? global::MudBlazor.Severity.Success : global::MudBlazor.Severity.Warning));
-                            __builder5.AddComponentParameter(122, "Dense", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(true));
+                            __builder5.AddComponentParameter(121, "Severity", _user.MfaEnabled ? global::MudBlazor.Severity.Success : global::MudBlazor.Severity.Warning);
+                            __builder5.AddComponentParameter(122, "Dense", true);
                             __builder5.AddComponentParameter(123, "Class", "mb-3");
                             __builder5.AddAttribute(124, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddMarkupContent(125, "\n                        MFA is currently ");
@@ -334,7 +334,7 @@ else
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(128, "\n                    ");
                             __builder5.OpenComponent<global::MudBlazor.MudText>(129);
-                            __builder5.AddComponentParameter(130, "Typo", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(global::MudBlazor.Typo.body2));
+                            __builder5.AddComponentParameter(130, "Typo", global::MudBlazor.Typo.body2);
                             __builder5.AddAttribute(131, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddMarkupContent(132, "\n                        Use an authenticator app (Google Authenticator, Authy) to add a second factor to your login.\n                    ");
                             }
@@ -350,10 +350,10 @@ else
                             // Both states link to the same setup page. Only the label and colour
                             // change with the MFA state.
                             __builder5.AddComponentParameter(137, "Href", "/mfa-setup");
-                            __builder5.AddComponentParameter(138, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
+                            __builder5.AddComponentParameter(138, "Variant", global::MudBlazor.Variant.Outlined);
                             // When MFA is already on, the button uses the warning colour, since
                             // reconfiguring replaces a working setup.
-                            __builder5.AddComponentParameter(139, "Color", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Color>(_user.MfaEnabled ? global::MudBlazor.Color.Warning : global::MudBlazor.Color.Primary));
+                            __builder5.AddComponentParameter(139, "Color", _user.MfaEnabled ? global::MudBlazor.Color.Warning : global::MudBlazor.Color.Primary);
                             __builder5.AddAttribute(140, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                 __builder6.AddContent(141, _user.MfaEnabled ? "Reconfigure MFA" : "Enable MFA");
                             }

@@ -485,8 +485,8 @@ public class MongoDbTab : ComponentBase
                 cell.CloseElement();
             });
             RenderCell(row, TextFragment(db.SizeMb.ToString("F2")));
-            RenderCell(row, cell => cell.AddContent(0, (object)db.Collections));
-            RenderCell(row, cell => cell.AddContent(0, (object)db.Objects));
+            RenderCell(row, cell => cell.AddContent(0, db.Collections));
+            RenderCell(row, cell => cell.AddContent(0, db.Objects));
             RenderCell(row, cell => RenderDatabaseActions(cell, db));
         }));
         builder.CloseComponent();

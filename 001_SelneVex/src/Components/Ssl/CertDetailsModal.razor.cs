@@ -17,7 +17,7 @@ namespace SelneVex.Components.Ssl
             __builder.OpenComponent<MudDialog>(0);
             __builder.AddAttribute(1, "TitleContent", (RenderFragment)(__builder2 => {
                 __builder2.OpenComponent<MudText>(2);
-                __builder2.AddComponentParameter(3, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.h6));
+                __builder2.AddComponentParameter(3, "Typo", Typo.h6);
                 __builder2.AddAttribute(4, "ChildContent", (RenderFragment)(__builder3 => {
                     __builder3.AddMarkupContent(5, "Certificate Details — ");
                     __builder3.AddContent(6, Certificate.Domain?.Name ?? Certificate.CommonName);
@@ -30,7 +30,7 @@ namespace SelneVex.Components.Ssl
                 if (_detail == null)
                 {
                     __builder2.OpenComponent<MudAlert>(8);
-                    __builder2.AddComponentParameter(9, "Severity", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Severity>(Severity.Warning));
+                    __builder2.AddComponentParameter(9, "Severity", Severity.Warning);
                     __builder2.AddAttribute(10, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(11, "Certificate not found in Windows Certificate Store. It may have been removed manually.")));
                     __builder2.CloseComponent();
                     return;
@@ -46,18 +46,18 @@ namespace SelneVex.Components.Ssl
                         __builder3.OpenComponent<MudItem>(14);
                         // Each cell takes the full width on extra-small screens and a third on
                         // small and up, so the cells sit three to a row.
-                        __builder3.AddComponentParameter(15, "xs", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(12));
-                        __builder3.AddComponentParameter(16, "sm", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(4));
+                        __builder3.AddComponentParameter(15, "xs", 12);
+                        __builder3.AddComponentParameter(16, "sm", 4);
                         __builder3.AddAttribute(17, "ChildContent", (RenderFragment)(__builder4 => {
                             __builder4.OpenComponent<MudText>(18);
-                            __builder4.AddComponentParameter(19, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.caption));
-                            __builder4.AddComponentParameter(20, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color>(Color.Secondary));
+                            __builder4.AddComponentParameter(19, "Typo", Typo.caption);
+                            __builder4.AddComponentParameter(20, "Color", Color.Secondary);
                             __builder4.AddAttribute(21, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(22, label)));
                             __builder4.CloseComponent();
                             __builder4.OpenComponent<MudText>(23);
                             if (mono)
                             {
-                                __builder4.AddComponentParameter(24, "Style", (object)"font-family:monospace");
+                                __builder4.AddComponentParameter(24, "Style", "font-family:monospace");
                             }
                             __builder4.AddAttribute(25, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(26, value)));
                             __builder4.CloseComponent();
@@ -73,19 +73,19 @@ namespace SelneVex.Components.Ssl
                     // rendering, so the timezone is the host's and not the viewer's.
                     Row("Valid From", _detail.NotBefore.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
                     __builder3.OpenComponent<MudItem>(28);
-                    __builder3.AddComponentParameter(29, "xs", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(12));
-                    __builder3.AddComponentParameter(30, "sm", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(4));
+                    __builder3.AddComponentParameter(29, "xs", 12);
+                    __builder3.AddComponentParameter(30, "sm", 4);
                     __builder3.AddAttribute(31, "ChildContent", (RenderFragment)(__builder4 => {
                         __builder4.OpenComponent<MudText>(32);
-                        __builder4.AddComponentParameter(33, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.caption));
-                        __builder4.AddComponentParameter(34, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color>(Color.Secondary));
+                        __builder4.AddComponentParameter(33, "Typo", Typo.caption);
+                        __builder4.AddComponentParameter(34, "Color", Color.Secondary);
                         __builder4.AddAttribute(35, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(36, "Expires")));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(37, "\n                    ");
                         __builder4.OpenComponent<MudText>(38);
                         // Under 30 days left turns the expiry red; 29 is red and 30 is not, and a
                         // negative count for an expired certificate is red as well.
-                        __builder4.AddComponentParameter(39, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color>(_detail.DaysRemaining < 30 ? Color.Error : Color.Default));
+                        __builder4.AddComponentParameter(39, "Color", _detail.DaysRemaining < 30 ? Color.Error : Color.Default);
                         __builder4.AddAttribute(40, "ChildContent", (RenderFragment)(__builder5 => {
                             __builder5.AddContent(41, _detail.NotAfter.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
                             __builder5.AddMarkupContent(42, "\n                        (");
@@ -101,16 +101,16 @@ namespace SelneVex.Components.Ssl
                     __builder3.OpenComponent<MudItem>(46);
                     // The thumbprint cell spans the full width at every size because the hex
                     // string is long.
-                    __builder3.AddComponentParameter(47, "xs", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(12));
+                    __builder3.AddComponentParameter(47, "xs", 12);
                     __builder3.AddAttribute(48, "ChildContent", (RenderFragment)(__builder4 => {
                         __builder4.OpenComponent<MudText>(49);
-                        __builder4.AddComponentParameter(50, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.caption));
-                        __builder4.AddComponentParameter(51, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color>(Color.Secondary));
+                        __builder4.AddComponentParameter(50, "Typo", Typo.caption);
+                        __builder4.AddComponentParameter(51, "Color", Color.Secondary);
                         __builder4.AddAttribute(52, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(53, "Thumbprint")));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(54, "\n                    ");
                         __builder4.OpenComponent<MudText>(55);
-                        __builder4.AddComponentParameter(56, "Style", (object)"font-family:monospace;font-size:0.8rem");
+                        __builder4.AddComponentParameter(56, "Style", "font-family:monospace;font-size:0.8rem");
                         __builder4.AddAttribute(57, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(58, _detail.Thumbprint)));
                         __builder4.CloseComponent();
                     }));
@@ -120,27 +120,27 @@ namespace SelneVex.Components.Ssl
                     if (_detail.SANs.Any())
                     {
                         __builder3.OpenComponent<MudItem>(59);
-                        __builder3.AddComponentParameter(60, "xs", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(12));
+                        __builder3.AddComponentParameter(60, "xs", 12);
                         __builder3.AddAttribute(61, "ChildContent", (RenderFragment)(__builder4 => {
                             __builder4.OpenComponent<MudText>(62);
-                            __builder4.AddComponentParameter(63, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Typo>(Typo.caption));
-                            __builder4.AddComponentParameter(64, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color>(Color.Secondary));
+                            __builder4.AddComponentParameter(63, "Typo", Typo.caption);
+                            __builder4.AddComponentParameter(64, "Color", Color.Secondary);
                             __builder4.AddAttribute(65, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(66, "Subject Alternative Names")));
                             __builder4.CloseComponent();
                             __builder4.AddMarkupContent(67, "\n                        ");
                             __builder4.OpenComponent<MudStack>(68);
-                            __builder4.AddComponentParameter(69, "Row", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                            __builder4.AddComponentParameter(70, "Wrap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Wrap?>(Wrap.Wrap));
-                            __builder4.AddComponentParameter(71, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(1));
-                            __builder4.AddComponentParameter(72, "Class", (object)"mt-1");
+                            __builder4.AddComponentParameter(69, "Row", true);
+                            __builder4.AddComponentParameter(70, "Wrap", Wrap.Wrap);
+                            __builder4.AddComponentParameter(71, "Spacing", 1);
+                            __builder4.AddComponentParameter(72, "Class", "mt-1");
                             __builder4.AddAttribute(73, "ChildContent", (RenderFragment)(__builder5 => {
                                 // One chip per name, in the order the service returns; the loop
                                 // reuses sequence 74 for each chip.
                                 foreach (string san in _detail.SANs)
                                 {
                                     __builder5.OpenComponent<MudChip<string>>(74);
-                                    __builder5.AddComponentParameter(75, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Size?>(Size.Small));
-                                    __builder5.AddComponentParameter(76, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Color?>(Color.Primary));
+                                    __builder5.AddComponentParameter(75, "Size", Size.Small);
+                                    __builder5.AddComponentParameter(76, "Color", Color.Primary);
                                     __builder5.AddAttribute(77, "ChildContent", (RenderFragment)(__builder6 => __builder6.AddContent(78, san)));
                                     __builder5.CloseComponent();
                                 }
@@ -154,7 +154,7 @@ namespace SelneVex.Components.Ssl
             }));
             __builder.AddAttribute(79, "DialogActions", (RenderFragment)(__builder2 => {
                 __builder2.OpenComponent<MudButton>(80);
-                __builder2.AddComponentParameter(81, "OnClick", (object)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(() =>
+                __builder2.AddComponentParameter(81, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(() =>
                 {
                     // Cancel, not Close, so a caller awaiting the dialog result sees it as
                     // cancelled, with no value.
