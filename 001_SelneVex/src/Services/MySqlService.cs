@@ -281,7 +281,7 @@ public partial class MySqlService : IMySqlService
     /// <summary>
     /// In a grant's database name, _ and % are wildcards unless preceded by a backslash.
     /// </summary>
-    private static string EscapeGrantPattern(string s) => s.Replace("_", "\\_").Replace("%", "\\%");
+    internal static string EscapeGrantPattern(string s) => s.Replace("_", "\\_").Replace("%", "\\%");
     /// <summary>
     /// Backslashes are doubled before quotes are escaped, so the backslash added in front of a
     /// quote is not doubled again. For example, O'Br\en becomes O\'Br\\en.

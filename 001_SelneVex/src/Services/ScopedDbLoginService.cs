@@ -105,9 +105,9 @@ public class ScopedDbLoginService : IScopedDbLoginService
 
             // Backticks and single quotes are doubled so the values stay inside their quoted
             // identifier or string. In the granted database name, _ and % would be wildcards, so
-            // they are escaped with a backslash.
+            // they are escaped as MySqlService escapes them for its grants.
             string escUser = loginUser.Replace("`", "``").Replace("'", "''");
-            string escDb   = dbName.Replace("`", "``").Replace("_", "\\_").Replace("%", "\\%");
+            string escDb   = MySqlService.EscapeGrantPattern(dbName).Replace("`", "``");
 
             await using (var create = new MySqlCommand(
                 "CREATE USER IF NOT EXISTS '" + escUser + "'@'localhost' IDENTIFIED BY @pwd", conn))
