@@ -78,6 +78,23 @@ public class DomainTests
     }
 
     [Fact]
+    public async Task DocumentRoot_TheWebRootItself_IsRefusedWithOrWithoutATrailingSeparator_ASubfolderSaves()
+    {
+        var (sp, db, _) = await SetupAsync();
+        var domains = sp.GetRequiredService<IDomainService>();
+        var d = await domains.CreateDomainAsync(new Domain { Name = NewName(), AppType = AppType.PHP, IsActive = true });
+
+        foreach (var root in new[] { @"C:\inetpub\vhosts", @"C:\inetpub\vhosts\" })
+        {
+            d.DocumentRoot = root;
+            await Assert.ThrowsAsync<InvalidOperationException>(() => domains.UpdateDomainAsync(d));
+        }
+        d.DocumentRoot = $@"C:\inetpub\vhosts\{d.Name}\public";
+        await domains.UpdateDomainAsync(d);
+        Assert.Equal(d.DocumentRoot, (await db.Domains.AsNoTracking().SingleAsync(x => x.Id == d.Id)).DocumentRoot);
+    }
+
+    [Fact]
     public async Task Subdomain_IsCreatedUnderParent_AndDeletingParentRemovesBoth()
     {
         var (sp, db, _) = await SetupAsync();

@@ -42,7 +42,7 @@ namespace SelneVex.Services
                 ?? new[] { @"C:\inetpub\vhosts", @"C:\inetpub\wwwroot" };
 
             string full;
-            try { full = Path.GetFullPath(docRoot); }
+            try { full = Path.GetFullPath(docRoot).TrimEnd('\\'); }
             catch { throw new ArgumentException("Invalid document root path."); }
 
             // Explicitly deny known system/sensitive directories
