@@ -32,6 +32,7 @@ public class AdminTests
         {
             ["Panel:CaptchaEnabled"] = "false",
             ["Security:EncryptionKeyPath"] = Path.Combine(Path.GetTempPath(), $"sv-admin-{Guid.NewGuid():N}.key"),
+            ["Security:Ddos:StatePath"] = Path.Combine(Path.GetTempPath(), $"sv-ddos-{Guid.NewGuid():N}.json"),
         }).Build());
         s.AddHttpContextAccessor();
         s.AddScoped<IUserManagementService, UserManagementService>();
@@ -42,6 +43,7 @@ public class AdminTests
         s.AddScoped<SessionTrackingService>();
         s.AddScoped<InputValidationService>();
         s.AddScoped<IFirewallService, FirewallService>();
+        s.AddSingleton<IDdosProtectionService, DdosProtectionService>();
         s.AddScoped<SecurityAuditService>();
     });
 

@@ -1,10 +1,13 @@
 using System.Net;
+using System.Reflection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
+using SelneVex.Components.EventLogs;
 using SelneVex.Data;
 using SelneVex.Middleware;
 using SelneVex.Models;
@@ -18,6 +21,11 @@ public class SecurityTests
     // The services of this area as Program.cs registers them, on TestDb's migrated temp SQLite file.
     private static Task<(ServiceProvider sp, string dbPath)> CreateAsync() => TestDb.CreateAsync(s =>
     {
+        s.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Security:Ddos:StatePath"] = Path.Combine(Path.GetTempPath(), $"ddos-{Guid.NewGuid():N}.json"),
+        }).Build());
+        s.AddSingleton<IDdosProtectionService, DdosProtectionService>();
         s.AddHttpContextAccessor();
         s.AddScoped<InputValidationService>();
         s.AddScoped<IFirewallService, FirewallService>();
@@ -90,6 +98,43 @@ public class SecurityTests
     }
 
     [Fact]
+    public async Task DdosBlock_IsLiftedByUnblock_AndByWhitelisting_InMemoryAndInTheFirewall()
+    {
+        var (sp, _) = await CreateAsync();
+        var ddos = sp.GetRequiredService<IDdosProtectionService>();
+        var mw = new RequestRateMiddleware(_ => Task.CompletedTask, ddos);
+        async Task<int> SendAsync(string ip)
+        {
+            var ctx = new DefaultHttpContext();
+            ctx.Connection.RemoteIpAddress = IPAddress.Parse(ip);
+            ctx.Request.Path = "/domains";
+            await mw.InvokeAsync(ctx);
+            return ctx.Response.StatusCode;
+        }
+        foreach (var ip in new[] { "127.0.0.2", "127.0.0.3" })
+        {
+            await ddos.ManualBlockAsync(ip, "burst", null!);
+            Assert.Equal(403, await SendAsync(ip));
+            Assert.NotNull(OsRule($"SelneVex-AutoBlock-{ip.Replace('.', '-')}"));
+        }
+
+        using (var sc = sp.CreateScope())
+        {
+            var audit = sc.ServiceProvider.GetRequiredService<SecurityAuditService>();
+            await audit.UnblockIpAsync((await audit.GetBlockedIpsAsync()).Single(b => b.IpAddress == "127.0.0.2").Id);
+        }
+        Assert.Equal(200, await SendAsync("127.0.0.2"));
+        Assert.Null(OsRule("SelneVex-AutoBlock-127-0-0-2"));
+
+        var settings = ddos.GetSettings();
+        settings.Whitelist = ["127.0.0.3"];
+        await ddos.UpdateSettingsAsync(settings, null!);
+        Assert.Null(OsRule("SelneVex-AutoBlock-127-0-0-3"));
+        using (var sc = sp.CreateScope())
+            Assert.Empty(await sc.ServiceProvider.GetRequiredService<IFirewallService>().GetRulesAsync());
+    }
+
+    [Fact]
     public async Task EventLog_PagesAndFilters()
     {
         var (sp, _) = await CreateAsync();
@@ -104,6 +149,31 @@ public class SecurityTests
         Assert.Equal(new[] { "w2", "w1" }, page2.Select(e => e.Message));
         Assert.Equal(6, (await log.GetPagedAsync(null, EventSource.Firewall, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow, 1, 100)).TotalCount);
         Assert.Equal(0, (await log.GetPagedAsync(null, EventSource.Firewall, DateTime.UtcNow.AddMinutes(1), null, 1, 100)).TotalCount);
+    }
+
+    [Fact]
+    public async Task EventLogsPage_ToDate_TakesInItsWholeDay()
+    {
+        var (sp, _) = await CreateAsync();
+        using var sc = sp.CreateScope();
+        var log = sc.ServiceProvider.GetRequiredService<IEventLogService>();
+        await log.LogAsync(EventSource.Security, EventType.Info, "today");
+        var page = new EventLogsPage();
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(EventLogsPage).GetProperty("EventLogService", Private)!.SetValue(page, log);
+        typeof(EventLogsPage).GetProperty("UserManager", Private)!.SetValue(page, sc.ServiceProvider.GetRequiredService<UserManager<AppUser>>());
+
+        // As the date pickers set them: From and To are days at midnight.
+        async Task<IEnumerable<string>> ListedAsync(DateTime day)
+        {
+            typeof(EventLogsPage).GetField("_filterFrom", Private)!.SetValue(page, day);
+            typeof(EventLogsPage).GetField("_filterTo", Private)!.SetValue(page, day);
+            var data = await (Task<TableData<EventLog>>)typeof(EventLogsPage).GetMethod("ServerReload", Private)!
+                .Invoke(page, [new TableState { Page = 0, PageSize = 50 }, CancellationToken.None])!;
+            return data.Items.Select(e => e.Message);
+        }
+        Assert.Contains("today", await ListedAsync(DateTime.UtcNow.Date));
+        Assert.Empty(await ListedAsync(DateTime.UtcNow.Date.AddDays(-1)));
     }
 
     [Fact]

@@ -210,11 +210,13 @@ public class DdosProtectionService : IDdosProtectionService, IDisposable
             if (released.Count > 0)
             {
                 await db.SaveChangesAsync();
+                var firewall = scope.ServiceProvider.GetRequiredService<IFirewallService>();
                 foreach (var b in released)
                 {
-                    // Also dropped from memory so the in-process Blocked flag does not outlive the
-                    // database release.
-                    _ips.TryRemove(b.IpAddress, out _);
+                    // Also dropped from memory and from the firewall so neither the in-process
+                    // Blocked flag nor the block rule outlives the database release.
+                    ReleaseBlock(b.IpAddress);
+                    await firewall.RemoveBlockRuleAsync(b.IpAddress);
                     await eventLog.LogAsync(EventSource.Security, EventType.Info,
                         $"Active block for {b.IpAddress} lifted — now whitelisted.", userId);
                 }
@@ -354,6 +356,8 @@ public class DdosProtectionService : IDdosProtectionService, IDisposable
     }
 
     // ═══════════════ escalation ═══════════════
+
+    public void ReleaseBlock(string ip) => _ips.TryRemove(ip, out _);
 
     private void QueueEscalation(string ip, string reason)
     {

@@ -27,6 +27,10 @@ public interface IDdosProtectionService
     IReadOnlyList<DdosLiveStat> GetTopTalkers(int count);
 
     Task ManualBlockAsync(string ip, string reason, string userId);
+    /// <summary>
+    /// Drops the IP's in-memory state, so a block released in the database is not kept here.
+    /// </summary>
+    void ReleaseBlock(string ip);
     DdosSelfTestResult RunSelfTest();
     /// <summary>
     /// Exempt IPs are never blocked by this service.

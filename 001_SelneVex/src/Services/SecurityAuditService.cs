@@ -14,16 +14,18 @@ public class SecurityAuditService
     private readonly IEventLogService                        _eventLog;
     private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
     private readonly IFirewallService                        _firewall;
+    private readonly IDdosProtectionService                  _ddos;
 
     public SecurityAuditService(
         IDbContextFactory<AppDbContext> dbf, IEventLogService eventLog,
         Microsoft.Extensions.Configuration.IConfiguration config,
-        IFirewallService firewall)
+        IFirewallService firewall, IDdosProtectionService ddos)
     {
         _dbf      = dbf;
         _eventLog = eventLog;
         _config   = config;
         _firewall = firewall;
+        _ddos     = ddos;
     }
 
     /// <summary>
@@ -120,6 +122,7 @@ public class SecurityAuditService
             ip.IsActive = false;
             await _db.SaveChangesAsync();
             await _firewall.RemoveBlockRuleAsync(ip.IpAddress);
+            _ddos.ReleaseBlock(ip.IpAddress);
             await _eventLog.LogAsync(EventSource.Security, EventType.Info,
                 $"IP {ip.IpAddress} manually unblocked.");
         }

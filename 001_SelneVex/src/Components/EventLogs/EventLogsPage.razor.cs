@@ -46,8 +46,9 @@ public partial class EventLogsPage : ComponentBase
     {
         try
         {
+            // The picker gives the To day at midnight; the filter takes in that whole day.
             var (items, total) = await EventLogService.GetPagedAsync(
-                _filterType, _filterSource, _filterFrom, _filterTo, state.Page + 1, state.PageSize);
+                _filterType, _filterSource, _filterFrom, _filterTo?.Date.AddDays(1).AddTicks(-1), state.Page + 1, state.PageSize);
             await CacheUsersAsync(items);
             return new TableData<EventLog> { Items = items, TotalItems = total };
         }
