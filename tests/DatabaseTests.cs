@@ -112,6 +112,24 @@ public class DatabaseTests
     }
 
     [Fact]
+    public async Task ClientSqlInTheEditor_OnAMariaDbGroup_RunsAsTheScopedLogin()
+    {
+        using var scope = await ScopeAsync(asClient: true);
+        var inst = await AddGroupAsync(scope, "MySQL");
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var my = scope.ServiceProvider.GetRequiredService<IMySqlService>();
+        var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
+        var db = await scope.ServiceProvider.GetRequiredService<IHostedDatabaseService>().GetPrefixAsync() + NewName();
+        await my.CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+        try
+        {
+            Assert.StartsWith("vpe_", Assert.Single((await editor.ExecuteQueryAsync(inst, db, "SELECT CURRENT_USER()")).Rows)[0]);
+            Assert.Contains("denied", (await editor.ExecuteQueryAsync(inst, db, "SELECT COUNT(*) FROM mysql.user")).Error);
+        }
+        finally { await my.DropDatabaseAsync(inst, db, cs); }
+    }
+
+    [Fact]
     public async Task PostgreSql_CreateDatabaseAndRole_GrantRevokeDrop_OwnedUnderTheGroupInstance()
     {
         using var scope = await ScopeAsync(asClient: true);

@@ -312,15 +312,18 @@ public class DbInstanceService : IDbInstanceService
     public string? BuildScopedConnectionString(string instanceId, string dbName, string user, string password)
     {
         var instance = GetInstance(instanceId);
-        var host = instance?.ServerAddress ?? "localhost";
+        // A server group's login goes to the group's own host and port.
+        var group = instanceId.StartsWith("group_", StringComparison.OrdinalIgnoreCase) ? _settings.GetServerGroup(instanceId) : null;
+        var host = group?.Host ?? instance?.ServerAddress ?? "localhost";
+        var engine = GetEngineForInstance(instanceId);
 
-        if (instanceId.StartsWith("mssql", StringComparison.OrdinalIgnoreCase))
+        if (engine == "MsSql")
         {
             // The builder quotes and escapes the values, so user names and passwords containing
             // ';' or '=' stay intact.
             var csb = new SqlConnectionStringBuilder
             {
-                DataSource = host,
+                DataSource = group?.Port > 0 ? $"{host},{group.Port}" : host,
                 UserID = user,
                 Password = password,
                 InitialCatalog = dbName,
@@ -328,12 +331,12 @@ public class DbInstanceService : IDbInstanceService
             };
             return csb.ConnectionString;
         }
-        else if (instanceId.StartsWith("mysql", StringComparison.OrdinalIgnoreCase))
+        else if (engine == "MySQL")
         {
             var csb = new MySqlConnectionStringBuilder
             {
                 Server = host,
-                Port = (uint)(instance?.Port ?? 3306),
+                Port = (uint)(group?.Port > 0 ? group.Port : instance?.Port ?? 3306),
                 UserID = user,
                 Password = password,
                 Database = dbName
