@@ -73,6 +73,7 @@ public class DatabaseTests
         Assert.Contains(await instances.GetPostgreSqlInstancesAsync(), i => i.Id == id);
         Assert.True(await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>()
             .TestConnectionAsync(instances.BuildConnectionString(id)));
+        Assert.StartsWith("PostgreSQL", await instances.GetVersionAsync(id));
 
         var g = settings.GetServerGroup(id)!;
         await settings.UpdateServerGroupAsync(id, g.Label, g.Host, g.Port, false, g.Username, "wrong", null, false);
@@ -82,6 +83,24 @@ public class DatabaseTests
 
         await settings.DeleteServerGroupAsync(id);
         Assert.Null(settings.GetServerGroup(id));
+    }
+
+    [Fact]
+    public async Task InstanceProfile_WithASemicolonAndEqualsInThePassword_SignsIn()
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var instances = scope.ServiceProvider.GetRequiredService<IDbInstanceService>();
+        var my = scope.ServiceProvider.GetRequiredService<IMySqlService>();
+        var cs = instances.BuildConnectionString(await AddGroupAsync(scope, "MySQL"));
+        var user = NewName();
+        await my.CreateUserAsync("mysql_default", user, "Pa;ss=1!x", "localhost", cs);
+        try
+        {
+            await scope.ServiceProvider.GetRequiredService<IDbSettingsService>().SaveInstanceProfileAsync("mysql_profile", user, "Pa;ss=1!x", false);
+            await using var conn = new MySqlConnection(instances.BuildConnectionString("mysql_profile"));
+            await conn.OpenAsync();
+        }
+        finally { await my.DropUserAsync("mysql_default", user, "localhost", cs); }
     }
 
     [Fact]
@@ -125,6 +144,11 @@ public class DatabaseTests
         {
             Assert.StartsWith("vpe_", Assert.Single((await editor.ExecuteQueryAsync(inst, db, "SELECT CURRENT_USER()")).Rows)[0]);
             Assert.Contains("denied", (await editor.ExecuteQueryAsync(inst, db, "SELECT COUNT(*) FROM mysql.user")).Error);
+            // DDL is blocked in every statement of a batch, after a leading comment too; a ';' in a string is no statement.
+            Assert.Contains("blocked", (await editor.ExecuteQueryAsync(inst, db, "SELECT 1; CREATE TABLE x (id INT)")).Error);
+            Assert.Contains("blocked", (await editor.ExecuteQueryAsync(inst, db, "/* note */ CREATE TABLE x (id INT)")).Error);
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => editor.ImportSqlAsync(inst, db, "-- note\nCREATE TABLE x (id INT);"));
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, "SELECT 'a; drop it'")).Error);
         }
         finally { await my.DropDatabaseAsync(inst, db, cs); }
     }
@@ -189,6 +213,8 @@ public class DatabaseTests
 
             var rows = await editor.GetRowsAsync(inst, db, "t", 1, 50, null, false, null, null);
             Assert.Equal("kept", Assert.Single(rows.Rows)["name"]);
+            // A file whose statement fails is a failed import, not a success.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => transfer.ImportAsync(engine, inst, db, new MemoryStream("INSERT INTO t VALUES (1, 'twice');"u8.ToArray()), "again.sql"));
         }
         finally
         {
@@ -226,6 +252,48 @@ public class DatabaseTests
             foreach (var db in new[] { src, dst })
                 if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
                 else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+        }
+    }
+
+    [Theory]
+    [InlineData("MySQL")]
+    [InlineData("PostgreSQL")]
+    public async Task EditorExport_ThenImport_KeepsEveryRowAndValue(string engine)
+    {
+        using var scope = await ScopeAsync(asClient: false);
+        var inst = await AddGroupAsync(scope, engine);
+        var cs = scope.ServiceProvider.GetRequiredService<IDbInstanceService>().BuildConnectionString(inst);
+        var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
+        var db = NewName();
+        var my = engine == "MySQL";
+        if (my) await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
+        else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+        try
+        {
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, $"CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20), data {(my ? "BLOB" : "BYTEA")}, at {(my ? "DATETIME" : "TIMESTAMP")}, ok BOOLEAN)")).Error);
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, my
+                ? "INSERT INTO t (id, name, data, at, ok) VALUES (1, 'a;b\\\\c', X'00FF', '2026-12-17 10:11:12', TRUE)"
+                : "INSERT INTO t (id, name, data, at, ok) VALUES (1, 'a;b\\c', '\\x00FF', '2026-12-17 10:11:12', TRUE)")).Error);
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, my
+                ? "INSERT INTO t (id) SELECT seq FROM seq_2_to_600"
+                : "INSERT INTO t (id) SELECT generate_series(2, 600)")).Error);
+
+            Assert.Equal(601, (await editor.ExportCsvAsync(inst, db, "t")).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+            var sql = await editor.ExportSqlAsync(inst, db);
+            Assert.Null((await editor.ExecuteQueryAsync(inst, db, "DROP TABLE t")).Error);
+            await editor.ImportSqlAsync(inst, db, sql);
+            var first = await editor.GetRowsAsync(inst, db, "t", 1, 1, "id", false, null, null);
+            Assert.Equal(600, first.TotalCount);
+            var row = Assert.Single(first.Rows);
+            Assert.Equal(("a;b\\c", "0x00FF", new DateTime(2026, 12, 17, 10, 11, 12)), (row["name"], row["data"], DateTime.Parse(row["at"]!, System.Globalization.CultureInfo.InvariantCulture)));
+
+            Assert.Equal(1, await editor.ImportCsvAsync(inst, db, "t", "id,name\r\n9001,crlf\r\n"));
+            Assert.Equal("crlf", Assert.Single((await editor.GetRowsAsync(inst, db, "t", 1, 50, null, false, "name", "crlf")).Rows)["name"]);
+        }
+        finally
+        {
+            if (my) await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
+            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
         }
     }
 

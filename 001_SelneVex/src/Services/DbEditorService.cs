@@ -280,7 +280,12 @@ public class DbEditorService : IDbEditorService
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = $"""
                 USE [{EscMs(dbName)}];
-                SELECT c.name, tp.name, c.is_nullable, dc.definition,
+                SELECT c.name, tp.name + CASE
+                        WHEN tp.name IN ('varchar', 'char', 'varbinary', 'binary') THEN '(' + IIF(c.max_length = -1, 'max', CAST(c.max_length AS varchar(5))) + ')'
+                        WHEN tp.name IN ('nvarchar', 'nchar') THEN '(' + IIF(c.max_length = -1, 'max', CAST(c.max_length / 2 AS varchar(5))) + ')'
+                        WHEN tp.name IN ('decimal', 'numeric') THEN '(' + CAST(c.precision AS varchar(3)) + ',' + CAST(c.scale AS varchar(3)) + ')'
+                        ELSE '' END,
+                    c.is_nullable, dc.definition,
                     CAST(CASE WHEN pk.column_id IS NOT NULL THEN 1 ELSE 0 END AS BIT),
                     c.is_identity
                 FROM sys.columns c
@@ -908,7 +913,7 @@ public class DbEditorService : IDbEditorService
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            BlockDdlForClient(sql);
+            BlockDdlForClient(instanceId, sql);
             var scopedCs = await _scoped.TryGetScopedConnectionStringAsync(EngineOf(instanceId), instanceId, dbName);
             var cs = Cs(instanceId);
 
@@ -1047,7 +1052,15 @@ public class DbEditorService : IDbEditorService
             var valsRows = new List<string>();
             while (await dr.ReadAsync())
             {
-                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL" : "'" + dr.GetValue(i).ToString()!.Replace("'", "''") + "'");
+                // MySQL strings take backslash escapes, so backslashes are doubled; binary goes as hex,
+                // dates in ISO form and booleans as 1/0.
+                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL" : dr.GetValue(i) switch
+                {
+                    byte[] b   => $"X'{Convert.ToHexString(b)}'",
+                    DateTime d => $"'{d.ToString("yyyy-MM-dd HH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture)}'",
+                    bool b     => b ? "1" : "0",
+                    var v      => "'" + v.ToString()!.Replace("\\", "\\\\").Replace("'", "''") + "'"
+                });
                 valsRows.Add("(" + string.Join(",", vals) + ")");
             }
             dr.Close();
@@ -1085,7 +1098,8 @@ public class DbEditorService : IDbEditorService
             var valsRows = new List<string>();
             while (await dr.ReadAsync())
             {
-                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL" : "'" + dr.GetValue(i).ToString()!.Replace("'", "''") + "'");
+                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL"
+                    : dr.GetValue(i) is byte[] b ? $"'\\x{Convert.ToHexString(b)}'" : "'" + dr.GetValue(i).ToString()!.Replace("'", "''") + "'");
                 valsRows.Add("(" + string.Join(",", vals) + ")");
             }
             dr.Close();
@@ -1118,7 +1132,8 @@ public class DbEditorService : IDbEditorService
             var valsRows = new List<string>();
             while (await dr.ReadAsync())
             {
-                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL" : "N'" + dr.GetValue(i).ToString()!.Replace("'", "''") + "'");
+                var vals = Enumerable.Range(0, dr.FieldCount).Select(i => dr.IsDBNull(i) ? "NULL"
+                    : dr.GetValue(i) is byte[] b ? "0x" + Convert.ToHexString(b) : "N'" + dr.GetValue(i).ToString()!.Replace("'", "''") + "'");
                 valsRows.Add("(" + string.Join(",", vals) + ")");
             }
             dr.Close();
@@ -1134,7 +1149,14 @@ public class DbEditorService : IDbEditorService
     public async Task<string> ExportCsvAsync(string instanceId, string dbName, string table)
     {
         await EnsureDbAccessAsync(instanceId, dbName);
-        var data = await GetRowsAsync(instanceId, dbName, table, 1, 10000, null, false, null, null);
+        // GetRowsAsync serves at most 500 rows a page, so the pages are read until the table's count.
+        var data = await GetRowsAsync(instanceId, dbName, table, 1, 500, null, false, null, null);
+        for (var page = 2; data.Rows.Count < data.TotalCount; page++)
+        {
+            var more = await GetRowsAsync(instanceId, dbName, table, page, 500, null, false, null, null);
+            if (more.Rows.Count == 0) break;
+            data.Rows.AddRange(more.Rows);
+        }
         var sb = new System.Text.StringBuilder();
         sb.AppendLine(string.Join(",", data.Columns.Select(c => CsvQuote(c.Name))));
         foreach (var row in data.Rows)
@@ -1155,21 +1177,65 @@ public class DbEditorService : IDbEditorService
 
     // ── Import ────────────────────────────────────────────────────────────────
 
-    /// <summary>Rejects statements starting with a DDL keyword when the caller has the Client role.</summary>
-    private void BlockDdlForClient(string sql)
+    /// <summary>
+    /// Rejects a batch in which any statement starts, after its leading comments, with a DDL
+    /// keyword when the caller has the Client role.
+    /// </summary>
+    private void BlockDdlForClient(string instanceId, string sql)
     {
         if (_currentUser.Role != "Client") return;
-        var first = sql.TrimStart().Split([' ', '\t', '\r', '\n'], 2)[0];
-        if (DdlKeywords.Contains(first))
-            throw new UnauthorizedAccessException("DDL statements are blocked for Client accounts. Contact your administrator.");
+        foreach (var stmt in SplitStatements(instanceId, sql))
+        {
+            var first = LeadingComments.Replace(stmt, "").Split([' ', '\t', '\r', '\n'], 2)[0];
+            if (DdlKeywords.Contains(first))
+                throw new UnauthorizedAccessException("DDL statements are blocked for Client accounts. Contact your administrator.");
+        }
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex LeadingComments =
+        new(@"^(\s|--[^\n]*|#[^\n]*|/\*.*?\*/)*", System.Text.RegularExpressions.RegexOptions.Singleline);
+
+    private static readonly System.Text.RegularExpressions.Regex DollarTag = new(@"\G\$\w*\$");
+
+    /// <summary>
+    /// Splits a script at the semicolons that end statements, not at those inside quotes, comments
+    /// or PostgreSQL's dollar-quoted bodies. MySQL strings also take backslash escapes.
+    /// </summary>
+    private List<string> SplitStatements(string instanceId, string sql)
+    {
+        var (my, pg) = (IsMySQL(instanceId), IsPostgres(instanceId));
+        var result = new List<string>();
+        var start = 0;
+        for (var i = 0; i < sql.Length; i++)
+        {
+            var c = sql[i];
+            if (c is '\'' or '"' or '`')
+            {
+                // A doubled quote closes the literal and opens it again on the next turn.
+                for (i++; i < sql.Length && sql[i] != c; i++)
+                    if (my && sql[i] == '\\') i++;
+            }
+            else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-' || my && c == '#')
+                i = sql.IndexOf('\n', i) is var nl and >= 0 ? nl : sql.Length;
+            else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
+                i = sql.IndexOf("*/", i + 2, StringComparison.Ordinal) is var end and >= 0 ? end + 1 : sql.Length;
+            else if (pg && c == '$' && DollarTag.Match(sql, i) is { Success: true } tag)
+                i = sql.IndexOf(tag.Value, i + tag.Length, StringComparison.Ordinal) is var close and >= 0 ? close + tag.Length - 1 : sql.Length;
+            else if (c == ';')
+            {
+                result.Add(sql[start..i].Trim());
+                start = i + 1;
+            }
+        }
+        result.Add(sql[Math.Min(start, sql.Length)..].Trim());
+        return result.Where(s => s.Length > 0).ToList();
     }
 
     public async Task<int> ImportSqlAsync(string instanceId, string dbName, string sql)
     {
         await EnsureDbAccessAsync(instanceId, dbName);
-        BlockDdlForClient(sql);
-        var statements = sql.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+        BlockDdlForClient(instanceId, sql);
+        var statements = SplitStatements(instanceId, sql);
         var scopedCs = await _scoped.TryGetScopedConnectionStringAsync(EngineOf(instanceId), instanceId, dbName);
         var cs = Cs(instanceId);
         var count = 0;
@@ -1187,7 +1253,7 @@ public class DbEditorService : IDbEditorService
         }
         else if (IsPostgres(instanceId))
         {
-            await using var conn = PgConn(PgCsForDb(cs, dbName));
+            await using var conn = PgConn(scopedCs ?? PgCsForDb(cs, dbName));
             await conn.OpenAsync();
             foreach (var stmt in statements)
             {
@@ -1217,7 +1283,7 @@ public class DbEditorService : IDbEditorService
     public async Task<int> ImportCsvAsync(string instanceId, string dbName, string table, string csv)
     {
         await EnsureDbAccessAsync(instanceId, dbName);
-        var lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var lines = csv.Split(["\r\n", "\n"], StringSplitOptions.RemoveEmptyEntries);
         if (lines.Length < 2) return 0;
         var headers = ParseCsvLine(lines[0]);
         var count = 0;

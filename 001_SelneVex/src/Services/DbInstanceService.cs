@@ -254,7 +254,7 @@ public class DbInstanceService : IDbInstanceService
             var pgPort    = pgInst?.Port ?? 5432;
             var pgPwd     = TryDecrypt(pgProfile.PasswordEncrypted);
             var pgUser    = string.IsNullOrEmpty(pgProfile.Username) ? "postgres" : pgProfile.Username;
-            return $"Host={pgHost};Port={pgPort};Database=postgres;Username={pgUser};Password={pgPwd}";
+            return new NpgsqlConnectionStringBuilder { Host = pgHost, Port = pgPort, Database = "postgres", Username = pgUser, Password = pgPwd }.ConnectionString;
         }
 
         // MongoDB instance format: "mongo_{serviceName}"
@@ -295,13 +295,14 @@ public class DbInstanceService : IDbInstanceService
                 return $"Server={host};Integrated Security=true;TrustServerCertificate=true;";
             var pwd = TryDecrypt(profile.PasswordEncrypted);
             var usr = string.IsNullOrEmpty(profile.Username) ? "sa" : profile.Username;
-            return $"Server={host};User Id={usr};Password={pwd};TrustServerCertificate=true;";
+            // The builders quote the values, so a ';' or '=' in a user name or password stays in it.
+            return new SqlConnectionStringBuilder { DataSource = host, UserID = usr, Password = pwd, TrustServerCertificate = true }.ConnectionString;
         }
         else
         {
             var pwd = TryDecrypt(profile.PasswordEncrypted);
             var usr = string.IsNullOrEmpty(profile.Username) ? "root" : profile.Username;
-            return $"server={host};port={port};user={usr};password={pwd};";
+            return new MySqlConnectionStringBuilder { Server = host, Port = (uint)port, UserID = usr, Password = pwd }.ConnectionString;
         }
     }
 
@@ -352,7 +353,7 @@ public class DbInstanceService : IDbInstanceService
     public async Task<string> GetVersionAsync(string instanceId)
     {
         var connStr = BuildConnectionString(instanceId);
-        // Every engine other than "MySQL" goes down the SqlConnection path.
+        // Engines other than MySQL, PostgreSQL and MongoDB go down the SqlConnection path.
         var engine  = GetEngineForInstance(instanceId);
 
         try
@@ -365,6 +366,21 @@ public class DbInstanceService : IDbInstanceService
                 cmd.CommandText = "SELECT VERSION()";
                 var ver = await cmd.ExecuteScalarAsync();
                 return $"MySQL {ver}";
+            }
+            else if (engine == "PostgreSQL")
+            {
+                await using var conn = new NpgsqlConnection(connStr);
+                await conn.OpenAsync();
+                await using var cmd  = conn.CreateCommand();
+                cmd.CommandText = "SHOW server_version";
+                var ver = await cmd.ExecuteScalarAsync();
+                return $"PostgreSQL {ver}";
+            }
+            else if (engine == "MongoDB")
+            {
+                var info = await new MongoDB.Driver.MongoClient(connStr).GetDatabase("admin")
+                    .RunCommandAsync<MongoDB.Bson.BsonDocument>(new MongoDB.Bson.BsonDocument("buildInfo", 1));
+                return $"MongoDB {info["version"]}";
             }
             else
             {
@@ -383,7 +399,7 @@ public class DbInstanceService : IDbInstanceService
         }
         catch
         {
-            return engine == "MySQL" ? "MySQL (not connected)" : "SQL Server (not connected)";
+            return engine == "MsSql" ? "SQL Server (not connected)" : $"{engine} (not connected)";
         }
     }
 

@@ -134,9 +134,9 @@ public class DbTransferService : IDbTransferService
             var docs = await db.GetCollection<BsonDocument>(name).Find(FilterDefinition<BsonDocument>.Empty).ToListAsync(ct);
             root[name] = new BsonArray(docs);
         }
-        // Relaxed extended JSON writes types such as ObjectId in $-prefixed form, which the import
-        // deserializer reads back.
-        var json = root.ToJson(new MongoDB.Bson.IO.JsonWriterSettings { OutputMode = MongoDB.Bson.IO.JsonOutputMode.RelaxedExtendedJson, Indent = true });
+        // Canonical extended JSON writes every type, 64-bit integers and ObjectId included, in
+        // $-prefixed form, which the import deserializer reads back as the same type.
+        var json = root.ToJson(new MongoDB.Bson.IO.JsonWriterSettings { OutputMode = MongoDB.Bson.IO.JsonOutputMode.CanonicalExtendedJson, Indent = true });
         await File.WriteAllTextAsync(outPath, json, ct);
     }
 
@@ -207,6 +207,9 @@ public class DbTransferService : IDbTransferService
         var exe = ResolveTool("PsqlPath", ["psql.exe"], PgBinDirs());
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, CreateNoWindow = true };
         psi.ArgumentList.Add("--no-password");
+        // Without ON_ERROR_STOP psql goes on past a failed statement and still exits 0.
+        psi.ArgumentList.Add("-v");
+        psi.ArgumentList.Add("ON_ERROR_STOP=1");
         psi.ArgumentList.Add("-d");
         psi.ArgumentList.Add(uri);
         psi.ArgumentList.Add("-f");
