@@ -364,6 +364,18 @@ namespace SelneVex.Services
                     _ => null
                 };
                 if (className == null) return;
+                // The property holding the record's value, so only this record goes and not the
+                // others of its type and owner (round-robin A records, several MX).
+                var valueProperty = r.Type.ToUpper() switch
+                {
+                    "A" => "IPAddress",
+                    "AAAA" => "IPv6Address",
+                    "CNAME" => "PrimaryName",
+                    "MX" => "MailExchange",
+                    "TXT" => "DescriptiveText",
+                    "NS" => "NSHost",
+                    _ => "DomainName"
+                };
 
                 var ownerName = BuildOwnerFqdn(r.Name, zone.ZoneName);
 
@@ -374,6 +386,8 @@ namespace SelneVex.Services
                 {
                     using (rec)
                     {
+                        if (RecordValueKey(rec[valueProperty]?.ToString()) != RecordValueKey(r.Value))
+                            continue;
                         rec.Delete();
                     }
                 }
@@ -463,6 +477,14 @@ namespace SelneVex.Services
         }
 
         private static string EnsureTrailingDot(string v) => v.EndsWith('.') ? v : v + ".";
+
+        /// <summary>
+        /// A record value as compared on delete: an address in its parsed form, anything else
+        /// without quotes, whitespace (split TXT strings), a trailing dot or case.
+        /// </summary>
+        private static string RecordValueKey(string? v) => System.Net.IPAddress.TryParse(v, out var ip)
+            ? ip.ToString()
+            : new string((v ?? "").Where(c => c != '"' && !char.IsWhiteSpace(c)).ToArray()).TrimEnd('.').ToLowerInvariant();
 
         /// <summary>
         /// Encode a TXT record value as one or more quoted character-strings.

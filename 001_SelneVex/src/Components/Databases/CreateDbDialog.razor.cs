@@ -8,8 +8,8 @@ namespace SelneVex.Components.Databases;
 
 /// <summary>
 /// Dialog body for creating a database. The parent opens it through MudBlazor's dialog service and
-/// receives the validated name as the dialog result. The chosen character set stays in this
-/// component.
+/// receives the validated name as the dialog result; for MySQL the result is the name and the
+/// chosen character set.
 /// </summary>
 public class CreateDbDialog : ComponentBase
 {
@@ -128,6 +128,6 @@ public class CreateDbDialog : ComponentBase
         // while "my-db" or a 65-character name fails. The name returned is therefore limited to
         // that character set.
         if (!Regex.IsMatch(_name, @"^[a-zA-Z0-9_]{1,64}$")) { _error = "Name must be alphanumeric and underscores only, max 64 chars."; return; }
-        MudDialog.Close(DialogResult.Ok(_name));
+        MudDialog.Close(IsMySQL ? DialogResult.Ok((_name, _charset)) : DialogResult.Ok(_name));
     }
 }

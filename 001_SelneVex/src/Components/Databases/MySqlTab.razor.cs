@@ -127,18 +127,15 @@ namespace SelneVex.Components.Databases
             var d = await DialogSvc.ShowAsync<CreateDbDialog>("Create MySQL Database",
             new DialogParameters<CreateDbDialog> { { x => x.IsMySQL, true } });
             var result = await d.Result;
-            // Only a confirmed dialog continues; its Data is turned into the name, and a null Data
-            // becomes an empty name.
+            // Only a confirmed dialog continues; its Data is the name and the chosen character set.
             if (!result.Canceled)
             {
-                string name = result.Data?.ToString() ?? "";
+                var (name, charset) = ((string, string))result.Data!;
                 string? cs = _selectedInstance is not null
                         ? Instances.BuildConnectionString(_selectedInstance.Id) : null;
                 try
                 {
-                    // New databases are always created with the utf8mb4 charset; the dialog does
-                    // not choose one.
-                    await MySql.CreateDatabaseAsync(InstId, name, "utf8mb4", cs);
+                    await MySql.CreateDatabaseAsync(InstId, name, charset, cs);
                     Snackbar.Add($"Database '{name}' created.", Severity.Success);
                     await LoadAsync();
                 }
