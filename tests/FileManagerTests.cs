@@ -97,6 +97,21 @@ public class FileManagerTests(FileManagerPanel panel) : IClassFixture<FileManage
     }
 
     [Fact]
+    public async Task AnotherCustomersDomain_IsNotFound_ToDownloadOrUpload()
+    {
+        var (sc, domain) = await DomainAsync();
+        using var _ = sc;
+        await File.WriteAllTextAsync(Path.Combine(domain.DocumentRoot, "a.txt"), "a");
+        using var other = panel.Services.CreateScope();
+        other.ServiceProvider.GetRequiredService<ICurrentUserService>().SetFromClaims(new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity(
+            [new(System.Security.Claims.ClaimTypes.NameIdentifier, "another-client"), new(System.Security.Claims.ClaimTypes.Role, "Client")], "test")));
+
+        Assert.IsType<NotFoundResult>(await Controller(other).Download(domain.Id, "a.txt"));
+        Assert.IsType<NotFoundResult>(await Controller(other).Upload(domain.Id, null, Form("b.txt", "b")));
+        Assert.False(File.Exists(Path.Combine(domain.DocumentRoot, "b.txt")));
+    }
+
+    [Fact]
     public async Task CopyItem_OfAFolderIntoItsOwnSubfolder_CopiesItOnce()
     {
         var (sc, domain) = await DomainAsync();
