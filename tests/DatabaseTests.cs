@@ -60,6 +60,15 @@ public class DatabaseTests
         scope.ServiceProvider.GetRequiredService<IDbSettingsService>().AddServerGroupAsync(engine, "local " + engine,
             "127.0.0.1", engine == "MySQL" ? 3306 : 5432, false, engine == "MySQL" ? "selnevex" : "postgres", Password, null);
 
+    /// <summary>Creates a database through the engine's service, as the MySQL and PostgreSQL tabs do.</summary>
+    private static Task CreateDbAsync(IServiceScope scope, string engine, string inst, string cs, string db) => engine == "MySQL"
+        ? scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs)
+        : scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+
+    private static Task DropDbAsync(IServiceScope scope, string engine, string inst, string cs, string db) => engine == "MySQL"
+        ? scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs)
+        : scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+
     private static string NewName() => "svt" + Guid.NewGuid().ToString("N")[..8];
 
     [Fact]
@@ -194,8 +203,7 @@ public class DatabaseTests
         var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
         var transfer = scope.ServiceProvider.GetRequiredService<IDbTransferService>();
         var db = NewName();
-        if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
-        else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+        await CreateDbAsync(scope, engine, inst, cs, db);
         try
         {
             // Through the editor as its Browse and SQL tabs call it.
@@ -218,8 +226,7 @@ public class DatabaseTests
         }
         finally
         {
-            if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
-            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+            await DropDbAsync(scope, engine, inst, cs, db);
         }
     }
 
@@ -235,8 +242,7 @@ public class DatabaseTests
         var transfer = scope.ServiceProvider.GetRequiredService<IDbTransferService>();
         var (src, dst) = (NewName(), NewName());
         foreach (var db in new[] { src, dst })
-            if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
-            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+            await CreateDbAsync(scope, engine, inst, cs, db);
         try
         {
             Assert.Null((await editor.ExecuteQueryAsync(inst, src, "CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20))")).Error);
@@ -250,8 +256,7 @@ public class DatabaseTests
         finally
         {
             foreach (var db in new[] { src, dst })
-                if (engine == "MySQL") await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
-                else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+                await DropDbAsync(scope, engine, inst, cs, db);
         }
     }
 
@@ -266,8 +271,7 @@ public class DatabaseTests
         var editor = scope.ServiceProvider.GetRequiredService<IDbEditorService>();
         var db = NewName();
         var my = engine == "MySQL";
-        if (my) await scope.ServiceProvider.GetRequiredService<IMySqlService>().CreateDatabaseAsync(inst, db, "utf8mb4", cs);
-        else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().CreateDatabaseAsync(db, cs, inst);
+        await CreateDbAsync(scope, engine, inst, cs, db);
         try
         {
             Assert.Null((await editor.ExecuteQueryAsync(inst, db, $"CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20), data {(my ? "BLOB" : "BYTEA")}, at {(my ? "DATETIME" : "TIMESTAMP")}, ok BOOLEAN)")).Error);
@@ -292,8 +296,7 @@ public class DatabaseTests
         }
         finally
         {
-            if (my) await scope.ServiceProvider.GetRequiredService<IMySqlService>().DropDatabaseAsync(inst, db, cs);
-            else await scope.ServiceProvider.GetRequiredService<IPostgreSqlService>().DropDatabaseAsync(db, cs, inst);
+            await DropDbAsync(scope, engine, inst, cs, db);
         }
     }
 
