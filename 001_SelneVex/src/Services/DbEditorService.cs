@@ -913,7 +913,7 @@ public class DbEditorService : IDbEditorService
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            BlockDdlForClient(instanceId, sql);
+            BlockDdlForClient(SplitStatements(instanceId, sql));
             var scopedCs = await _scoped.TryGetScopedConnectionStringAsync(EngineOf(instanceId), instanceId, dbName);
             var cs = Cs(instanceId);
 
@@ -1181,10 +1181,10 @@ public class DbEditorService : IDbEditorService
     /// Rejects a batch in which any statement starts, after its leading comments, with a DDL
     /// keyword when the caller has the Client role.
     /// </summary>
-    private void BlockDdlForClient(string instanceId, string sql)
+    private void BlockDdlForClient(IEnumerable<string> statements)
     {
         if (_currentUser.Role != "Client") return;
-        foreach (var stmt in SplitStatements(instanceId, sql))
+        foreach (var stmt in statements)
         {
             var first = LeadingComments.Replace(stmt, "").Split([' ', '\t', '\r', '\n'], 2)[0];
             if (DdlKeywords.Contains(first))
@@ -1234,8 +1234,8 @@ public class DbEditorService : IDbEditorService
     public async Task<int> ImportSqlAsync(string instanceId, string dbName, string sql)
     {
         await EnsureDbAccessAsync(instanceId, dbName);
-        BlockDdlForClient(instanceId, sql);
         var statements = SplitStatements(instanceId, sql);
+        BlockDdlForClient(statements);
         var scopedCs = await _scoped.TryGetScopedConnectionStringAsync(EngineOf(instanceId), instanceId, dbName);
         var cs = Cs(instanceId);
         var count = 0;
